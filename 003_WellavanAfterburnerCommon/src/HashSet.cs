@@ -1,0 +1,128 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+
+namespace Wellavan.Afterburner.Common
+{
+	#region class HashSet<T>
+
+	/// <summary>
+	/// Backport of .NET 3.5 class into .NET 2.0.
+	/// Uses Dictionary instead of array of slots, thus being simple wrapper.
+	/// </summary>
+	[Serializable]
+	public class HashSet<T> : ICollection<T>, IEnumerable<T>, IEnumerable
+	{
+		/// <summary>
+		/// Items are the dictionary keys and the int value is never read. A null item throws,
+		/// because Dictionary keys cannot be null.
+		/// </summary>
+		readonly Dictionary<T, int> _dictionary = new Dictionary<T, int>();
+		const int IRRELEVANT = 0;
+
+		public HashSet()
+		{
+
+		}
+
+		public HashSet(IEnumerable<T> collection)
+		{
+			if (collection == null)
+			{
+				throw new ArgumentNullException("collection");
+			}
+			UnionWith(collection);
+		}
+
+		/// <summary>
+		/// An existing item leaves the set unchanged and returns false.
+		/// </summary>
+		public bool Add(T item)
+		{
+			if (_dictionary.ContainsKey(item))
+				return false;
+			_dictionary.Add(item, IRRELEVANT);
+			return true;
+		}
+
+		void ICollection<T>.Add(T item)
+		{
+			_dictionary[item] = IRRELEVANT; // always work in Dictionary (this method in .NET 3.5 ignores addition if the item is already present in the set)
+		}
+
+		public bool Remove(T item)
+		{
+			return _dictionary.Remove(item);
+		}
+
+		public void Clear()
+		{
+			_dictionary.Clear();
+		}
+
+		public bool Contains(T item)
+		{
+			return _dictionary.ContainsKey(item);
+		}
+
+		public void CopyTo(T[] array, int arrayIndex)
+		{
+			_dictionary.Keys.CopyTo(array, arrayIndex);
+		}
+
+		public int Count
+		{
+			get { return _dictionary.Count; }
+		}
+
+		public bool IsReadOnly
+		{
+			get { return false; }
+		}
+
+		IEnumerator<T> IEnumerable<T>.GetEnumerator()
+		{
+			return _dictionary.Keys.GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return _dictionary.Keys.GetEnumerator();
+		}
+
+		/// <summary>
+		/// Returns early once other has more items than this set. For example, {a, b} against [b,
+		/// a] gives count 2 and true, while [a, b, c] stops at c because count already equals
+		/// Count.
+		/// </summary>
+		public bool SetEquals(IEnumerable<T> other)
+		{
+			int count = 0;
+			foreach (T item in other)
+			{
+				if (count == Count || !Contains(item))
+				{
+					// we detected that it can't be equal: so bailing out here
+					return false;
+				}
+				count++;
+			}
+
+			return count == Count;
+		}
+
+		/// <summary>
+		/// Items already present are overwritten, so Count grows only by new items.
+		/// </summary>
+		public void UnionWith(IEnumerable<T> other)
+		{
+			foreach (T item in other)
+			{
+				_dictionary[item] = IRRELEVANT;
+			}
+		}
+	}
+
+	#endregion class HashSet<T>
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
+{
+    [Serializable]
+    class MethodState
+    {
+        public MethodState()
+        {
+        }
+    }
+}
