@@ -74,7 +74,7 @@ namespace Wellavan.Afterburner.Reassembler
         /// file alignment, and no key file or container.
         /// </summary>
         public Reassembler(string assemblyPath, IUserOutput userOutput)
-            : this(null, assemblyPath, -1, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.Default, FrameworkUtilFacade.DebugInfo.Smallest, null, null, userOutput)
+            : this(null, assemblyPath, -1, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, userOutput)
         {
         }
 

@@ -438,7 +438,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             return InsertCode(input, startAddress, lastInstructionSize) + DeleteCode(targetPos, targetLen);
         }
 
-        public InsertOperation CreateILInsertionAtMethodStart(string ilSnippet, int maxStack, int lastInstructionSize, bool skipIfEmpty)
+        public InsertOperation CreateILInsertionAtMethodStart(string ilSnippet, int maxStack, int lastInstructionSize, bool skipIfEmpty = false)
         {
             _addressOrMethodEndCombo.Reset();
             try
@@ -506,7 +506,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             }
         }
 
-        public InsertOperation CreateILInsertionAtMethodEnd(string ilSnippet, int maxStack, int lastInstructionSize, int hintStartPos, string baseType)
+        public InsertOperation CreateILInsertionAtMethodEnd(string ilSnippet, int maxStack, int lastInstructionSize, int hintStartPos, string baseType = null)
         {
             _returnInstructionFastRegex.Reset();
             try

@@ -513,11 +513,11 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MONITOR_WAIT_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if (match.Groups[MONITOR_PULSE_GROUP].Success)
                         {
@@ -527,11 +527,11 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MONITOR_PULSE_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if (match.Groups[MONITOR_PULSE_ALL_GROUP].Success)
                         {
@@ -541,29 +541,29 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MONITOR_PULSE_ALL_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if (match.Groups[WAIT_HANDLE_WAIT_ONE_GROUP].Success)
                         {
                             // The instance-call handlers, such as WaitOne, Release, Set, Reset,
-                            // the reader-writer locks and Join, pass ignoreSourceMethodRegex true
-                            // and parameterIndex -1. The static calls above them do not.
+                            // the reader-writer locks and Join, pass prepandDelimiter true
+                            // and argumentsCount -1. The static calls above them do not.
                             position = Utils.ProcessMethodCall(methodElement,
                                                                match,
                                                                match.Groups[0],
                                                                WAIT_HANDLE_WAIT_ONE_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[WAIT_HANDLE_WAIT_ALL_GROUP].Success)
                         {
@@ -573,11 +573,11 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                WAIT_HANDLE_WAIT_ALL_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if (match.Groups[WAIT_HANDLE_WAIT_ANY_GROUP].Success)
                         {
@@ -587,11 +587,11 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                WAIT_HANDLE_WAIT_ANY_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if (match.Groups[WAIT_HANDLE_SIGNAL_AND_WAIT_GROUP].Success)
                         {
@@ -601,11 +601,11 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                WAIT_HANDLE_SIGNAL_AND_WAIT_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0);
                         }
                         else if ((_deadlockDetection || _threadsMap) && match.Groups[MUTEX_CTOR_GROUP].Success)
                         {
@@ -615,9 +615,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MUTEX_CTOR_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations);
                         }
                         else if (match.Groups[MUTEX_RELEASE_GROUP].Success)
                         {
@@ -627,12 +627,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MUTEX_RELEASE_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if ((_deadlockDetection || _threadsMap) && match.Groups[SEMAPHORE_CTOR_GROUP].Success)
                         {
@@ -642,9 +642,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                SEMAPHORE_CTOR_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations);
                         }
                         else if (match.Groups[SEMAPHORE_RELEASE_GROUP].Success)
                         {
@@ -654,12 +654,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                SEMAPHORE_RELEASE_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if ((_deadlockDetection || _threadsMap) && match.Groups[EVENT_WAIT_HANDLE_CTOR_GROUP].Success)
                         {
@@ -669,9 +669,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EVENT_WAIT_HANDLE_CTOR_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations);
                         }
                         else if ((_deadlockDetection || _threadsMap) && match.Groups[AUTO_RESET_EVENT_CTOR_GROUP].Success)
                         {
@@ -681,9 +681,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                AUTO_RESET_EVENT_CTOR_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations);
                         }
                         else if ((_deadlockDetection || _threadsMap) && match.Groups[MANUAL_RESET_EVENT_CTOR_GROUP].Success)
                         {
@@ -693,9 +693,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                MANUAL_RESET_EVENT_CTOR_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: false,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations);
+                                                               prepandDelimiter: false,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations);
                         }
                         else if (match.Groups[EVENT_WAIT_HANDLE_SET_GROUP].Success)
                         {
@@ -705,12 +705,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EVENT_WAIT_HANDLE_SET_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[EVENT_WAIT_HANDLE_RESET_GROUP].Success)
                         {
@@ -720,12 +720,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EVENT_WAIT_HANDLE_RESET_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[ACQUIRE_READER_LOCK_GROUP].Success)
                         {
@@ -735,12 +735,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                ACQUIRE_READER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[RELEASE_READER_LOCK_GROUP].Success)
                         {
@@ -750,12 +750,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                RELEASE_READER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[ACQUIRE_WRITER_LOCK_GROUP].Success)
                         {
@@ -765,12 +765,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                ACQUIRE_WRITER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[RELEASE_WRITER_LOCK_GROUP].Success)
                         {
@@ -780,12 +780,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                RELEASE_WRITER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[UPGRADE_TO_WRITER_LOCK_GROUP].Success)
                         {
@@ -795,12 +795,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                UPGRADE_TO_WRITER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[DOWNGRADE_FROM_WRITER_LOCK_GROUP].Success)
                         {
@@ -810,12 +810,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                DOWNGRADE_FROM_WRITER_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[RELEASE_LOCK_GROUP].Success)
                         {
@@ -825,12 +825,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                RELEASE_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[RESTORE_LOCK_GROUP].Success)
                         {
@@ -840,12 +840,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                RESTORE_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[ENTER_READ_LOCK_GROUP].Success)
                         {
@@ -855,12 +855,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                ENTER_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[TRY_ENTER_READ_LOCK_GROUP].Success)
                         {
@@ -870,12 +870,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                TRY_ENTER_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[EXIT_READ_LOCK_GROUP].Success)
                         {
@@ -885,12 +885,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EXIT_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[ENTER_UPGRADEABLE_READ_LOCK_GROUP].Success)
                         {
@@ -900,12 +900,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                ENTER_UPGRADEABLE_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[TRY_ENTER_UPGRADEABLE_READ_LOCK_GROUP].Success)
                         {
@@ -915,12 +915,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                TRY_ENTER_UPGRADEABLE_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[EXIT_UPGRADEABLE_READ_LOCK_GROUP].Success)
                         {
@@ -930,12 +930,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EXIT_UPGRADEABLE_READ_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[ENTER_WRITE_LOCK_GROUP].Success)
                         {
@@ -945,12 +945,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                ENTER_WRITE_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[TRY_ENTER_WRITE_LOCK_GROUP].Success)
                         {
@@ -960,12 +960,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                TRY_ENTER_WRITE_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[EXIT_WRITE_LOCK_GROUP].Success)
                         {
@@ -975,12 +975,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                EXIT_WRITE_LOCK_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[THREAD_JOIN_GROUP].Success)
                         {
@@ -990,12 +990,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                THREAD_JOIN_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else if (match.Groups[THREAD_JOIN_TIMED_GROUP].Success)
                         {
@@ -1005,12 +1005,12 @@ namespace Wellavan.Afterburner.Reassembler.Features
                                                                THREAD_JOIN_TIMED_IL,
                                                                METHOD_CALL_IL_LAST_INSTRUCTION_SIZE,
                                                                _afterburnerOptionsNamespace,
-                                                               ignoreSourceMethodRegex: true,
-                                                               withLockSafer: true,
-                                                               operations: sharedResourcesOperations,
-                                                               threadsMap: _threadsMap,
-                                                               lastParameterFromEnd: 0,
-                                                               parameterIndex: -1);
+                                                               prepandDelimiter: true,
+                                                               appendDelimiter: true,
+                                                               newOperations: sharedResourcesOperations,
+                                                               computeContext: _threadsMap,
+                                                               targetArgumentIndex: 0,
+                                                               argumentsCount: -1);
                         }
                         else
                         {

@@ -10,7 +10,7 @@ namespace Wellavan.Afterburner.Reassembler.Operations
         /// <summary>
         /// A lastInstructionSize of 0 marks a plain text insert with no address bookkeeping.
         /// </summary>
-        public InsertOperation(int targetPos, String updateText, int lastInstructionSize, bool becomeBranchTarget)
+        public InsertOperation(int targetPos, String updateText, int lastInstructionSize, bool becomeBranchTarget = false)
             : base(targetPos, becomeBranchTarget)
         {
             this.UpdateText = updateText;
