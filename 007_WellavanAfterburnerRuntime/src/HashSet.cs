@@ -12,6 +12,15 @@ namespace Wellavan.Afterburner.Runtime
         private readonly Dictionary<T, int> _dictionary = new Dictionary<T, int>();
         private const int IRRELEVANT = 0;
 
+        public HashSet()
+        {
+        }
+
+        public HashSet(IEnumerable<T> collection)
+        {
+            UnionWith(collection);
+        }
+
         public bool Add(T item)
         {
             // Checked first so a duplicate returns false instead of throwing from Dictionary.Add.

@@ -11,7 +11,7 @@ using ThreadState = Wellavan.Afterburner.Runtime.Features.DeadlockDetection.Thre
 
 namespace Wellavan.Afterburner.Runtime
 {
-    class Logger
+    class RunTimeLogger
     {
         /// <summary>
         /// The runtime folder is created beside the entry assembly and holds the log file.
@@ -39,7 +39,7 @@ namespace Wellavan.Afterburner.Runtime
 
         public static void LogException(
                 string message, Exception ex,
-                Dictionary<Object, CSState> csStates, Dictionary<Thread, ThreadState> threadStates)
+                Dictionary<Object, Features.DeadlockDetection.SyncPrimitiveState.ISyncPrimitiveState> csStates, Dictionary<Thread, ThreadState> threadStates)
         {
             StringBuilder entry = new StringBuilder(1024);
             // Taken before the try, so the finally releases it only after a successful wait.
@@ -67,7 +67,7 @@ namespace Wellavan.Afterburner.Runtime
                 if (csStates != null && csStates.Count > 0)
                 {
                     entry.Append("CSState list:\r\n\r\n");
-                    foreach (CSState csState in csStates.Values)
+                    foreach (Features.DeadlockDetection.SyncPrimitiveState.ISyncPrimitiveState csState in csStates.Values)
                     {
                         entry.Append(csState);
                         entry.Append("\r\n\r\n");

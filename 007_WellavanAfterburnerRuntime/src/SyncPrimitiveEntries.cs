@@ -7,6 +7,7 @@ using Wellavan.Afterburner.Runtime.Features.DeadlockDetection;
 using Wellavan.Afterburner.Runtime.Features.DeadlockPrediction;
 using Wellavan.Afterburner.Runtime.Features.ThreadsMap;
 using ThreadState = Wellavan.Afterburner.Runtime.Features.DeadlockDetection.ThreadState;
+using SyncPrimitiveState = Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveState;
 
 // NOTE: do not call the methods from this class directly.
 // They are intended to be called only from the instrumented app.

@@ -109,7 +109,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockPrediction
                     _threadSyncPrimitiveUsageTraces.CopyTo(threadSyncPrimitiveUsageTraces);
                 }
 
-                String deadlockPredictionDirPath = Path.Combine(RunTimeLogger.RuntDirPath, "Deadlock_Prediction");
+                String deadlockPredictionDirPath = Path.Combine(RunTimeLogger.RuntimeDirPath, "Deadlock_Prediction");
 
                 Directory.CreateDirectory(deadlockPredictionDirPath);
 

@@ -21,7 +21,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DisposeMonitoring
             try
             {
                 // create the report file
-                String disposeMonitoringDirPath = Path.Combine(RunTimeLogger.RuntDirPath, "Dispose_Monitoring");
+                String disposeMonitoringDirPath = Path.Combine(RunTimeLogger.RuntimeDirPath, "Dispose_Monitoring");
 
                 Directory.CreateDirectory(disposeMonitoringDirPath);
                 reportFilePath = Path.Combine(disposeMonitoringDirPath, Utils.GetAppDomainFileName() + ".txt");

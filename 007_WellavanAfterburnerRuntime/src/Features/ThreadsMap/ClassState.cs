@@ -204,6 +204,11 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             get { return false; }
         }
 
+        public ClassState CreateMultiData(ClassState[] classStates)
+        {
+            throw new NotSupportedException("ClassState has no multi data");
+        }
+
         #endregion
 
         #endregion

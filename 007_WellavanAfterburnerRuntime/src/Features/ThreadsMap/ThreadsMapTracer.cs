@@ -76,7 +76,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
                     Monitor.Exit(_threadStates);
                 }
 
-                String mapDirPath = Path.Combine(RunTimeLogger.RuntDirPath, "Threads_Map");
+                String mapDirPath = Path.Combine(RunTimeLogger.RuntimeDirPath, "Threads_Map");
                 Directory.CreateDirectory(mapDirPath);
 
                 String mapFilePath = Path.Combine(mapDirPath, Utils.GetAppDomainFileName() + ".dat");
