@@ -90,7 +90,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 				}
 				else
 				{
-					board.Model = new Tuple<ICollection<AppDomainState>, ICollection<ThreadState>>(appDomainStates, threadStates);
+					board.Model = new System.Tuple<ICollection<AppDomainState>, ICollection<ThreadState>>(appDomainStates, threadStates);
 				}
 			};
 			backgroundWorker.RunWorkerAsync();
@@ -155,7 +155,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 					var sharedObject = (ThreadSharedObjectState)value;
                     foreach (ThreadOperations operation in sharedObject)
 					{
-						if ((Operation.CONSTRUCTOR & operation.Operations) != (Operation)0)
+						if ((Operation.Construct & operation.Operations) != (Operation)0)
 						{
                             var c = ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName;
 							thread.SetConstructingClass(c);

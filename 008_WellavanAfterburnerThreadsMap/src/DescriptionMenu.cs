@@ -33,7 +33,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         private readonly IList<ItemInfo> itemInfos;
 
-        public DescriptionMenu(FormattedText text, Action command)
+        public DescriptionMenu(FormattedText text, Action command = null)
         {
             this.itemInfos = new List<ItemInfo>();
             this.itemInfos.Add(new ItemInfo(text, command));

@@ -195,7 +195,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                         // corner of the bounds.
                         var absoluteBounds = boardVisual.PointToScreen(new Point(Bounds.Left, Bounds.Top));
 
-                        myPopup = new Popup(boardVisual.Board, constructor(), backgroundColor, this);
+                        myPopup = new Popup { Child = Popover.CreateBackground(constructor(), backgroundColor, null, this), AllowsTransparency = true };
                         myPopup.Placement = PlacementMode.Absolute;
                         myPopup.HorizontalOffset = absoluteBounds.X;
                         myPopup.VerticalOffset = absoluteBounds.Y;
@@ -204,6 +204,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                         // focus moves away.
                         myPopup.StaysOpen = (Trigger & Trigger.Click) != 0;
                         myPopup.IsOpen = true;
+                        ((PopBackground)myPopup.Child).Expanded = true;
                     }
                 }
                 else

@@ -71,26 +71,29 @@ namespace Wellavan.Afterburner.ThreadsMap
 
             operationTooltips = new Dictionary<Operation, string>()
             {
-                { Operation.Lock, "Lock/unlock" },
+                { Operation.AcquireRelease, "Lock/unlock" },
                 { Operation.Wait, "Wait" },
-                { Operation.PulseOne, "Pulse one" },
+                { Operation.Pulse, "Pulse one" },
                 { Operation.PulseAll, "Pulse all" },
                 { Operation.Release, "Release" },
                 { Operation.Set, "Set" },
                 { Operation.Reset, "Reset" },
-                { Operation.AtomicSignalAndWait, "Atomic signal and wait" },
-                { Operation.LockReader, "Lock/unlock reader" },
-                { Operation.LockWriter, "Lock/unlock writer" },
+                { Operation.Read, "Lock/unlock reader" },
+                { Operation.Write, "Lock/unlock writer" },
                 { Operation.Upgrade, "Upgrade to writer" },
                 { Operation.Downgrade, "Downgrade to reader" },
-                { Operation.WaitForAll, "Wait for all" },
-                { Operation.WaitForOne, "Wait for one" },
-                { Operation.ConstructThread, "Construct thread" },
-                { Operation.StartThread, "Start thread" },
-                { Operation.InterruptThread, "Interrupt thread" },
-                { Operation.AbortThread, "Abort thread" },
-                { Operation.JoinThread, "Join thread" },
-                { Operation.TargetOfThreadOperation, "Target of thread operation" }
+                { Operation.WaitAll, "Wait for all" },
+                { Operation.WaitAny, "Wait for one" },
+                { Operation.Construct, "Construct thread" },
+                { Operation.Start, "Start thread" },
+                { Operation.Interrupt, "Interrupt thread" },
+                { Operation.Abort, "Abort thread" },
+                { Operation.Join, "Join thread" },
+                { Operation.ThreadTouch, "Target of thread operation" },
+                { Operation.Mutex, "Wait for/signal mutex" },
+                { Operation.Semaphore, "Signal semaphore" },
+                { Operation.Event, "Signal event" },
+                { Operation.WaitHandle, "Wait for wait handle" }
             };
 
             // The stops run transparent up to 3%, fade to LightGreen by 14%, then stay solid to
@@ -303,7 +306,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                                 descriptionLabel.Width, descriptionLabel.Height),
                             DescriptionMenu.GetSize(descriptionItems),
                             () => GetSharedObjectDescriptionMenu(descriptionItems),
-                            color);
+                            color, Trigger.Click);
                     }
                 }
             }
@@ -326,7 +329,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                     threadInfoKvp.Value.DescriptionTargetAction = AddTargetAction(new Rect(p.X, p.Y, 16, 16),
                         DescriptionMenu.GetSize(formattedThreadOperationsContexts),
                         () => new DescriptionMenu(formattedThreadOperationsContexts),
-                        color);
+                        color, Trigger.Click);
                 }
 
                 tooltip = GetOperationTooltip(threadInfoKvp.Value.ThreadOperations.Operations);
@@ -373,8 +376,8 @@ namespace Wellavan.Afterburner.ThreadsMap
             // false.
             if (focusable != null)
             {
-                leftFieldTargetAction = AddTargetAction(leftRect, focusable.ToggleFocus);
-                rightFieldTargetAction = AddTargetAction(rightRect, focusable.ToggleFocus);
+                leftFieldTargetAction = AddTargetAction(leftRect, focusable.ToggleFocus, Trigger.Click);
+                rightFieldTargetAction = AddTargetAction(rightRect, focusable.ToggleFocus, Trigger.Click);
             }
         }
 
@@ -675,7 +678,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                 }
                 if (threadOperations.ContextStrings != null && threadInfo.ThreadOperations.ContextStrings != null)
                 {
-                    if (threadOperations.ContextStrings.SetEquals(threadInfo.ThreadOperations.ContextStrings))
+                    if (new System.Collections.Generic.HashSet<string>(threadOperations.ContextStrings).SetEquals(threadInfo.ThreadOperations.ContextStrings))
                     {
                         continue;
                     }
@@ -783,48 +786,50 @@ namespace Wellavan.Afterburner.ThreadsMap
             List<BitmapImage> imageSources = new List<BitmapImage>();
 
             // Construct and start together are shown as one combined icon instead of two.
-            if ((operation & Runtime.Features.ThreadsMap.Operation.ConstructThread) != Runtime.Features.ThreadsMap.Operation.None
-                && (operation & Runtime.Features.ThreadsMap.Operation.StartThread) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Construct) != Runtime.Features.ThreadsMap.Operation.None
+                && (operation & Runtime.Features.ThreadsMap.Operation.Start) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(constructStartBitmap);
             }
-            else if ((operation & Runtime.Features.ThreadsMap.Operation.ConstructThread) != Runtime.Features.ThreadsMap.Operation.None)
+            else if ((operation & Runtime.Features.ThreadsMap.Operation.Construct) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(constructBitmap);
             }
-            else if ((operation & Runtime.Features.ThreadsMap.Operation.StartThread) != Runtime.Features.ThreadsMap.Operation.None)
+            else if ((operation & Runtime.Features.ThreadsMap.Operation.Start) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(startBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.InterruptThread) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Interrupt) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(interruptBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.AbortThread) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Abort) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(abortBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.JoinThread) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Join) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(joinBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.TargetOfThreadOperation) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.ThreadTouch) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(threadBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.WaitForAll) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.WaitAll) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(waitAllBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.WaitForOne) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.WaitAny) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(waitAnyBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.Wait) != Runtime.Features.ThreadsMap.Operation.None)
+            // Waits on a wait handle or mutex share the wait icon, signalling a semaphore the
+            // release icon and signalling an event the set icon.
+            if ((operation & (Runtime.Features.ThreadsMap.Operation.Wait | Runtime.Features.ThreadsMap.Operation.WaitHandle | Runtime.Features.ThreadsMap.Operation.Mutex)) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(waitBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.PulseOne) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Pulse) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(pulseBitmap);
             }
@@ -832,11 +837,11 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 imageSources.Add(pulseAllBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.Release) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & (Runtime.Features.ThreadsMap.Operation.Release | Runtime.Features.ThreadsMap.Operation.Semaphore)) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(releaseBitmap);
             }
-            if ((operation & Runtime.Features.ThreadsMap.Operation.Set) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & (Runtime.Features.ThreadsMap.Operation.Set | Runtime.Features.ThreadsMap.Operation.Event)) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(setBitmap);
             }
@@ -846,18 +851,18 @@ namespace Wellavan.Afterburner.ThreadsMap
             }
             // A downgrade ends in a reader lock, so it shares the read icon. An upgrade likewise
             // shares the write icon.
-            if ((operation & (Runtime.Features.ThreadsMap.Operation.LockReader |
+            if ((operation & (Runtime.Features.ThreadsMap.Operation.Read |
                 Runtime.Features.ThreadsMap.Operation.Downgrade)) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(readBitmap);
             }
-            if ((operation & (Runtime.Features.ThreadsMap.Operation.LockWriter |
+            if ((operation & (Runtime.Features.ThreadsMap.Operation.Write |
                 Runtime.Features.ThreadsMap.Operation.Upgrade)) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(writeBitmap);
             }
             // The plain lock icon is used only when no more specific icon was chosen.
-            if ((operation & Runtime.Features.ThreadsMap.Operation.Lock) != Runtime.Features.ThreadsMap.Operation.None
+            if ((operation & Runtime.Features.ThreadsMap.Operation.AcquireRelease) != Runtime.Features.ThreadsMap.Operation.None
                 && imageSources.Count == 0)
             {
                 imageSources.Add(lockBitmap);

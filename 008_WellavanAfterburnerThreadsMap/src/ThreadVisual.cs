@@ -48,11 +48,11 @@ namespace Wellavan.Afterburner.ThreadsMap
             backgroundBitmap = new BitmapImage(new Uri(Utils.BITMAPS_PATH + "Background.png", UriKind.Absolute));
             threadTypeTooltips = new Dictionary<ThreadType, string>()
             {
-                { ThreadType.CONSTRUCTED, "Custom-constructed" },
+                { ThreadType.Constructed, "Custom-constructed" },
                 { ThreadType.GUI, "GUI" },
-                { ThreadType.POOL, "Pool" },
-                { ThreadType.GARBAGE_COLLECTOR, "Garbage collector" },
-                { ThreadType.BACKGROUND, "Background" }
+                { ThreadType.Pool, "Pool" },
+                { ThreadType.GC, "Garbage collector" },
+                { ThreadType.Background, "Background" }
             };
 
             Color color = new Color();
@@ -125,7 +125,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             Node.Size = new Size(Width, Height);
             // One lane for this thread at x 16, the circle centre, so connectors meet the thread
             // at its middle.
-            Node.ThreadLanes = new List<Tuple<string, double>>{ new Tuple<string, double>(Key, RADIUS_X) };
+            Node.ThreadLanes = new List<System.Tuple<string, double>>{ new System.Tuple<string, double>(Key, RADIUS_X) };
             Node.Shape = GraphVizNet.VizNodeShape.MRecord;
             graph.Nodes.Add(Node);
 
@@ -266,7 +266,7 @@ namespace Wellavan.Afterburner.ThreadsMap
         {
             List<BitmapImage> bitmaps = new List<BitmapImage>();
             // Each set flag adds an icon; a thread with several types gets merged icons.
-            if ((ThreadState.ThreadType & ThreadType.CONSTRUCTED) != 0)
+            if ((ThreadState.ThreadType & ThreadType.Constructed) != 0)
             {
                 bitmaps.Add(constructStartBitmap);
             }
@@ -274,15 +274,15 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 bitmaps.Add(guiBitmap);
             }
-            if ((ThreadState.ThreadType & ThreadType.POOL) != 0)
+            if ((ThreadState.ThreadType & ThreadType.Pool) != 0)
             {
                 bitmaps.Add(poolBitmap);
             }
-            if ((ThreadState.ThreadType & ThreadType.GARBAGE_COLLECTOR) != 0)
+            if ((ThreadState.ThreadType & ThreadType.GC) != 0)
             {
                 bitmaps.Add(gcBitmap);
             }
-            if ((ThreadState.ThreadType & ThreadType.BACKGROUND) != 0)
+            if ((ThreadState.ThreadType & ThreadType.Background) != 0)
             {
                 bitmaps.Add(backgroundBitmap);
             }
