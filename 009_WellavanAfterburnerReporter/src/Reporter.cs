@@ -220,6 +220,8 @@ namespace Wellavan.Afterburner.Reporter
         Process testProcess = ReadArguments(args);
         if (null != testProcess)
           testProcess.WaitForExit();
+        while (null != testProcess && !testProcess.HasExited) // On Mono WaitForExit returns at once for a process that is not a child
+          Thread.Sleep(100);
 
         if (!string.IsNullOrEmpty(_deadlockReportDirPath))
         {
@@ -394,9 +396,9 @@ namespace Wellavan.Afterburner.Reporter
             using (StreamReader reader = new StreamReader(fileName))
             {
               string content = reader.ReadToEnd();
-              int lineEnd = content.IndexOf("\r\n");
+              int lineEnd = content.IndexOf(Environment.NewLine);
               string appDomainName = content.Substring(0, lineEnd);
-              string report = content.Substring(lineEnd + "\r\n".Length);
+              string report = content.Substring(lineEnd + Environment.NewLine.Length);
 
               writer.Write("------ Afterburner Dispose Monitoring feature report for AppDomain=" + 
                 appDomainName + " start ------\r\n");
@@ -623,12 +625,14 @@ namespace Wellavan.Afterburner.Reporter
     {
       ReportFileContext context = new ReportFileContext();
       context.reportFilePath = reportFilePath;
-      if (_reportToVisualStudio && RunVisualStudioAction(new Func<object, bool>(context.OpenReportFile)))
+      if (_reportToVisualStudio && RunVisualStudioAction(new System.Func<object, bool>(context.OpenReportFile)))
         return;
 
       ProcessStartInfo startInfo = new ProcessStartInfo();
       startInfo.FileName = "\"" + context.reportFilePath + "\"";
       startInfo.UseShellExecute = true;
+      if (Environment.OSVersion.Platform == PlatformID.Unix) // Mono cannot shell-execute a document: the desktop opener does
+        startInfo = new ProcessStartInfo("xdg-open", startInfo.FileName);
       if (null == Process.Start(startInfo))
         throw new Exception("Failure starting text editor");
     }
@@ -652,9 +656,9 @@ namespace Wellavan.Afterburner.Reporter
 
       if (_reportToVisualStudio)
       {
-        if (RunVisualStudioAction(new Func<object, bool>(ThreadsMapPrimaryAction)))
+        if (RunVisualStudioAction(new System.Func<object, bool>(ThreadsMapPrimaryAction)))
           return;
-        if (RunVisualStudioAction(new Func<object, bool>(ThreadsMapSecondaryAction)))
+        if (RunVisualStudioAction(new System.Func<object, bool>(ThreadsMapSecondaryAction)))
           return;
       }
 
@@ -672,7 +676,7 @@ namespace Wellavan.Afterburner.Reporter
     /// </summary>
     /// <param name="action">Action to invake on the Visual Studio instance.</param>
     /// <returns>Whether the action was performed or not.</returns>
-    private bool RunVisualStudioAction(Func<object, bool> action)
+    private bool RunVisualStudioAction(System.Func<object, bool> action)
     {
       IRunningObjectTable runningObjectTable;
       int result = GetRunningObjectTable(0, out runningObjectTable);
