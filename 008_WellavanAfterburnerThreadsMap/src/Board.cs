@@ -372,13 +372,18 @@ namespace Wellavan.Afterburner.ThreadsMap
                     return;
                 }
                 CopyLayout((VizGraph)e.Result, graph);
+                // A node's new transform draws its connectors; the other visuals are drawn after.
                 foreach (BoardVisual boardVisual in visuals)
                 {
                     boardVisual.AfterLayout();
+                    boardVisual.RaiseOnTransformChanged();
                 }
                 foreach (BoardVisual boardVisual in visuals)
                 {
-                    boardVisual.Draw();
+                    if (!(boardVisual is ConnectorVisual))
+                    {
+                        boardVisual.Draw();
+                    }
                 }
                 InvalidateMeasure();
             };
