@@ -72,6 +72,7 @@ namespace GraphVizNet
         {
             foreach (VizNode node in graph.Nodes)
             {
+                // MRecord goes as a rounded box: dot's own record shapes take no ports from the table label.
                 string id = "n" + nodeIds.Count;
                 nodeIds.Add(node, id);
                 ports.Add(node, new Dictionary<string, string>());
