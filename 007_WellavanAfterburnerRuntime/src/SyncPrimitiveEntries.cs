@@ -2079,11 +2079,11 @@ namespace Wellavan.Afterburner.Runtime
                             }
                             catch (ApplicationException ex)
                             {
-                                // Only this one HRESULT means the upgrade attempt ran out of its
-                                // interval. Any other ApplicationException is the caller's own
+                                // Only the timeout HRESULT (0x800705B4; Mono raises 0x80131600)
+                                // means the upgrade attempt ran out of its interval. Any other ApplicationException is the caller's own
                                 // failure, so it propagates at once and the caller sees it
                                 // unchanged.
-                                if (Marshal.GetHRForException(ex) != -2147023436)
+                                if (Marshal.GetHRForException(ex) != -2147023436 && Marshal.GetHRForException(ex) != -2146232832)
                                 {
                                     throw;
                                 }

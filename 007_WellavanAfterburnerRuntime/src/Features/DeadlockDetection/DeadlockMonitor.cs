@@ -161,6 +161,10 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                     }
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // Mono aborts background threads at process exit; that is no failure.
+            }
             catch (Exception internalException)
             {
                 LogInternalException(internalException, "DeadlockMonitor.ThreadMethod");
