@@ -2,7 +2,7 @@ namespace Wellavan.Afterburner.Runtime
 {
     /// <summary>
     /// Features chosen for an instrumented assembly; the reassembler's IL builds one instance per
-    /// assembly and passes it to every entry.
+    /// assembly and passes it to every entry. The optimized flag is taken but not used here.
     /// </summary>
     public class AfterburnerOptions
     {
@@ -12,13 +12,11 @@ namespace Wellavan.Afterburner.Runtime
             DeadlockPredictionEnabled = deadlockPredictionEnabled;
             ThreadsMapEnabled = threadsMapEnabled;
             DeadlockDetectionStacks = deadlockDetectionStacks;
-            DeadlockDetectionOptimized = deadlockDetectionOptimized;
         }
 
         public bool DeadlockDetectionEnabled { get; private set; }
         public bool DeadlockPredictionEnabled { get; private set; }
         public bool ThreadsMapEnabled { get; private set; }
         public bool DeadlockDetectionStacks { get; private set; }
-        public bool DeadlockDetectionOptimized { get; private set; }
     }
 }
