@@ -224,6 +224,7 @@ class Reporter
             Assert.Contains("which, in turn, waits", output);
             Assert.Contains("which completes the cycle.", output);
             Assert.Contains("at Child.Lock", output);
+            Assert.DoesNotContain("Afterburner runtime failure", output);
         }
 
         [Fact]
