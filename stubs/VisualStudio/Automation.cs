@@ -523,20 +523,21 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
         public void Activate() { Console.WriteLine("[Tool window] " + Caption + " shown"); }
     }
 
-    /// <summary>The output window with its Build pane.</summary>
+    /// <summary>The output window with its panes (the Build pane to begin with).</summary>
     public class OutputWindow : StandIn
     {
-        public readonly OutputWindowPane Pane;
-        public OutputWindow(string paneName) { Pane = new OutputWindowPane(paneName); }
+        public readonly List<OutputWindowPane> Panes = new List<OutputWindowPane>();
+        public OutputWindow(string paneName) { Panes.Add(new OutputWindowPane(paneName)); }
         public object get_OutputWindowPanes() { return this; }
 
         public object Item(object index)
         {
-            if ((string)index != Pane.Name)
+            OutputWindowPane pane = Panes.Find(delegate(OutputWindowPane p) { return p.Name == (string)index; });
+            if (pane == null)
             {
                 throw new ArgumentException("No output pane " + index);
             }
-            return Pane;
+            return pane;
         }
     }
 
