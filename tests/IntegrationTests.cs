@@ -109,6 +109,7 @@ class Program
             host.Disconnect();
             Assert.Equal("File | Edit | View | Project | Build | Debug | Tools | Window | Help | ", host.DescribeMenus());
             Assert.Null(host.Dte.Commands.Find(Prefix + "AfterburnerFeatures"));
+            Assert.Equal(0, host.Dte.Events.BuildEvents.Count("OnBuildProjConfigDone") + host.Dte.MonitorSelection.SinkCount);
         }
 
         /// <summary>Hidden without a solution, disabled while building, enabled otherwise.</summary>
