@@ -170,6 +170,21 @@ class Program
             host.Disconnect();
         }
 
+        /// <summary>Build.Cancel, run while the tools run, stops the rewrite.</summary>
+        [Fact]
+        public void BuildCancelStopsTheRewrite()
+        {
+            string assemblyPath;
+            Host host = Connect(out assemblyPath);
+            ChooseFeatures(host, "Deadlock Detection");
+            System.Windows.Forms.Timer cancel = new System.Windows.Forms.Timer { Interval = 100 };
+            cancel.Tick += delegate { cancel.Stop(); host.Dte.ExecuteCommand("Build.Cancel"); };
+            cancel.Start();
+            host.Build(true);
+            Assert.EndsWith("Afterburner: " + assemblyPath + " canceled\r\n", host.Dte.OutputWindow.Panes[0].Text.ToString());
+            host.Disconnect();
+        }
+
         [Fact]
         public void OnlineHelpOpensTheHelpPageInTheBrowser()
         {
