@@ -43,8 +43,6 @@ namespace Wellavan.Afterburner.Addin
                 afterburnerMenu.CommandBar, ABOUT_AFTERBURNER_COMMAND_MENU_INDEX);
             afterburnerFeaturesOnProjectMenuCommandButton = (CommandBarButton)afterburnerFeaturesCommand.AddControl(
                 projectMenu.CommandBar, projectMenu.CommandBar.Controls.Count + 1);
-
-            OnAfterburnerFeaturesCommandEnabledChanged(integration.AfterburnerFeaturesCommandEnabled);
         }
 
         /// <summary>The bitmap index names one of the add-in's own bitmaps (Resource 1-4).</summary>
