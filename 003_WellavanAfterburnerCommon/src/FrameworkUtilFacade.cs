@@ -289,7 +289,7 @@ namespace Wellavan.Afterburner.Common
 		{
 			ProcessStartInfo psi = new ProcessStartInfo
 			{
-				FileName = "\"" + exePath + "\"",
+				FileName = exePath,
 				Arguments = arguments,
 				CreateNoWindow = true,
 				WindowStyle = ProcessWindowStyle.Hidden,
