@@ -14,6 +14,7 @@ namespace Wellavan.Afterburner.Tests
     /// stand-in for a solution of one project whose output is a small program compiled here.
     /// The dialogs need a display: without one, an Xvfb of its own is started.
     /// </summary>
+    [Collection("CancelState")]
     public class IntegrationTests
     {
         const string Prefix = "Wellavan.Afterburner.Addin.Afterburner.";
