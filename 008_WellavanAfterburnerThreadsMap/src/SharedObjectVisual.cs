@@ -823,9 +823,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 imageSources.Add(waitAnyBitmap);
             }
-            // Waits on a wait handle or mutex share the wait icon, signalling a semaphore the
-            // release icon and signalling an event the set icon.
-            if ((operation & (Runtime.Features.ThreadsMap.Operation.Wait | Runtime.Features.ThreadsMap.Operation.WaitHandle | Runtime.Features.ThreadsMap.Operation.Mutex)) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Wait) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(waitBitmap);
             }
@@ -837,11 +835,11 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 imageSources.Add(pulseAllBitmap);
             }
-            if ((operation & (Runtime.Features.ThreadsMap.Operation.Release | Runtime.Features.ThreadsMap.Operation.Semaphore)) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Release) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(releaseBitmap);
             }
-            if ((operation & (Runtime.Features.ThreadsMap.Operation.Set | Runtime.Features.ThreadsMap.Operation.Event)) != Runtime.Features.ThreadsMap.Operation.None)
+            if ((operation & Runtime.Features.ThreadsMap.Operation.Set) != Runtime.Features.ThreadsMap.Operation.None)
             {
                 imageSources.Add(setBitmap);
             }
