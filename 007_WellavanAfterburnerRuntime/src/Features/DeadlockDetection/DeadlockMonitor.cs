@@ -161,10 +161,6 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                     }
                 }
             }
-            catch (ThreadAbortException)
-            {
-                // Mono aborts background threads at process exit; that is no failure.
-            }
             catch (Exception internalException)
             {
                 LogInternalException(internalException, "DeadlockMonitor.ThreadMethod");
@@ -497,6 +493,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
 
         public void LogInternalException(Exception ex, string source)
         {
+            // Mono aborts the background monitor thread at process exit, wherever it is; that is no failure.
+            if (ex is ThreadAbortException && Thread.CurrentThread == _thread)
+                return;
             RunTimeLogger.LogException("Failure in " + source, ex, _syncPrimitiveStates, _threadStates);
             RunTimeLogger.ConsoleWriteLine("Afterburner runtime failure");
         }
