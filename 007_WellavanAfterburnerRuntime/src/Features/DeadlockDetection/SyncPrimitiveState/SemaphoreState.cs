@@ -24,11 +24,6 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 			_name = name;
 		}
 
-		public string Name
-		{
-			get { return _name; }
-		}
-
 		/// <summary>
 		/// Release(n) frees n counts at once.
 		/// </summary>
