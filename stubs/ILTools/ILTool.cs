@@ -55,16 +55,10 @@ namespace Wellavan.Afterburner.Stubs
 
             var psi = new ProcessStartInfo(toolPath, string.Join(" ", toolArgs.ToArray()))
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = tool == "ildasm" && outFile == null
+                UseShellExecute = false
             };
             using (Process proc = Process.Start(psi))
             {
-                if (psi.RedirectStandardOutput)
-                {
-                    string text = proc.StandardOutput.ReadToEnd();
-                    Console.Out.Write(Regex.Replace(text, "\r?\n", "\r\n"));
-                }
                 proc.WaitForExit();
                 if (outFile != null && proc.ExitCode == 0 && File.Exists(outFile))
                 {
