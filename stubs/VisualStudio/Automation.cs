@@ -236,8 +236,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
             object bitmap, ref object[] contextUIGuids, int vsCommandStatusValue, int commandStyleFlags, object controlType)
         {
             Command command = new Command(((AddIn)Of(addIn)).get_ProgID() + "." + name, buttonText, Guid.NewGuid(), 1);
-            command.Tooltip = tooltip;
-            command.Bitmap = bitmap;
             Add(command);
             return command;
         }
@@ -251,8 +249,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
         public readonly string Text;
         public readonly Guid Guid;
         public readonly int ID;
-        public string Tooltip;
-        public object Bitmap;
         public Commands Table;
 
         public Command(string name, string text, Guid guid, int id)
@@ -263,7 +259,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
             ID = id;
         }
 
-        public string get_Name() { return Name; }
         public string get_Guid() { return Guid.ToString("B"); }
         public int get_ID() { return ID; }
         public readonly List<CommandBarControl> Controls = new List<CommandBarControl>();
@@ -307,7 +302,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
         public readonly CommandBarControls Controls = new CommandBarControls();
         public CommandBar(string name) { Name = name; }
         public object get_Controls() { return Controls; }
-        public string get_Name() { return Name; }
     }
 
     /// <summary>The controls of a command bar; indexes are 1-based, as in Visual Studio.</summary>
@@ -368,7 +362,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
         public bool get_Enabled() { return Enabled; }
         public void set_Enabled(bool enabled) { Enabled = enabled; }
         public void Delete(object temporary) { Parent.Items.Remove(this); }
-        public void Delete() { Delete(null); }
     }
 
     /// <summary>Named values: properties of projects and configurations, and project globals.</summary>
@@ -404,7 +397,6 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
         public readonly List<Project> Projects = new List<Project>();
 
         public object get_Projects() { return this; }
-        public int get_Count() { return Projects.Count; }
         public IEnumerator GetEnumerator()
         {
             List<object> proxies = new List<object>();
