@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Wellavan.Afterburner.Common;
@@ -38,10 +39,13 @@ namespace Wellavan.Afterburner.Tests
             startInfo.EnvironmentVariables["PATH"] = _dir + ":" + Environment.GetEnvironmentVariable("PATH");
             using (Process process = Process.Start(startInfo))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                    Assert.True(false, "the Reporter did not end");
+                }
                 Assert.Equal(expectedExitCode, process.ExitCode);
-                return output;
+                return process.StandardOutput.ReadToEnd();
             }
         }
 
@@ -140,6 +144,29 @@ namespace Wellavan.Afterburner.Tests
             Assert.Contains("No conflicts", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
             Assert.Contains("No undisposed", File.ReadAllText(Path.Combine(_dir, "Dispose_Monitoring.txt")));
             Assert.Equal(2, Opened().Length);
+        }
+
+        [Fact]
+        public void ProgressWindowEndsWithReportsDone()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(IntegrationTests).TypeHandle); // the display of its Xvfb
+            WriteDeadlockData(Path.Combine(_dir, "Deadlock_Prediction"), "Domain", Trace("LockA", "LockB"), Trace("LockB", "LockA"));
+
+            Reporter("/ANY=\"" + _dir + "\"", 0);
+
+            Assert.Contains("conflicting order", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
+            Assert.Single(Opened());
+        }
+
+        [Fact]
+        public void VisualStudioNotFoundOpensTextReports()
+        {
+            WriteDeadlockData(Path.Combine(_dir, "Deadlock_Prediction"), "Domain", Trace("LockA"));
+            WriteDisposeData(Path.Combine(_dir, "Dispose_Monitoring"), "Domain");
+
+            Reporter("/ANY=\"" + _dir + "\" /VS /SILENT", 0);
+
+            Assert.Equal(new[] { Path.Combine(_dir, "Deadlock_Prediction.txt"), Path.Combine(_dir, "Dispose_Monitoring.txt") }, Opened());
         }
 
         [Fact]

@@ -50,6 +50,19 @@ namespace Wellavan.Afterburner.Common
 					_progressForm.Hide();
 				},
 				null);
+
+			// Mono aborts a background thread's message loop at process exit, which can hang the
+			// exit or close the form through Application.Exit: the loop ends here instead.
+			if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+			{
+				_guiThreadSynchronizationContext.Post(
+					delegate(object param)
+					{
+						Application.ExitThread();
+					},
+					null);
+				_guiThread.Join();
+			}
 		}
 
 		public void Update(

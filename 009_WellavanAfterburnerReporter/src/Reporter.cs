@@ -679,6 +679,8 @@ namespace Wellavan.Afterburner.Reporter
     private bool RunVisualStudioAction(System.Func<object, bool> action)
     {
       IRunningObjectTable runningObjectTable;
+      if (Environment.OSVersion.Platform == PlatformID.Unix) // Mono has no running-object table (ole32): no Visual Studio in it
+        return false;
       int result = GetRunningObjectTable(0, out runningObjectTable);
       if (result != 0 || null == runningObjectTable)
         throw new Exception("Cannot obtain ROT");
