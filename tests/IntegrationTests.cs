@@ -45,6 +45,8 @@ class Program
                     Thread.Sleep(100);
                 }
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
+                // This process stays a client of it, so -terminate ends it with the tests, not with a Reporter they start.
+                _ = Screen.PrimaryScreen;
             }
         }
 
@@ -171,17 +173,45 @@ class Program
             host.Disconnect();
         }
 
-        /// <summary>Build.Cancel, run while the tools run, stops the rewrite.</summary>
+        /// <summary>
+        /// Passes the console on; the stand-in echoes its Build pane there, and Build.Cancel is sent as the
+        /// Integration writes its "applying" line, right before the rewrite starts.
+        /// </summary>
+        class CancelOnApplying : TextWriter
+        {
+            readonly TextWriter _console;
+            readonly Host _host;
+            public CancelOnApplying(TextWriter console, Host host) { _console = console; _host = host; }
+            public override System.Text.Encoding Encoding { get { return _console.Encoding; } }
+            public override void Write(char value) { _console.Write(value); }
+
+            public override void Write(string value)
+            {
+                _console.Write(value);
+                if (value.StartsWith("[Build pane] Afterburner: applying"))
+                {
+                    _host.Dte.ExecuteCommand("Build.Cancel");
+                }
+            }
+        }
+
+        /// <summary>Build.Cancel, sent as the rewrite starts, stops the rewrite.</summary>
         [Fact]
         public void BuildCancelStopsTheRewrite()
         {
             string assemblyPath;
             Host host = Connect(out assemblyPath);
             ChooseFeatures(host, "Deadlock Detection");
-            System.Windows.Forms.Timer cancel = new System.Windows.Forms.Timer { Interval = 100 };
-            cancel.Tick += delegate { cancel.Stop(); host.Dte.ExecuteCommand("Build.Cancel"); };
-            cancel.Start();
-            host.Build(true);
+            TextWriter console = Console.Out;
+            Console.SetOut(new CancelOnApplying(console, host));
+            try
+            {
+                host.Build(true);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
             Assert.EndsWith("Afterburner: " + assemblyPath + " canceled\r\n", host.Dte.OutputWindow.Panes[0].Text.ToString());
             host.Disconnect();
         }

@@ -36,7 +36,6 @@ class Child
 {
     static AfterburnerOptions O = new AfterburnerOptions(true, false, false, true, false);
     static AfterburnerEntryContext C = new AfterburnerEntryContext(""Child.Main"");
-    static ManualResetEvent done = new ManualResetEvent(false);
 
     // What the reassembler puts around a lock statement.
     static void Lock(object obj, ThreadStart body)
@@ -59,14 +58,25 @@ class Child
     static void Guard(ThreadStart body)
     {
         try { body(); }
-        catch (Exception e) { Console.WriteLine(e.GetType().Name + "": "" + e.Message); done.Set(); }
+        catch (Exception e) { Console.WriteLine(e.GetType().Name + "": "" + e.Message); }
     }
 
+    // Both threads end before the program does: Mono can crash aborting a thread that still waits at exit.
     static void Crosswise(ThreadStart one, ThreadStart two)
     {
-        foreach (ThreadStart body in new[] { one, two })
-            new Thread(() => Guard(body)) { IsBackground = true }.Start();
-        done.WaitOne(30000);
+        Thread first = new Thread(() => Guard(one)) { IsBackground = true }, second = new Thread(() => Guard(two)) { IsBackground = true };
+        first.Start();
+        second.Start();
+        first.Join(30000);
+        second.Join(30000);
+    }
+
+    // Released in finally, as around any lock, so the other thread goes on and ends.
+    static void WriterLocks(ReaderWriterLock first, ReaderWriterLock second, Barrier barrier)
+    {
+        SyncPrimitiveEntries.AcquireWriterLock(first, -1, C, O);
+        try { barrier.SignalAndWait(); SyncPrimitiveEntries.AcquireWriterLock(second, -1, C, O); SyncPrimitiveEntries.ReleaseWriterLock(second, C, O); }
+        finally { SyncPrimitiveEntries.ReleaseWriterLock(first, C, O); }
     }
 
     static void Main(string[] args)
@@ -79,8 +89,7 @@ class Child
         else if (args[0] == ""rwlock"")
         {
             ReaderWriterLock x = new ReaderWriterLock(), y = new ReaderWriterLock();
-            Crosswise(() => { SyncPrimitiveEntries.AcquireWriterLock(x, -1, C, O); barrier.SignalAndWait(); SyncPrimitiveEntries.AcquireWriterLock(y, -1, C, O); },
-                      () => { SyncPrimitiveEntries.AcquireWriterLock(y, -1, C, O); barrier.SignalAndWait(); SyncPrimitiveEntries.AcquireWriterLock(x, -1, C, O); });
+            Crosswise(() => WriterLocks(x, y, barrier), () => WriterLocks(y, x, barrier));
         }
         else if (args[0] == ""semaphore"")
         {
