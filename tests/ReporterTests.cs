@@ -49,10 +49,15 @@ namespace Wellavan.Afterburner.Tests
             }
         }
 
-        private string[] Opened()
+        /// <summary>The files handed to xdg-open, sorted, once the expected number are (the Reporter does not wait for it).</summary>
+        private string[] Opened(int expected)
         {
             string path = Path.Combine(_dir, "opened");
-            return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+            for (int i = 0; i < 100 && (File.Exists(path) ? File.ReadAllLines(path).Length : 0) < expected; ++i)
+                Thread.Sleep(100);
+            string[] opened = File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+            Array.Sort(opened, StringComparer.Ordinal);
+            return opened;
         }
 
         /// <summary>A thread's trace of taking the locks in the given order, recorded by the runtime.</summary>
@@ -114,7 +119,7 @@ namespace Wellavan.Afterburner.Tests
             Assert.Contains("No conflicts in lock acquisition ordering were found", ordered);
             Assert.DoesNotContain("conflicting order", ordered);
             Assert.False(Directory.Exists(dirPath));
-            Assert.Equal(new[] { dirPath + ".txt" }, Opened());
+            Assert.Equal(new[] { dirPath + ".txt" }, Opened(1));
         }
 
         [Fact]
@@ -130,7 +135,7 @@ namespace Wellavan.Afterburner.Tests
             Assert.Contains("report for AppDomain=Leaking start ------\r\n\r\nEncountered undisposed System.IO.MemoryStream", report);
             Assert.Contains("report for AppDomain=Clean start ------\r\nNo undisposed disposable objects were encountered\r\n", report);
             Assert.False(Directory.Exists(dirPath));
-            Assert.Equal(new[] { dirPath + ".txt" }, Opened());
+            Assert.Equal(new[] { dirPath + ".txt" }, Opened(1));
         }
 
         [Fact]
@@ -143,7 +148,7 @@ namespace Wellavan.Afterburner.Tests
 
             Assert.Contains("No conflicts", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
             Assert.Contains("No undisposed", File.ReadAllText(Path.Combine(_dir, "Dispose_Monitoring.txt")));
-            Assert.Equal(2, Opened().Length);
+            Assert.Equal(2, Opened(2).Length);
         }
 
         [Fact]
@@ -155,7 +160,7 @@ namespace Wellavan.Afterburner.Tests
             Reporter("/ANY=\"" + _dir + "\"", 0);
 
             Assert.Contains("conflicting order", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
-            Assert.Single(Opened());
+            Assert.Single(Opened(1));
         }
 
         [Fact]
@@ -166,7 +171,7 @@ namespace Wellavan.Afterburner.Tests
 
             Reporter("/ANY=\"" + _dir + "\" /VS /SILENT", 0);
 
-            Assert.Equal(new[] { Path.Combine(_dir, "Deadlock_Prediction.txt"), Path.Combine(_dir, "Dispose_Monitoring.txt") }, Opened());
+            Assert.Equal(new[] { Path.Combine(_dir, "Deadlock_Prediction.txt"), Path.Combine(_dir, "Dispose_Monitoring.txt") }, Opened(2));
         }
 
         [Fact]
@@ -189,7 +194,7 @@ namespace Wellavan.Afterburner.Tests
             string output = Reporter(arguments, 255);
 
             Assert.StartsWith(message + Environment.NewLine + "Wellavan Afterburner Reporter\r\nUsage: REPORTER", output);
-            Assert.Empty(Opened());
+            Assert.Empty(Opened(0));
         }
     }
 }
