@@ -139,19 +139,6 @@ namespace Wellavan.Afterburner.Tests
         }
 
         [Fact]
-        public void AnyReportDoesEveryKindPresentInRunFolder()
-        {
-            WriteDeadlockData(Path.Combine(_dir, "Deadlock_Prediction"), "Domain", Trace("LockA"));
-            WriteDisposeData(Path.Combine(_dir, "Dispose_Monitoring"), "Domain");
-
-            Reporter("/ANY=\"" + _dir + "\" /SILENT", 0);
-
-            Assert.Contains("No conflicts", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
-            Assert.Contains("No undisposed", File.ReadAllText(Path.Combine(_dir, "Dispose_Monitoring.txt")));
-            Assert.Equal(2, Opened(2).Length);
-        }
-
-        [Fact]
         public void ProgressWindowEndsWithReportsDone()
         {
             RuntimeHelpers.RunClassConstructor(typeof(IntegrationTests).TypeHandle); // the display of its Xvfb
@@ -163,14 +150,17 @@ namespace Wellavan.Afterburner.Tests
             Assert.Single(Opened(1));
         }
 
+        /// <summary>As the runtime starts it once Visual Studio was recorded: /VS finds none, so the texts are opened.</summary>
         [Fact]
-        public void VisualStudioNotFoundOpensTextReports()
+        public void AnyReportWithNoVisualStudioOpensEveryKindPresentInRunFolder()
         {
             WriteDeadlockData(Path.Combine(_dir, "Deadlock_Prediction"), "Domain", Trace("LockA"));
             WriteDisposeData(Path.Combine(_dir, "Dispose_Monitoring"), "Domain");
 
             Reporter("/ANY=\"" + _dir + "\" /VS /SILENT", 0);
 
+            Assert.Contains("No conflicts", File.ReadAllText(Path.Combine(_dir, "Deadlock_Prediction.txt")));
+            Assert.Contains("No undisposed", File.ReadAllText(Path.Combine(_dir, "Dispose_Monitoring.txt")));
             Assert.Equal(new[] { Path.Combine(_dir, "Deadlock_Prediction.txt"), Path.Combine(_dir, "Dispose_Monitoring.txt") }, Opened(2));
         }
 

@@ -13,6 +13,9 @@ namespace Wellavan.Afterburner.Common
 		static readonly AutoResetEvent _guiThreadEvent = new AutoResetEvent(false);
 		static SynchronizationContext _guiThreadSynchronizationContext;
 		static ProgressForm _progressForm;
+		// Mono aborts a background thread's message loop at process exit, which can hang the exit
+		// or close the form through Application.Exit: Stop ends the loop there instead.
+		static readonly bool _mono = System.Environment.OSVersion.Platform == System.PlatformID.Unix;
 
 		public void Start()
 		{
@@ -48,21 +51,12 @@ namespace Wellavan.Afterburner.Common
 				delegate(object param)
 				{
 					_progressForm.Hide();
+					if (_mono)
+						Application.ExitThread();
 				},
 				null);
-
-			// Mono aborts a background thread's message loop at process exit, which can hang the
-			// exit or close the form through Application.Exit: the loop ends here instead.
-			if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
-			{
-				_guiThreadSynchronizationContext.Post(
-					delegate(object param)
-					{
-						Application.ExitThread();
-					},
-					null);
+			if (_mono)
 				_guiThread.Join();
-			}
 		}
 
 		public void Update(
