@@ -21,5 +21,14 @@ namespace Wellavan.Afterburner.Tests
             Assert.Contains("ldarg.0 <@>call", log);
             Assert.Contains("Informational Version: 2.0.0 Beta", log);
         }
+
+        [Fact]
+        public void HashSetSetEqualsCountsRepeatedItemsOnce()
+        {
+            var set = new Common.HashSet<string>(new[] { "a", "b" });
+
+            Assert.True(set.SetEquals(new[] { "b", "a", "a" }));
+            Assert.False(set.SetEquals(new[] { "a", "a" }));
+        }
     }
 }

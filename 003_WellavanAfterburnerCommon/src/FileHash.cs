@@ -15,9 +15,11 @@ namespace Wellavan.Afterburner.Common
 		{
 			using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
-				SHA1 sha1 = SHA1.Create();
-				sha1.ComputeHash(fs);
-				_hash = (byte[])sha1.Hash.Clone();
+				using (SHA1 sha1 = SHA1.Create())
+				{
+					sha1.ComputeHash(fs);
+					_hash = (byte[])sha1.Hash.Clone();
+				}
 			}
 		}
 

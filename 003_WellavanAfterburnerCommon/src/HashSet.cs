@@ -92,24 +92,23 @@ namespace Wellavan.Afterburner.Common
 		}
 
 		/// <summary>
-		/// Returns early once other has more items than this set. For example, {a, b} against [b,
-		/// a] gives count 2 and true, while [a, b, c] stops at c because count already equals
-		/// Count.
+		/// Returns early at an item of other that this set lacks; repeated items count once. For
+		/// example, {a, b} against [b, a, a] gives true, while [a, a] gives false.
 		/// </summary>
 		public bool SetEquals(IEnumerable<T> other)
 		{
-			int count = 0;
+			HashSet<T> seen = new HashSet<T>();
 			foreach (T item in other)
 			{
-				if (count == Count || !Contains(item))
+				if (!Contains(item))
 				{
 					// we detected that it can't be equal: so bailing out here
 					return false;
 				}
-				count++;
+				seen.Add(item);
 			}
 
-			return count == Count;
+			return seen.Count == Count;
 		}
 
 		/// <summary>
