@@ -57,9 +57,8 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 context.BeginFigure(points[0], false, false);
 
-                // Points equal to the first point are dropped by value, so any later point at the
-                // same coordinates is also removed.
-                var restOfPoints = Edge.Points.Where(p => p != Edge.Points[0]);
+                // The first point starts the figure; the rest are the bezier triples.
+                var restOfPoints = Edge.Points.Skip(1);
                 context.PolyBezierTo(restOfPoints.ToList(), true, true);
 
                 if (Edge.EndPoint != null)

@@ -370,7 +370,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                 }
             }
             Rect leftRect = new Rect(0, 0, minOffset - 10, Height);
-            Rect rightRect = new Rect(maxOffset + 10, 0, Width - maxOffset + 10, Height);
+            Rect rightRect = new Rect(maxOffset + 10, 0, Width - maxOffset - 10, Height);
 
             // Without a Focusable the side areas are not clickable, and IsPrimedInternal stays
             // false.
