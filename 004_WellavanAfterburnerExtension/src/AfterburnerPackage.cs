@@ -94,15 +94,14 @@ namespace Wellavan.Afterburner.Extension
                         this.threadsMapTool.Data = null;
                     }
 
-                    // These calls assume each InitializeAsync set its Instance. A null instance
-                    // throws here, which the catch below logs, and the remaining cleanup and
-                    // base.Dispose are then skipped.
-                    FeaturesCommand.Instance.Dispose();
-                    ThreadsMapToolCommand.Instance.Dispose();
-                    AboutCommand.Instance.Dispose();
-                    HelpCommand.Instance.Dispose();
+                    // A partial start leaves some instances, or Integration, null: the rest are
+                    // still disposed, and so is the base.
+                    FeaturesCommand.Instance?.Dispose();
+                    ThreadsMapToolCommand.Instance?.Dispose();
+                    AboutCommand.Instance?.Dispose();
+                    HelpCommand.Instance?.Dispose();
 
-                    this.Integration.Dispose();
+                    this.Integration?.Dispose();
 
                     this.threadsMapTool = null;
                     this.Integration = null;
