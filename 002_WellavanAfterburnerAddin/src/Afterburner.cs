@@ -436,9 +436,8 @@ namespace Wellavan.Afterburner.Addin
                 {
                     localizedMenuNameKey = cultureInfo.TwoLetterISOLanguageName + menuName;
                 }
-                // GetString returns null when the key is absent, and that null is returned; the
-                // English name is used only when an exception is thrown.
-                localizedMenuName = resourceManager.GetString(localizedMenuNameKey);
+                // GetString returns null when the key is absent: the English name is used then.
+                localizedMenuName = resourceManager.GetString(localizedMenuNameKey) ?? menuName;
             }
             catch
             {
