@@ -50,6 +50,36 @@ static class Program
     }
 }";
 
+        /// <summary>
+        /// The threads map names the thread of each Start and the object of each Monitor call from
+        /// the instructions that load it; a branch over a rewritten call lands after it.
+        /// </summary>
+        const string ContextProgramSource = @"
+using System;
+using System.Threading;
+
+static class Program
+{
+    static void Run() { }
+
+    static void StartSecond(string name, Thread thread, bool start)
+    {
+        if (start) thread.Start();
+        Console.WriteLine(name);
+    }
+
+    static void Main()
+    {
+        Monitor.Enter(""a\""b"");
+        Monitor.Exit(""a\""b"");
+        Thread started = new Thread(Run), skipped = new Thread(Run);
+        StartSecond(""started"", started, true);
+        StartSecond(""skipped"", skipped, false);
+        started.Join();
+        Console.WriteLine(skipped.ThreadState);
+    }
+}";
+
         const ReassemblerFeature All = ReassemblerFeature.DisposeMonitoring | ReassemblerFeature.DeadlockDetection
             | ReassemblerFeature.DeadlockPrediction | ReassemblerFeature.ThreadsMap;
 
@@ -196,6 +226,31 @@ static class Program
             Assert.True(File.Exists(path));
         }
 
+        /// <summary>
+        /// The report names the argument and the string literal the calls take, and the rewritten
+        /// program passes Mono's IL verification (a branch into a rewritten call fails it).
+        /// </summary>
+        [Fact]
+        public void ThreadsMap_ReportNamesCallTargetsAndBranchesSkipRewrittenCalls()
+        {
+            string dir = Path.GetDirectoryName(CopyProgram("context"));
+            File.WriteAllText(Path.Combine(dir, "Program.cs"), ContextProgramSource);
+            int exitCode;
+            string output = Execute(dir, "mcs", "-sdk:4.8 -out:Program.exe Program.cs", out exitCode);
+            Assert.True(exitCode == 0, output);
+            Reassembler.Reassembler reassembler = NewReassembler(Path.Combine(dir, "Program.exe"));
+            reassembler.ApplyFeatures(ReassemblerFeature.ThreadsMap);
+            reassembler.RemoveTempFiles();
+
+            output = Execute(dir, "mono", "--verify-all Program.exe", out exitCode, true);
+
+            Assert.True(exitCode == 0, output);
+            Assert.StartsWith("started\nskipped\nUnstarted\n", output);
+            string report = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "Afterburner", Constants.THREADS_MAP_REPORT_DIR_NAM))[0]);
+            Assert.Contains("StartSecond(): argument thread", report);
+            Assert.Contains("Main(): \"a\\\"b\"", report);
+        }
+
         /// <summary>The stand-ins hand the tools' failures on, which the facade reports.</summary>
         [Fact]
         public void ToolFailures_ReachTheCaller()
@@ -213,6 +268,7 @@ static class Program
                 FrameworkUtilFacade.DOTNET48, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, new Output()));
             Assert.StartsWith("Failed to assemble " + brokenIL + " with error(s)", assemble.Message);
             Assert.False(File.Exists(Path.Combine(dir, "Broken.dll")));
+
         }
     }
 }

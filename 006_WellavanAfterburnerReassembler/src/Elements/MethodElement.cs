@@ -285,11 +285,11 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     {
                         throw new ReassemblerException("Overlapping operations are not supported.\r\nOperation1: " + prevOp + "\r\nOperation2: " + op, this, op.TargetPos + op.TargetLen); 
                     }
-                    // When an operation becomes a branch target, branches aimed at the instruction
-                    // it precedes are redirected to the last offset address, which is where the
-                    // operation's code begins. Otherwise they keep pointing at the shifted
-                    // instruction itself.
-                    offsetedAddressToUseForBranchesToFirstInstruction = op.BecomeBranchTarget ? lastOffsettedAddress : UNSPECIFIED;
+                    // When the previous operation became a branch target, branches aimed at the
+                    // instruction it precedes are redirected to the last offset address, which is
+                    // where that operation's code begins. Otherwise they keep pointing at the
+                    // shifted instruction itself.
+                    offsetedAddressToUseForBranchesToFirstInstruction = prevOp != null && prevOp.BecomeBranchTarget ? lastOffsettedAddress : UNSPECIFIED;
                     prevOp = op;
                     // The original text up to the operation's target position must be copied and
                     // re-addressed before the operation writes its own text, because output is
@@ -603,12 +603,10 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             { //Non-static methods has one implicit argument - 'this'... no matter what it says.
                 arguments.Add("this");
             }
-            Match match = argumentRegex.Match(methodArguments);
-            // Each capture of the Argument group is one declared argument. An empty argument
-            // string adds none.
-            foreach (Capture argument in match.Groups["Argument"].Captures)
+            // Each match is one declared argument. An empty argument string adds none.
+            for (Match match = argumentRegex.Match(methodArguments); match.Success; match = match.NextMatch())
             {
-                arguments.Add(argument.Value);
+                arguments.Add(match.Groups["Argument"].Value);
             }
         }
 

@@ -611,9 +611,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
         {
             //Ad hoc...
             var _str = new StringBuilder(text);
-            // Only carriage returns, line feeds and double quotes are escaped. Backslashes are
-            // left as they are.
-            return _str.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
+            // Backslashes are escaped first, so those already in the text do not combine with the
+            // escaped carriage returns, line feeds and double quotes.
+            return _str.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
         }
     }
 }
