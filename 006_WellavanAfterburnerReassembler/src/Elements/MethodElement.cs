@@ -96,7 +96,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         /// </summary>
         private readonly Regex _methodLocalVariableOrFirstAddressCombo =
             new Regex("(?<MethodLocalVariableGroup>" + Wellavan.Afterburner.Reassembler.Properties.Settings.Default.MethodLocalVariableRegex + ")" +
-                "||(?<FirstAddressGroup>" + Wellavan.Afterburner.Reassembler.Properties.Settings.Default.FirstAddressRegex + ")",
+                "|(?<FirstAddressGroup>" + Wellavan.Afterburner.Reassembler.Properties.Settings.Default.FirstAddressRegex + ")",
                       RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.ECMAScript);
 
         /// <summary>
