@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Wellavan.Afterburner.Common;
+using Wellavan.Afterburner.Common.FastRegex;
 using Xunit;
 
 namespace Wellavan.Afterburner.Tests
@@ -20,6 +23,24 @@ namespace Wellavan.Afterburner.Tests
             Assert.Contains("Exception: bad IL", log);
             Assert.Contains("ldarg.0 <@>call", log);
             Assert.Contains("Informational Version: 2.0.0 Beta", log);
+        }
+
+        /// <summary>
+        /// A match near the input's end bounds the search for a longer hint still behind it; after
+        /// Reset, a new input gets its own match and not one kept from the input before.
+        /// </summary>
+        [Fact]
+        public void FastComboRegex_FindsTheLeftmostMatchNearTheEndAndAfterReset()
+        {
+            var nearEnd = new FastComboRegex(new List<Regex> { new Regex("x"), new Regex("abcdefZ") }, new List<string> { "x", "abcdef" });
+            Assert.Equal(7, nearEnd.Match("abcdef-x").Index);
+
+            var combo = new FastComboRegex(new List<Regex> { new Regex("a"), new Regex("b") }, new List<string> { "a", "b" });
+            Assert.Equal(0, combo.Match("ab").Index);
+            combo.Reset();
+            FastMatch match = combo.Match("xxa");
+            Assert.Equal(2, match.Index);
+            Assert.Equal("a", match.Groups[0].Value);
         }
     }
 }

@@ -111,6 +111,10 @@ namespace Wellavan.Afterburner.Common.FastRegex
 
                                 lastPossible = hintMatch.HintIndex + (combo.Hint.Length - 1);
                             }
+                            // The search never reaches past the range, even when the hint is longer
+                            // than what is left of it after the best match.
+                            if (lastPossible > endat)
+                                lastPossible = endat;
 
                             combo.HintIndex = input.IndexOf(combo.Hint, combo.HintIndex, lastPossible - combo.HintIndex);
                             if (combo.HintIndex == -1)
@@ -201,13 +205,16 @@ namespace Wellavan.Afterburner.Common.FastRegex
         }
 
         /// <summary>
-        /// Clears hint positions only; kept matches and Skip flags are fixed up by the next Match
-        /// call.
+        /// Clears hint positions and kept matches, so a new input starts over; Skip flags are
+        /// fixed up by the next Match call.
         /// </summary>
         public void Reset()
         {
             foreach (Combo combo in _combos)
+            {
                 combo.HintIndex = 0;
+                combo.Match = System.Text.RegularExpressions.Match.Empty;
+            }
         }
 
         private class Combo
