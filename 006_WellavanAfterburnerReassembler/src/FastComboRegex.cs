@@ -101,6 +101,12 @@ namespace Wellavan.Afterburner.Reassembler
                         }
                         rangeEndat = firstHintCombo.HintIndex + (combo.Hint.Length - 1);
                     }
+                    // The search never reaches past the range, even when the hint is longer than
+                    // what is left of it after the earliest result.
+                    if (rangeEndat > endat)
+                    {
+                        rangeEndat = endat;
+                    }
                     combo.HintIndex = input.IndexOf(combo.Hint, combo.HintIndex, rangeEndat - combo.HintIndex);
                     if (combo.HintIndex == -1)
                     {
@@ -178,14 +184,14 @@ namespace Wellavan.Afterburner.Reassembler
         }
 
         /// <summary>
-        /// Only the positions are cleared; cached matches stay until a later call starts before
-        /// them.
+        /// The positions and the cached matches are cleared, so a new input starts over.
         /// </summary>
         public void Reset()
         {
             foreach (Combo combo in _combos)
             {
                 combo.HintIndex = 0;
+                combo.Match = System.Text.RegularExpressions.Match.Empty;
             }
         }
         
