@@ -269,6 +269,16 @@ static class Program
             Assert.StartsWith("Failed to assemble " + brokenIL + " with error(s)", assemble.Message);
             Assert.False(File.Exists(Path.Combine(dir, "Broken.dll")));
 
+            // More error text than a pipe holds: the tool is drained while it runs, so it ends.
+            string manyErrorsIL = Path.Combine(dir, "ManyErrors.il");
+            var duplicates = new System.Text.StringBuilder(".assembly ManyErrors {}\r\n.class public C {\r\n");
+            for (int i = 0; i < 3000; i++)
+                duplicates.Append(".method public void M" + i + "() { ret } .method public void M" + i + "() { ret }\r\n");
+            File.WriteAllText(manyErrorsIL, duplicates + "}\r\n");
+            assemble = Assert.Throws<CodeException>(() => FrameworkUtilFacade.AssembleAssembly(manyErrorsIL, null, Path.Combine(dir, "ManyErrors.dll"), "dll",
+                FrameworkUtilFacade.DOTNET48, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, new Output()));
+            Assert.StartsWith("Failed to assemble " + manyErrorsIL + " with error(s)", assemble.Message);
+            Assert.Contains("(3002) : error : Duplicate method declaration", assemble.Message);
         }
     }
 }

@@ -299,56 +299,70 @@ namespace Wellavan.Afterburner.Common
 				ErrorDialog = false
 			};
 
-			Process proc = Process.Start(psi);
-			if (proc == null)
+			using (Process proc = Process.Start(psi))
 			{
-				if (userOutput != null)
+				if (proc == null)
 				{
-					userOutput.WriteLine("Failed to start " + exePath +
-						". Is " + exePath + " file missing or corrupted?");
+					if (userOutput != null)
+					{
+						userOutput.WriteLine("Failed to start " + exePath +
+							". Is " + exePath + " file missing or corrupted?");
+					}
+					throw new System.Exception("Failed to start " + exePath);
 				}
-				throw new System.Exception("Failed to start " + exePath);
-			}
 
-			System.DateTime exitTime = System.DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
+				// Both streams are drained on their own threads while the tool runs; read only after
+				// exit, a tool that fills either pipe buffer blocks and never exits.
+				string outputMessage = null;
+				string errorMessage2 = null;
+				Thread outputReader = new Thread(delegate() { outputMessage = proc.StandardOutput.ReadToEnd(); });
+				Thread errorReader = new Thread(delegate() { errorMessage2 = proc.StandardError.ReadToEnd(); });
+				outputReader.IsBackground = true;
+				errorReader.IsBackground = true;
+				outputReader.Start();
+				errorReader.Start();
 
-			// even though this is not exactly what WaitForExit does internally it should work
-			while (!proc.HasExited)
-			{
-				if (System.DateTime.Now >= exitTime)
+				System.DateTime exitTime = System.DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
+
+				// even though this is not exactly what WaitForExit does internally it should work
+				while (!proc.HasExited)
 				{
-					proc.Kill();
+					if (System.DateTime.Now >= exitTime)
+					{
+						proc.Kill();
+						if (userOutput != null)
+						{
+							userOutput.WriteLine(errorMessage);
+						}
+						throw new System.Exception(errorMessage + " because of a timeout in a tool.");
+					}
+
+					// Cancellation kills the tool and surfaces as ThreadInterruptedException, with
+					// nothing written to userOutput.
+					if (CancelState.Cancel)
+					{
+						proc.Kill();
+						throw new ThreadInterruptedException();
+					}
+
+					Thread.Sleep(10);
+				}
+
+				// Joining after exit makes sure both texts are complete before they are read.
+				outputReader.Join();
+				errorReader.Join();
+				if (proc.ExitCode != 0)
+				{
 					if (userOutput != null)
 					{
 						userOutput.WriteLine(errorMessage);
 					}
-					throw new System.Exception(errorMessage + " because of a timeout in a tool.");
+					// The exception text carries stderr first, then stdout.
+					throw new System.Exception(errorMessage + " with error(s)\r\n" + errorMessage2 + "\r\n" + outputMessage);
 				}
 
-				// Cancellation kills the tool and surfaces as ThreadInterruptedException, with
-				// nothing written to userOutput.
-				if (CancelState.Cancel)
-				{
-					proc.Kill();
-					throw new ThreadInterruptedException();
-				}
-
-				Thread.Sleep(10);
+				return outputMessage;
 			}
-
-			string outputMessage = proc.StandardOutput.ReadToEnd();
-			string errorMessage2 = proc.StandardError.ReadToEnd();
-			if (proc.ExitCode != 0)
-			{
-				if (userOutput != null)
-				{
-					userOutput.WriteLine(errorMessage);
-				}
-				// The exception text carries stderr first, then stdout.
-				throw new System.Exception(errorMessage + " with error(s)\r\n" + errorMessage2 + "\r\n" + outputMessage);
-			}
-
-			return outputMessage;
 		}
 
 		#endregion PUBLIC INTERFACE
@@ -442,7 +456,10 @@ namespace Wellavan.Afterburner.Common
 				}
 				if (dotNetKey == null)
 				{
-					userOutput.WriteLine(@"Missing registry key \HKLM\SOFTWARE\Microsoft\.NETFramework. Is .NET framework properly installed?");
+					if (userOutput != null)
+					{
+						userOutput.WriteLine(@"Missing registry key \HKLM\SOFTWARE\Microsoft\.NETFramework. Is .NET framework properly installed?");
+					}
 					throw new System.Exception(@"Missing registry key \HKLM\SOFTWARE\Microsoft\.NETFramework.");
 				}
 
@@ -503,7 +520,10 @@ namespace Wellavan.Afterburner.Common
 
 				if (sdkPath == null)
 				{
-					userOutput.WriteLine("Cannot find Windows SDK tools folder. Is Visual Studio properly installed?");
+					if (userOutput != null)
+					{
+						userOutput.WriteLine("Cannot find Windows SDK tools folder. Is Visual Studio properly installed?");
+					}
 					throw new System.Exception("Cannot find Windows SDK tools folder.");
 				}
 
@@ -546,6 +566,7 @@ namespace Wellavan.Afterburner.Common
 					{
 						string sdkToolsInstallationFolder = (string)sdkKey.GetValue("InstallationFolder");
 						sdkKey.Close();
+						sdksKey.Close();
 
 						return sdkToolsInstallationFolder;
 					}
