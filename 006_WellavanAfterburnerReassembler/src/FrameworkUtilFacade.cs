@@ -219,52 +219,54 @@ namespace Wellavan.Afterburner.Reassembler
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
             startInfo.ErrorDialog = false;
-            Process process = Process.Start(startInfo);
-            if (process == null)
+            using (Process process = Process.Start(startInfo))
             {
-                userOutput.WriteLine("Failed to start " + utilName + ". Is " + utilPath + " file missing or corrupted?");
-                throw new Exception("Failed to start " + utilPath);
-            }
-            string output = null;
-            string error = null;
-            // Both streams are drained on their own threads; reading one after the other can
-            // deadlock once the tool fills the pipe buffer of the other.
-            Thread outputReader = new Thread(delegate() { output = process.StandardOutput.ReadToEnd(); });
-            Thread errorReader = new Thread(delegate() { error = process.StandardError.ReadToEnd(); });
-            outputReader.IsBackground = true;
-            errorReader.IsBackground = true;
-            outputReader.Start();
-            errorReader.Start();
-            // Polls every 100 ms so a timeout or Reassembler.Cancel kills the tool within roughly
-            // that interval.
-            DateTime timeout = DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
-            while (!process.HasExited)
-            {
-                if (DateTime.Now >= timeout)
+                if (process == null)
                 {
-                    process.Kill();
+                    userOutput.WriteLine("Failed to start " + utilName + ". Is " + utilPath + " file missing or corrupted?");
+                    throw new Exception("Failed to start " + utilPath);
+                }
+                string output = null;
+                string error = null;
+                // Both streams are drained on their own threads; reading one after the other can
+                // deadlock once the tool fills the pipe buffer of the other.
+                Thread outputReader = new Thread(delegate() { output = process.StandardOutput.ReadToEnd(); });
+                Thread errorReader = new Thread(delegate() { error = process.StandardError.ReadToEnd(); });
+                outputReader.IsBackground = true;
+                errorReader.IsBackground = true;
+                outputReader.Start();
+                errorReader.Start();
+                // Polls every 100 ms so a timeout or Reassembler.Cancel kills the tool within roughly
+                // that interval.
+                DateTime timeout = DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
+                while (!process.HasExited)
+                {
+                    if (DateTime.Now >= timeout)
+                    {
+                        process.Kill();
+                        userOutput.WriteLine(errorMessage);
+                        throw new Exception(errorMessage + " because of a timeout in the tool.");
+                    }
+                    if (Reassembler.Cancel)
+                    {
+                        process.Kill();
+                        // Cancellation is reported as ThreadInterruptedException so callers can tell
+                        // it apart from a tool failure.
+                        throw new ThreadInterruptedException();
+                    }
+                    Thread.Sleep(100);
+                }
+                // Joining after exit makes sure output and error hold the full text before they are
+                // read.
+                outputReader.Join();
+                errorReader.Join();
+                if (process.ExitCode != 0)
+                {
                     userOutput.WriteLine(errorMessage);
-                    throw new Exception(errorMessage + " because of a timeout in the tool.");
+                    throw new Exception(errorMessage + " with error(s)\r\n" + error + output);
                 }
-                if (Reassembler.Cancel)
-                {
-                    process.Kill();
-                    // Cancellation is reported as ThreadInterruptedException so callers can tell
-                    // it apart from a tool failure.
-                    throw new ThreadInterruptedException();
-                }
-                Thread.Sleep(100);
+                return output;
             }
-            // Joining after exit makes sure output and error hold the full text before they are
-            // read.
-            outputReader.Join();
-            errorReader.Join();
-            if (process.ExitCode != 0)
-            {
-                userOutput.WriteLine(errorMessage);
-                throw new Exception(errorMessage + " with error(s)\r\n" + error + output);
-            }
-            return output;
         }
 
         /// <summary>
@@ -309,6 +311,7 @@ namespace Wellavan.Afterburner.Reassembler
                             if (versionKey != null)
                             {
                                 _defaultSdkPath = (string)versionKey.GetValue("InstallationFolder");
+                                versionKey.Close();
                                 break;
                             }
                         }
