@@ -213,42 +213,53 @@ namespace Wellavan.Afterburner.Lib {
 			processStartInfo.RedirectStandardOutput = true;
 			processStartInfo.RedirectStandardError = true;
 			processStartInfo.ErrorDialog = false;
-			Process process = Process.Start(processStartInfo);
-			if (process == null) {
-				userOutput.WriteLine("Failed to start " + utilName + ". Is " + _ildasmPath + " file corrupted?");
-				throw new Exception("Failed to start " + utilName);
-			}
+			using (Process process = Process.Start(processStartInfo)) {
+				if (process == null) {
+					userOutput.WriteLine("Failed to start " + utilName + ". Is " + _ildasmPath + " file corrupted?");
+					throw new Exception("Failed to start " + utilName);
+				}
 
-			// Polls every 100 ms until the tool exits, it runs past 60 s, or a cancel is
-			// requested. In the last two cases the process is killed.
-			DateTime endTime = DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
-			while (!process.HasExited) {
-				if (DateTime.Now >= endTime) {
-					process.Kill();
+				// Both streams are drained on their own threads while the tool runs; read only after
+				// exit, a tool that fills either pipe buffer would block and never exit.
+				string outputText = null;
+				string errorText = null;
+				Thread outputReader = new Thread(delegate() { outputText = process.StandardOutput.ReadToEnd(); });
+				Thread errorReader = new Thread(delegate() { errorText = process.StandardError.ReadToEnd(); });
+				outputReader.IsBackground = true;
+				errorReader.IsBackground = true;
+				outputReader.Start();
+				errorReader.Start();
+
+				// Polls every 100 ms until the tool exits, it runs past 60 s, or a cancel is
+				// requested. In the last two cases the process is killed.
+				DateTime endTime = DateTime.Now.AddMilliseconds(DEFAULT_TIMEOUT_MS);
+				while (!process.HasExited) {
+					if (DateTime.Now >= endTime) {
+						process.Kill();
+						userOutput.WriteLine(errorMessage);
+						throw new Exception(errorMessage + " because of a timeout in the tool.");
+					}
+					if (Reassembler.Cancel) {
+						process.Kill();
+						throw new ThreadInterruptedException();
+					}
+					Thread.Sleep(100);
+				}
+
+				// Joining after exit makes sure both texts are complete before they are read.
+				outputReader.Join();
+				errorReader.Join();
+				if (process.ExitCode != 0) {
 					userOutput.WriteLine(errorMessage);
-					throw new Exception(errorMessage + " because of a timeout in the tool.");
+					throw new Exception(errorMessage + " with error(s)" + "\r\n" + errorText + outputText);
 				}
-				if (Reassembler.Cancel) {
-					process.Kill();
-					throw new ThreadInterruptedException();
-				}
-				Thread.Sleep(100);
+				return outputText;
 			}
-
-			// Output is read only after the process exits. Both streams are redirected, so a tool
-			// that fills a pipe buffer blocks, is not drained, and ends at the timeout.
-			string outputText = process.StandardOutput.ReadToEnd();
-			string errorText = process.StandardError.ReadToEnd();
-			if (process.ExitCode != 0) {
-				userOutput.WriteLine(errorMessage);
-				throw new Exception(errorMessage + " with error(s)" + "\r\n" + errorText + outputText);
-			}
-			return outputText;
 		}
 
 		/// <summary>
 		/// Resolves the tool paths once per process under a lock. A non-empty ildasm path marks
-		/// setup as done, and it is set only after the ilasm path.
+		/// setup as done, and it is set only after the ilasm and gacutil paths are found.
 		/// </summary>
 		static void SetupUtilPaths ( IUserOutput userOutput ) {
 			lock (_lockObj) {
@@ -265,12 +276,14 @@ namespace Wellavan.Afterburner.Lib {
 
 				string ildasmDir = ( string ) rk.GetValue(NET_REGVALUE1);
 				string sdkDir = ( string ) rk.GetValue(NET_REGVALUE2);
+				rk.Close();
 
 				// The Windows SDK key, when present, overrides the framework's own SDK root for
 				// finding ildasm and gacutil.
 				rk = Registry.LocalMachine.OpenSubKey(NET_SDK_REG_KEY);
 				if (rk != null) {
 					sdkDir = ( string ) rk.GetValue(NET_SDK_REGVALUE);
+					rk.Close();
 				}
 
 				if (ildasmDir != null) {
@@ -285,8 +298,8 @@ namespace Wellavan.Afterburner.Lib {
 				}
 
 				if (sdkDir != null) {
-					_ildasmPath = sdkDir + ILDASM_PATH;
-					if (!File.Exists(_ildasmPath)) {
+					string ildasmPath = sdkDir + ILDASM_PATH;
+					if (!File.Exists(ildasmPath)) {
 						userOutput.WriteLine("Cannot locate ildasm tool in " + sdkDir + "bin. Is .NET framework properly installed?");
 						throw new Exception("Cannot locate ildasm tool in " + sdkDir + "bin.");
 					}
@@ -296,6 +309,7 @@ namespace Wellavan.Afterburner.Lib {
 						userOutput.WriteLine("Cannot locate gacutil tool in " + sdkDir + "bin. Is .NET framework properly installed?");
 						throw new Exception("Cannot locate gacutil tool in " + sdkDir + "bin.");
 					}
+					_ildasmPath = ildasmPath;
 				} else {
 					userOutput.WriteLine("Canot locate in registry path to .NET SDK installation. Is .NET framework properly installed?");
 					throw new Exception("Canot locate in registry path to .NET SDK installation.");
