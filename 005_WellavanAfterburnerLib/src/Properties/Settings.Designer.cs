@@ -68,12 +68,12 @@ namespace Wellavan.Afterburner.Lib.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("    IL_0000:  ldarg.0\r\n" +
             "    IL_0001:  ldfld      class [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor _CLASS_REFERENCE_PLACEHOLDER__GENERIC_TYPE_ARGS_REFS_PLACEHOLDER_::_disposeCallMonitor\r\n" +
-            "    IL_0006:  brtrue.s   IL_0015\r\n" +
+            "    IL_0006:  brtrue.s   IL_0014\r\n" +
             "    IL_0008:  ldarg.0\r\n" +
             "    IL_0009:  ldarg.0\r\n" +
             "    IL_000a:  newobj     instance void [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor::.ctor(object)\r\n" +
             "    IL_000f:  stfld      class [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor _CLASS_REFERENCE_PLACEHOLDER__GENERIC_TYPE_ARGS_REFS_PLACEHOLDER_::_disposeCallMonitor\r\n" +
-            "    IL_0015:  nop\r\n")]
+            "    IL_0014:  nop\r\n")]
         public string DisposeCallMonitorConstructorIL {
             get {
                 return ((string)(this["DisposeCallMonitorConstructorIL"]));

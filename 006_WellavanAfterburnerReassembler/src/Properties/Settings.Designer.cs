@@ -65,12 +65,12 @@ namespace Wellavan.Afterburner.Reassembler.Properties {
         
         [global::System.Configuration.DefaultSettingValueAttribute(@"    IL_0000:  ldarg.0
     IL_0001:  ldfld      class [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor _CLASS_REFERENCE_PLACEHOLDER__GENERIC_TYPE_ARGS_REFS_PLACEHOLDER_::_disposeCallMonitor
-    IL_0006:  brtrue.s   IL_0015
+    IL_0006:  brtrue.s   IL_0014
     IL_0008:  ldarg.0
     IL_0009:  ldarg.0
     IL_000a:  newobj     instance void [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor::.ctor(object)
     IL_000f:  stfld      class [Wellavan.Afterburner.Runtime]Wellavan.Afterburner.Runtime.Features.DisposeMonitoring.DisposeCallMonitor _CLASS_REFERENCE_PLACEHOLDER__GENERIC_TYPE_ARGS_REFS_PLACEHOLDER_::_disposeCallMonitor
-    IL_0015:  nop
+    IL_0014:  nop
 ")]
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
