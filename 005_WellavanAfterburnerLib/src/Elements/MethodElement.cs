@@ -182,13 +182,13 @@ namespace Wellavan.Afterburner.Lib.Elements
                                                        "\r\nOperation1: " + previousOperation +
                                                        "\r\nOperation2: " + currentOperation,
                                                        this,
-                                                       currentOperation.TargetPos + currentOperation.TargetLen);
+                                                       currentOperation.TargetPos);
                     }
 
-                    // When an operation becomes a branch target, branches to the first original
-                    // instruction after it are sent to the address of the last inserted
+                    // When the previous operation became a branch target, branches to the first
+                    // original instruction after it are sent to the address of the last inserted
                     // instruction instead. Otherwise -1 means no redirection.
-                    offsettedAddressToUseForBranchesToFirstInstruction = currentOperation.BecomeBranchTarget ? lastAddressInserted : -1;
+                    offsettedAddressToUseForBranchesToFirstInstruction = (previousOperation != null) && previousOperation.BecomeBranchTarget ? lastAddressInserted : -1;
 
                     // Renumbers original code up to this operation using the offset built up so
                     // far. The address that AcceptCode returns is passed into Apply, which may
