@@ -79,7 +79,7 @@ namespace Wellavan.Afterburner.Lib.Elements
         public override string ToString()
         {
             return "AssemblyReferencesElement={" + base.ToString() + ";" +
-                "_addedAssemblies=" + _addedAssemblies.Values + "}";
+                "_addedAssemblies=" + string.Join(", ", _addedAssemblies.Keys) + "}";
         }
 
         private bool AddFrameworkAssemblyRef(string frameworkAssemblyName)

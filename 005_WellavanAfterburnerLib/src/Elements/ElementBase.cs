@@ -75,7 +75,7 @@ namespace Wellavan.Afterburner.Lib.Elements
                                                        "\r\nOperation1: " + previousOperation +
                                                        "\r\nOperation2: " + currentOperation,
                                                        this,
-                                                       currentOperation.TargetPos + currentOperation.TargetLen);
+                                                       currentOperation.TargetPos);
                     }
 
                     previousOperation = currentOperation;

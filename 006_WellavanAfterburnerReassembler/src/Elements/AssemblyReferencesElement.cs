@@ -79,7 +79,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 
         public override string ToString()
         {
-            return "AssemblyReferencesElement={" + base.ToString() + ";_addedAssemblies=" + _addedAssemblies.Values.ToString() + "}";
+            return "AssemblyReferencesElement={" + base.ToString() + ";_addedAssemblies=" + String.Join(", ", _addedAssemblies.Keys) + "}";
         }
         #endregion
 

@@ -42,7 +42,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 
                     if (op.IsOverlapping(prev))
                     {
-                        throw new ReassemblerException("Overlapping operations are not supported.\r\nOperation1: " + prev + "\r\nOperation2: " + op, this, op.TargetPos + op.TargetLen);
+                        throw new ReassemblerException("Overlapping operations are not supported.\r\nOperation1: " + prev + "\r\nOperation2: " + op, this, op.TargetPos);
                     }
 
                     prev = op;

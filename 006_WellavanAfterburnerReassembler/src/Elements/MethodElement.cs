@@ -283,7 +283,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     // only against its predecessor.
                     if (op.IsOverlapping(prevOp))
                     {
-                        throw new ReassemblerException("Overlapping operations are not supported.\r\nOperation1: " + prevOp + "\r\nOperation2: " + op, this, op.TargetPos + op.TargetLen); 
+                        throw new ReassemblerException("Overlapping operations are not supported.\r\nOperation1: " + prevOp + "\r\nOperation2: " + op, this, op.TargetPos); 
                     }
                     // When the previous operation became a branch target, branches aimed at the
                     // instruction it precedes are redirected to the last offset address, which is

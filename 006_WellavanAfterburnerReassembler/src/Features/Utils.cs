@@ -265,15 +265,24 @@ namespace Wellavan.Afterburner.Reassembler.Features
 
         /// <summary>
         /// Counts top-level commas plus one. An empty list gives 0, and "int32, string" gives 2.
-        /// Commas nested inside generic types are also counted.
+        /// Commas nested inside generic types are not counted.
         /// </summary>
         public static int GetArgumentsCount(string arguments)
         {
             int count = 0;
+            int genericDepth = 0;
 
             foreach (char t in arguments)
             {
-                if (t == ',')
+                if (t == '<')
+                {
+                    genericDepth++;
+                }
+                else if (t == '>')
+                {
+                    genericDepth--;
+                }
+                else if (t == ',' && genericDepth == 0)
                 {
                     count++;
                 }
