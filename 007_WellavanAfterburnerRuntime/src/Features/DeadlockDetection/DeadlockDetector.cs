@@ -122,6 +122,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                             if (csState.OwnerThread != threadState)
                             {
                                 threadState.SetWaitingForCS(csState, stackTrace);
+                                csState.IncrementWaitingThreads();
                                 // In the plain mode the cycle check runs once before blocking; the
                                 // optimized mode skips it here and checks only after each timed
                                 // attempt fails.
@@ -164,6 +165,8 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                         lock (_lockObj)
                             if (csState != null && threadState != null)
                             {
+                                if (threadState.WaitingForCS != null)
+                                    threadState.WaitingForCS.DecrementWaitingThreads();
                                 threadState.ClearWaitingForCS();
                                 if (entered)
                                     csState.SetOwnerThread(threadState, stackTrace);
@@ -272,6 +275,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                     if (csState.OwnerThread != threadState)
                     {
                         threadState.SetWaitingForCS(csState, stackTrace);
+                        csState.IncrementWaitingThreads();
                         ThrowIfDeadlocked(threadState, deadlockDetectorOptions);
                     }
                     return new CSNestingLevelState(csState, threadState);
@@ -302,6 +306,8 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                     // The stack captured when the wait began becomes the acquisition stack shown
                     // in later deadlock reports.
                     string stackTrace = csNestingLevelState.ThreadState.WaitingStackTrace;
+                    if (csNestingLevelState.ThreadState.WaitingForCS != null)
+                        csNestingLevelState.ThreadState.WaitingForCS.DecrementWaitingThreads();
                     csNestingLevelState.ThreadState.ClearWaitingForCS();
                     csNestingLevelState.CSState.SetOwnerThread(csNestingLevelState.ThreadState, stackTrace);
                 }
@@ -380,12 +386,20 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                     {
                         ThreadState threadState;
                         if (_threadStates.TryGetValue(Thread.CurrentThread, out threadState))
+                        {
+                            if (threadState.WaitingForCS != null)
+                                threadState.WaitingForCS.DecrementWaitingThreads();
                             threadState.ClearWaitingForCS();
+                        }
                         else
                             throw new Exception("Current thread was not found among encountered threads");
                     }
                     else
+                    {
+                        if (csNestingLevelState.ThreadState.WaitingForCS != null)
+                            csNestingLevelState.ThreadState.WaitingForCS.DecrementWaitingThreads();
                         csNestingLevelState.ThreadState.ClearWaitingForCS();
+                    }
                 }
             }
             catch (UserException ex)
