@@ -58,10 +58,10 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
             if (nodeMatchingUsageTrace == null)
             {
                 bool added;
-                // InsertChild may return an existing child with the same key; the stack is merged
-                // only when it reports a new node.
+                // InsertChild may return an existing child with the same key; the new stack is
+                // merged into it then, as a new node already holds it.
                 newNode = _allCSSequences.InsertChild(_currentCSNode, csUsageTrace, out added);
-                if (added)
+                if (!added)
                     newNode.Data.Merge(csUsageTrace);
                 _currentCSNode = newNode;
             }
