@@ -153,32 +153,25 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 					return false;
 				}
 
-				// If we got here, it means that "threadState.Thread" has touched us but is down
+				// If we got here, it means that "threadState.Thread" has touched us but is down;
+				// a live client that is not waiting may still come later, so the loop goes on.
 				if (report != null)
 				{
 					// collect the dead thread for the report
 					madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
-					// With a report, every dead client is collected instead of returning at the
-					// first one.
-					continue;
 				}
-
-				return true;
 			}
 
-			// Reaching here with a report means every live client was waiting, so it is a dead
-			// end; without one, no client was seen at all.
+			// Reaching here means every live client was waiting, so it is a dead end.
 			if (report != null)
 			{
 				report.Append(WaitForGraphTraverser.CreateDeadEndReport(
 					this,
 					_waitingThreadStates,
 					madeWhileConditionTrueAndWaitingIsFalse));
-
-				return true;
 			}
 
-			return false;
+			return true;
 		}
 
 		/// <summary>
