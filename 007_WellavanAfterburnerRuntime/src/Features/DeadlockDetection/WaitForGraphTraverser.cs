@@ -169,8 +169,8 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
 				} // if
 			} // for
 			// Reaching the root this way after a cycle means every alternative was blocked, so the
-			// start really is deadlocked.
-			if (backtrackingFromCycle && lastLink.Node as ThreadState != null)
+			// start really is deadlocked, also when the cycle closed on a primitive it waits for.
+			if (backtrackingFromCycle)
 			{
 				isDeadlocked = true;
 			} // if
