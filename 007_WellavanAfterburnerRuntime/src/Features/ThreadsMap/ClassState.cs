@@ -77,19 +77,22 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             if (deserialized)
                 throw new Exception("ClassState.EnterClass cannot be called on a deserialized object");
             // Stores the stack depth on entry, so ExitMethod can tell which method return leaves
-            // this class. Nested re-entry pushes again, one entry per level.
+            // this class. Nested re-entry pushes again, one entry per level; the time is taken at
+            // the outermost entry only.
             entryStackDepths.Push(currentStackDepth);
             VisitsCount++;
-            lastVisitTimeStamp = DateTime.Now;
+            if (entryStackDepths.Count == 1)
+                lastVisitTimeStamp = DateTime.Now;
         }
 
         public void ExitClass()
         {
             if (deserialized)
                 throw new Exception("ClassState.ExitClass cannot be called on a deserialized object");
-            // Adds the time since the most recent EnterClass. After nested entries,
-            // lastVisitTimeStamp holds only the latest entry time.
-            TimeSpent = TimeSpent.Add(DateTime.Now.Subtract(lastVisitTimeStamp));
+            // Adds the time since the outermost EnterClass once its exit has popped the last
+            // entry, so a nested visit is not counted twice.
+            if (entryStackDepths.Count == 0)
+                TimeSpent = TimeSpent.Add(DateTime.Now.Subtract(lastVisitTimeStamp));
         }
 
         public void EnterMethod(String methodName)
