@@ -28,6 +28,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             :
             base(sharedObjectGroupState)
         {
+            SharedObjectStates = sharedObjectGroupState.SharedObjectStates;
         }
 
         public override SharedObjectState Clone()
