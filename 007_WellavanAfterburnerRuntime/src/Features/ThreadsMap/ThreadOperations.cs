@@ -30,8 +30,8 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
         
         public void Add(Operation operations, HashSet<String> contextStrings)
         {
-            // A null set still adds the flags, even though no context is stored.
-            if (contextStrings == null)
+            // A null or empty set still adds the flags, even though no context is stored.
+            if (contextStrings == null || contextStrings.Count == 0)
                 Add(operations, (String)null);
             else
                 foreach (String contextString in contextStrings)
