@@ -268,8 +268,9 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             }
 
             // Thread objects are replaced by string surrogates before serialization, and the live
-            // Thread reference is lost from this object.
-            ThreadObject = getSurrogateThreadObject(ThreadObject);
+            // Thread reference is lost from this object; a second serialization keeps the surrogate.
+            if (ThreadObject is Thread)
+                ThreadObject = getSurrogateThreadObject(ThreadObject);
         }
 
         /// <summary>
@@ -436,7 +437,8 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
 
         private void initDelayedThreadParameters()
         {
-            Thread thread = (Thread)ThreadObject;
+            // After serialization ThreadObject is the surrogate; the recording thread is this one.
+            Thread thread = ThreadObject as Thread ?? Thread.CurrentThread;
 
             ThreadName = thread.Name;
             if (thread.IsThreadPoolThread)
