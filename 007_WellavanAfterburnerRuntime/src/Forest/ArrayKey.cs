@@ -50,10 +50,10 @@ namespace Wellavan.Afterburner.Runtime.Forest
         }
 
         /// <summary>
-        /// Calls Equals on the left operand, so a null on the left throws instead of comparing.
+        /// Two nulls are equal; a null and a key are not.
         /// </summary>
         public static bool operator ==(ArrayKey<T> arrayKey1, ArrayKey<T> arrayKey2)
-        { return arrayKey1.Equals(arrayKey2); }
+        { return ReferenceEquals(arrayKey1, null) ? ReferenceEquals(arrayKey2, null) : arrayKey1.Equals((object)arrayKey2); }
         
         public static bool operator !=(ArrayKey<T> arrayKey1, ArrayKey<T> arrayKey2)
         { return !(arrayKey1 == arrayKey2); }
