@@ -345,12 +345,16 @@ namespace Wellavan.Afterburner.Runtime.Forest
                 if (_enumeratingFromCache)
                 {
                     _currentCachedPathIndex = 0;
-                    return (TPath)_cachedPaths[_currentCachedPathIndex];
+                    return _cachedPaths.Count > 0 ? (TPath)_cachedPaths[_currentCachedPathIndex] : null;
                 }
+
+                // A pass left unfinished starts over, so its paths are not cached twice.
+                _cachedPaths.Clear();
             }
             // The traversal state is shared by the instance, so only one enumeration can be in
             // progress at a time; starting a new one resets it.
             _traversalPath = traversalPath;
+            _continueEnumeration = false;
 
             if (_currentChildIndexTable == null)
             {
