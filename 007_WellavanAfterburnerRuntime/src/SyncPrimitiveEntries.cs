@@ -2927,10 +2927,10 @@ namespace Wellavan.Afterburner.Runtime
                 }
             }
 
-            // Prediction is updated only after the wait has returned. A thrown wait skips this, so
-            // no acquisition is recorded for it.
+            // Prediction is updated only after the wait has returned. A thrown or timed-out wait
+            // skips this, so no acquisition is recorded for it.
             if (afterburnerOptions.DeadlockPredictionEnabled &&
-                syncPrimitiveHasThreadAffinity)
+                syncPrimitiveHasThreadAffinity && successfulyAcquired)
             {
                 DeadlockPredictionTracer.AcquireSyncPrimitives(
                     isWaitingForAll, syncPrimitiveObjects, acquiredSyncPrimitiveIndex, stackTrace);
