@@ -146,7 +146,15 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
             // Captured before the swap, since the surrogate's own type and text say nothing about
             // the original lock.
             _csObjectTypeString = _csObject.GetType().ToString();
-            _csObjectString = _csObject.ToString();
+            try
+            {
+                // The lock object's ToString is user code and may throw, as in ToPrettyString.
+                _csObjectString = _csObject.ToString();
+            }
+            catch
+            {
+                _csObjectString = "Exception in ToString()";
+            }
 
             // Replace the CSObject with its surrogate before it gets serialized
             _csObject = csObjectSurrogate;

@@ -137,7 +137,15 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockPrediction
             // Type and text are captured before the real object is replaced, because a plain
             // object surrogate cannot supply them.
             _syncPrimitiveObjectTypeString = _syncPrimitiveObject.GetType().ToString();
-            _syncPrimitiveObjectString = _syncPrimitiveObject.ToString();
+            try
+            {
+                // The lock object's ToString is user code and may throw, as in ToPrettyString.
+                _syncPrimitiveObjectString = _syncPrimitiveObject.ToString();
+            }
+            catch
+            {
+                _syncPrimitiveObjectString = "Exception in ToString()";
+            }
 
             _syncPrimitiveObject = syncPrimitiveSurrogateObject;
 
