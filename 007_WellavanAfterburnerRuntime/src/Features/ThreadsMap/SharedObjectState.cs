@@ -123,7 +123,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
                 + ";TypeString=" + (TypeString ?? SharedObject.GetType().FullName)
                 + ";InstanceString=" + (InstanceString ?? ComputeInstanceString(true))
                 + ";NamedObjectName=" + NamedObjectName
-                + ";Operations=" + Operations.ToString() + "}";
+                + ";Operations=" + (threadOperations != null ? threadOperations.Operations.ToString() : "null") + "}";
         }
 
         public String OnSerializing()
