@@ -5,9 +5,13 @@ using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Wellavan.Afterburner.Runtime;
+using Wellavan.Afterburner.Runtime.Features.DeadlockDetection;
+using Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveState;
 using Wellavan.Afterburner.Runtime.Features.DeadlockPrediction;
 using Wellavan.Afterburner.Runtime.Features.ThreadsMap;
+using Wellavan.Afterburner.Runtime.Forest;
 using Xunit;
+using DetectionThreadState = Wellavan.Afterburner.Runtime.Features.DeadlockDetection.ThreadState;
 
 namespace Wellavan.Afterburner.Tests
 {
@@ -15,7 +19,7 @@ namespace Wellavan.Afterburner.Tests
     /// Runs a small program that calls the runtime's entries the way the reassembler's IL does
     /// (compiled here with mcs, run with mono), and checks what it printed and left behind.
     /// </summary>
-    public class RuntimeTests
+    public class RuntimeTests : IDisposable
     {
         const string ChildSource = @"
 using System;
@@ -98,6 +102,21 @@ class Child
             releaser.Start();
             releaser.Join();
             Guard(() => { for (int i = 0; i < 3; i++) SyncPrimitiveEntries.WaitHandleWaitOne(semaphore, C, O); });
+        }
+        else if (args[0] == ""trylock"")
+        {
+            // A thread the runtime does not see holds b, so the TryEnter inside a fails; later the worker takes b, then a.
+            Registry.SetValue(@""HKEY_CURRENT_USER\SOFTWARE\Wellavan\Afterburner"", ""InstallationPath"", args[1]);
+            O = new AfterburnerOptions(false, true, false, false, false);
+            Thread holder = new Thread(() => { lock (b) { barrier.SignalAndWait(); barrier.SignalAndWait(); } });
+            holder.Start();
+            barrier.SignalAndWait();
+            Lock(a, () => Console.WriteLine(""TryEnter: "" + SyncPrimitiveEntries.MonitorTryEnter(b, C, O)));
+            barrier.SignalAndWait();
+            holder.Join();
+            Thread worker = new Thread(() => Lock(b, () => Lock(a, () => { })));
+            worker.Start();
+            worker.Join();
         }
         else
         {
@@ -198,7 +217,7 @@ class Reporter
             foreach (string file in new[] { "Child.exe", "Wellavan.Afterburner.Runtime.dll", "Wellavan.Afterburner.Common.dll" })
                 File.Copy(Path.Combine(programs, file), Path.Combine(run.AppDir, file), true);
             File.Copy(Path.Combine(programs, "Wellavan.Afterburner.Reporter.exe"), Path.Combine(run.InstDir, "Wellavan.Afterburner.Reporter.exe"), true);
-            string arguments = "Child.exe " + (mode == "report" ? run.InstDir + (visualStudio ? " vs" : "") : mode);
+            string arguments = "Child.exe " + (mode == "report" ? run.InstDir + (visualStudio ? " vs" : "") : mode + " " + run.InstDir);
             run.Output = Execute(run.AppDir, "mono", arguments, Path.Combine(runDir, "registry"), out run.ProcessId);
             return run;
         }
@@ -309,6 +328,166 @@ class Reporter
             Run run = RunChild("report", true);
 
             Assert.Equal("/ANY=" + run.ReportDir + "\n/WAIT=" + run.ProcessId + "\n/VS", ReporterArguments(run));
+        }
+
+        [Fact]
+        public void DeadlockPrediction_TryEnterThatFailed_RecordsNoAcquisition()
+        {
+            Run run = RunChild("trylock", false);
+            var traces = (ThreadSyncPrimitiveUsageTrace[])ReadReport(run, "Deadlock_Prediction", ".dat")[1];
+
+            Assert.Equal("TryEnter: False", run.Output.Trim());
+            Assert.Equal(2, traces.Length);
+            Assert.False(traces[0].Compare(traces, 1, new StringBuilder()));
+        }
+
+        // Wait-for graphs as the deadlock monitor builds them, for threads that stay alive until the test ends or have ended.
+        readonly System.Threading.ManualResetEvent testEnd = new System.Threading.ManualResetEvent(false);
+
+        public void Dispose()
+        {
+            testEnd.Set();
+        }
+
+        DetectionThreadState GraphThread(bool alive)
+        {
+            var thread = new System.Threading.Thread(() => { if (alive) testEnd.WaitOne(); }) { IsBackground = true };
+            thread.Start();
+            if (!alive)
+                thread.Join();
+            return new DetectionThreadState(thread);
+        }
+
+        static SemaphoreState EmptySemaphore()
+        {
+            return new SemaphoreState(new System.Threading.Semaphore(0, 1), 0, 1, null);
+        }
+
+        static void Wait(DetectionThreadState thread, SemaphoreState semaphore)
+        {
+            semaphore.SetWaitingThread(thread);
+            thread.SetWaitingForSyncPrimitives(new System.Collections.Generic.List<ISyncPrimitiveState> { semaphore }, true, "");
+        }
+
+        [Fact]
+        public void DeadlockDetection_SemaphoreWait_IsADeadEndOnlyWhenNoLiveClientCanRelease()
+        {
+            var traverser = new WaitForGraphTraverser();
+            int one = 1;
+
+            // Every client is alive and waits on the semaphore.
+            SemaphoreState semaphore = EmptySemaphore();
+            DetectionThreadState start = GraphThread(true);
+            Wait(GraphThread(true), semaphore);
+            Wait(start, semaphore);
+            Assert.NotNull(traverser.GetDeadlockedThreadStates(start));
+
+            // A client that ended comes before a live one that does not wait and can still release.
+            semaphore = EmptySemaphore();
+            start = GraphThread(true);
+            semaphore.SetReleasingThread(GraphThread(false), ref one, null);
+            semaphore.SetReleasingThread(GraphThread(true), ref one, null);
+            Wait(start, semaphore);
+            Assert.Null(traverser.GetDeadlockedThreadStates(start));
+        }
+
+        [Fact]
+        public void DeadlockDetection_WaitForACycleOfOtherThreads_IsADeadlock()
+        {
+            // Each of two threads took one semaphore and waits for the other's; a third waits for the first one.
+            SemaphoreState first = EmptySemaphore(), second = EmptySemaphore();
+            DetectionThreadState start = GraphThread(true), one = GraphThread(true), two = GraphThread(true);
+            first.SetAcquiringThread(one, 1, "");
+            second.SetAcquiringThread(two, 1, "");
+            Wait(one, second);
+            Wait(two, first);
+            Wait(start, first);
+
+            Assert.NotNull(new WaitForGraphTraverser().GetDeadlockedThreadStates(start));
+            Assert.Contains("which completes the cycle.", new WaitForGraphTraverser().GetDeadlockReport(start));
+        }
+
+        [Fact]
+        public void ThreadsMap_ClassEnteredAgainWhileInside_CountsTheOuterVisitOnce()
+        {
+            var classState = new ClassState("Child");
+
+            classState.EnterClass(0);
+            System.Threading.Thread.Sleep(300);
+            classState.EnterClass(2);
+            classState.ExitMethod("Inner", 2);
+            classState.ExitClass();
+            classState.ExitMethod("Outer", 0);
+            classState.ExitClass();
+
+            Assert.InRange(classState.TimeSpent, TimeSpan.FromMilliseconds(290), TimeSpan.FromMilliseconds(3000));
+        }
+
+        [Fact]
+        public void ThreadsMap_ThreadOperations_KeepFlagsOfEmptyContextsAndOfClonedGroups()
+        {
+            Assert.Equal(Operation.Start, new ThreadOperations(null, null, Operation.Start, new Runtime.HashSet<string>()).Operations);
+
+            // Both threads lock a and b alike, so the global class groups them.
+            var threads = (Runtime.Features.ThreadsMap.ThreadState[])ReadReport(ReportRun.Value, "Threads_Map", ".dat")[1];
+            ClassState.Reset();
+            SharedObjectState.Reset();
+            Runtime.Features.ThreadsMap.ThreadState.Reset();
+            foreach (Runtime.Features.ThreadsMap.ThreadState thread in threads)
+                thread.Globalize();
+            ClassState child = ClassState.GlobalClasses.Values.Single();
+            child.GroupSharedObjects();
+            SharedObjectState group = child.OfType<SharedObjectGroupState>().Single().Clone();
+
+            Assert.Equal(Operation.AcquireRelease, group.GetThreadOperations(threads[0].Key, child.Key).Operations);
+        }
+
+        [Fact]
+        public void ThreadsMap_ThreadStateSerialized_RecordsAndSerializesAgainUnderTheSameKey()
+        {
+            var state = new Runtime.Features.ThreadsMap.ThreadState();
+            var formatter = new BinaryFormatter();
+            state.EnterMethod("Child", "Main");
+
+            formatter.Serialize(new MemoryStream(), state);
+            object key = state.Key;
+            state.TouchSharedObject(new object(), Operation.AcquireRelease, new AfterburnerEntryContext("Child.Main"));
+            formatter.Serialize(new MemoryStream(), state);
+
+            Assert.Equal(key, state.Key);
+        }
+
+        static Forest<string, ClassState> BrowsableForest(params string[] roots)
+        {
+            var forest = new Forest<string, ClassState>();
+            foreach (string root in roots)
+                forest.AddChild(null, new ClassState(root));
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, forest);
+            stream.Position = 0;
+            return (Forest<string, ClassState>)new BinaryFormatter().Deserialize(stream);
+        }
+
+        [Fact]
+        public void Forest_PathsBrowsedAgain_StartOverOrReplayEachPathOnce()
+        {
+            string paths = BrowsableForest("A", "B").ToString();
+            Forest<string, ClassState> forest = BrowsableForest("A", "B"), empty = BrowsableForest();
+
+            forest.GetFirstPath();
+            Assert.Equal(paths, forest.ToString());
+            Assert.Equal(paths, forest.ToString());
+            Assert.Equal("", empty.ToString());
+            Assert.Equal("", empty.ToString());
+        }
+
+        [Fact]
+        public void ArrayKey_ComparedWithNull_IsNotEqual()
+        {
+            var key = new ArrayKey<string>(new[] { "a" });
+
+            Assert.False(key == null);
+            Assert.True(key != null);
         }
     }
 }
