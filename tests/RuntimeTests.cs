@@ -370,17 +370,17 @@ class Reporter
         }
 
         [Fact]
-        public void DeadlockDetection_SemaphoreWait_IsADeadEndOnlyWhenNoLiveClientCanRelease()
+        public void DeadlockDetection_SemaphoreWait_NoDeadlockWhileAClientMayStillRelease()
         {
             var traverser = new WaitForGraphTraverser();
             int one = 1;
 
-            // Every client is alive and waits on the semaphore.
+            // Only waiters were seen, as before a producer's first release; none of them ended.
             SemaphoreState semaphore = EmptySemaphore();
             DetectionThreadState start = GraphThread(true);
             Wait(GraphThread(true), semaphore);
             Wait(start, semaphore);
-            Assert.NotNull(traverser.GetDeadlockedThreadStates(start));
+            Assert.Null(traverser.GetDeadlockedThreadStates(start));
 
             // A client that ended comes before a live one that does not wait and can still release.
             semaphore = EmptySemaphore();

@@ -154,24 +154,25 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				}
 
 				// If we got here, it means that "threadState.Thread" has touched us but is down;
-				// a live client that is not waiting may still come later, so the loop goes on.
-				if (report != null)
-				{
-					// collect the dead thread for the report
-					madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
-				}
+				// it is collected and the loop goes on, since a live client that is not waiting
+				// may still come later.
+				madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
 			}
 
-			// Reaching here means every live client was waiting, so it is a dead end.
+			// Reaching here with a report means every live client was waiting, so it is a dead
+			// end; without one, only once a client has died, since a waiter whose signaller has
+			// not touched this object yet looks the same.
 			if (report != null)
 			{
 				report.Append(WaitForGraphTraverser.CreateDeadEndReport(
 					this,
 					_waitingThreadStates,
 					madeWhileConditionTrueAndWaitingIsFalse));
+
+				return true;
 			}
 
-			return true;
+			return madeWhileConditionTrueAndWaitingIsFalse.Count > 0;
 		}
 
 		/// <summary>
