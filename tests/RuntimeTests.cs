@@ -17,7 +17,8 @@ namespace Wellavan.Afterburner.Tests
 {
     /// <summary>
     /// Runs a small program that calls the runtime's entries the way the reassembler's IL does
-    /// (compiled here with mcs, run with mono), and checks what it printed and left behind.
+    /// (compiled here with mcs, run with mono), and checks what it printed and left behind; the
+    /// wait-for graph, the threads-map states and the forest are also checked directly.
     /// </summary>
     public class RuntimeTests : IDisposable
     {
