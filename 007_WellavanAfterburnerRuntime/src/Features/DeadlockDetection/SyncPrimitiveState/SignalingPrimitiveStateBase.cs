@@ -153,21 +153,15 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 					return false;
 				}
 
-				// If we got here, it means that "threadState.Thread" has touched us but is down
-				if (report != null)
-				{
-					// collect the dead thread for the report
-					madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
-					// With a report, every dead client is collected instead of returning at the
-					// first one.
-					continue;
-				}
-
-				return true;
+				// If we got here, it means that "threadState.Thread" has touched us but is down;
+				// it is collected and the loop goes on, since a live client that is not waiting
+				// may still come later.
+				madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
 			}
 
 			// Reaching here with a report means every live client was waiting, so it is a dead
-			// end; without one, no client was seen at all.
+			// end; without one, only once a client has died, since a waiter whose signaller has
+			// not touched this object yet looks the same.
 			if (report != null)
 			{
 				report.Append(WaitForGraphTraverser.CreateDeadEndReport(
@@ -178,7 +172,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				return true;
 			}
 
-			return false;
+			return madeWhileConditionTrueAndWaitingIsFalse.Count > 0;
 		}
 
 		/// <summary>
