@@ -62,7 +62,7 @@ static class Program
 {
     static void Run() { }
 
-    static void StartSecond(string name, Thread thread, bool start)
+    static void StartSecond(string name, System.Collections.Generic.Dictionary<string, int> counts, Thread thread, bool start)
     {
         if (start) thread.Start();
         Console.WriteLine(name);
@@ -73,8 +73,8 @@ static class Program
         Monitor.Enter(""a\""b"");
         Monitor.Exit(""a\""b"");
         Thread started = new Thread(Run), skipped = new Thread(Run);
-        StartSecond(""started"", started, true);
-        StartSecond(""skipped"", skipped, false);
+        StartSecond(""started"", null, started, true);
+        StartSecond(""skipped"", null, skipped, false);
         started.Join();
         Console.WriteLine(skipped.ThreadState);
     }

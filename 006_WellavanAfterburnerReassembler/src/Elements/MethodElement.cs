@@ -183,7 +183,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         /// Addresses are handled as exactly four hex digits, both when read and when written.
         /// </summary>
         private const int ADDRESS_STRING_LENGTH = 4;
-        private const string ARGUMENT_REGEX = "[^,]+\\s+(?<Argument>[^,]+)";
+        private const string ARGUMENT_REGEX = "(?:[^,<]|<[^>]*>)+\\s+(?<Argument>[^,]+)";
 
         /// <summary>
         /// This constructor parses the method header to initialize the method element.
