@@ -313,10 +313,10 @@ namespace Wellavan.Afterburner.Common
 
 				// Both streams are drained on their own threads while the tool runs; read only after
 				// exit, a tool that fills either pipe buffer blocks and never exits.
-				string outputMessage = null;
-				string errorMessage2 = null;
-				Thread outputReader = new Thread(delegate() { outputMessage = proc.StandardOutput.ReadToEnd(); });
-				Thread errorReader = new Thread(delegate() { errorMessage2 = proc.StandardError.ReadToEnd(); });
+				string outputText = null;
+				string errorText = null;
+				Thread outputReader = new Thread(delegate() { outputText = proc.StandardOutput.ReadToEnd(); });
+				Thread errorReader = new Thread(delegate() { errorText = proc.StandardError.ReadToEnd(); });
 				outputReader.IsBackground = true;
 				errorReader.IsBackground = true;
 				outputReader.Start();
@@ -358,10 +358,10 @@ namespace Wellavan.Afterburner.Common
 						userOutput.WriteLine(errorMessage);
 					}
 					// The exception text carries stderr first, then stdout.
-					throw new System.Exception(errorMessage + " with error(s)\r\n" + errorMessage2 + "\r\n" + outputMessage);
+					throw new System.Exception(errorMessage + " with error(s)\r\n" + errorText + "\r\n" + outputText);
 				}
 
-				return outputMessage;
+				return outputText;
 			}
 		}
 
