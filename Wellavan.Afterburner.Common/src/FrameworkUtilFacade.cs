@@ -345,7 +345,7 @@ namespace Wellavan.Afterburner.Common
 						throw new ThreadInterruptedException();
 					}
 
-					Thread.Sleep(10);
+					Thread.Sleep(Constants.BUILD_CANCEL_CHECK_INTERVAL_MS);
 				}
 
 				// Joining after exit makes sure both texts are complete before they are read.
