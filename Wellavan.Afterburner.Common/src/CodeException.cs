@@ -15,7 +15,7 @@ namespace Wellavan.Afterburner.Common
 		// reference to external file in case it is used
 		public readonly string FilePath;
 		public CodeException(string message, string codeExcerpt, int excerptOffset)
-			: this(message, (Exception)null, codeExcerpt, excerptOffset) { }
+			: this(message, null, codeExcerpt, excerptOffset) { }
 		public CodeException(Exception innerException, string codeExcerpt, int excerptOffset)
 			: this("See inner exception", innerException, codeExcerpt, excerptOffset) { }
 		public CodeException(string message, Exception innerException, string codeExcerpt, int excerptOffset)
