@@ -82,9 +82,9 @@ namespace Wellavan.Afterburner.Common
 				log.Append("\r\n\r\n");
 
 				// Appends, so the file keeps entries across runs.
-				using (StreamWriter fs = new StreamWriter(_logFilePath, true))
+				using (StreamWriter writer = new StreamWriter(_logFilePath, true))
 				{
-					fs.Write(log.ToString());
+					writer.Write(log.ToString());
 				}
 			}
 			catch (Exception lex)
