@@ -130,15 +130,15 @@ namespace Wellavan.Afterburner.Common
 		private static void InitializeVersions()
 		{
 			// Cached after the first read. The executing assembly must carry an
-			// AssemblyInformationalVersionAttribute, or o[0] throws.
+			// AssemblyInformationalVersionAttribute, or attributes[0] throws.
 			if (!String.IsNullOrEmpty(_informationalVersion))
 			{
 				return;
 			}
 
 			Assembly executing = Assembly.GetExecutingAssembly();
-			object[] o = executing.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);
-			_informationalVersion = ((AssemblyInformationalVersionAttribute)o[0]).InformationalVersion;
+			object[] attributes = executing.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);
+			_informationalVersion = ((AssemblyInformationalVersionAttribute)attributes[0]).InformationalVersion;
 			_releaseVersion = executing.GetName().Version.ToString();
 		}
 	}
