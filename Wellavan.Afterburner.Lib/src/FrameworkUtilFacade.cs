@@ -274,7 +274,7 @@ namespace Wellavan.Afterburner.Lib {
 					throw new Exception("Missing registry key \\HKLM\\SOFTWARE\\Microsoft\\.NETFramework.");
 				}
 
-				string ildasmDir = ( string ) rk.GetValue(NET_REGVALUE1);
+				string frameworkDir = ( string ) rk.GetValue(NET_REGVALUE1);
 				string sdkDir = ( string ) rk.GetValue(NET_REGVALUE2);
 				rk.Close();
 
@@ -286,11 +286,11 @@ namespace Wellavan.Afterburner.Lib {
 					rk.Close();
 				}
 
-				if (ildasmDir != null) {
-					_ilasmPath = ildasmDir + ILASM_PATH;
+				if (frameworkDir != null) {
+					_ilasmPath = frameworkDir + ILASM_PATH;
 					if (!File.Exists(_ilasmPath)) {
-						userOutput.WriteLine("Cannot locate a necessary .NET framework tool in " + ildasmDir + "v2.0.50727. Is .NET framework properly installed?");
-						throw new Exception("Cannot locate a necessary .NET framework tool in " + ildasmDir + "v2.0.50727.");
+						userOutput.WriteLine("Cannot locate a necessary .NET framework tool in " + frameworkDir + "v2.0.50727. Is .NET framework properly installed?");
+						throw new Exception("Cannot locate a necessary .NET framework tool in " + frameworkDir + "v2.0.50727.");
 					}
 				} else {
 					userOutput.WriteLine("Canot locate in registry path to .NET framework installation. Is .NET framework properly installed?");
