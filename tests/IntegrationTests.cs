@@ -165,8 +165,8 @@ class Program
             string dir = Path.GetDirectoryName(assemblyPath);
             Run("mono", "Program.exe", dir, Utils.InstallationPath);
             string[] reports = Directory.GetFileSystemEntries(Path.Combine(dir, "Afterburner"));
-            Assert.Contains(reports, r => Path.GetFileName(r).StartsWith(Constants.THREADS_MAP_REPORT_DIR_NAM));
-            Assert.Contains(reports, r => Path.GetFileName(r).StartsWith(Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAM));
+            Assert.Contains(reports, r => Path.GetFileName(r).StartsWith(Constants.THREADS_MAP_REPORT_DIR_NAME));
+            Assert.Contains(reports, r => Path.GetFileName(r).StartsWith(Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAME));
 
             host.Build(true);
             Assert.EndsWith(assemblyPath + " has Afterburner applied already, left as it is\r\n", host.Dte.OutputWindow.Panes[0].Text.ToString());

@@ -166,10 +166,10 @@ static class Program
         }
 
         [Theory]
-        [InlineData(ReassemblerFeature.DisposeMonitoring, new[] { Constants.DISPOSE_MONITORING_REPORT_DIR_NAM })]
-        [InlineData(ReassemblerFeature.DeadlockPrediction, new[] { Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAM })]
-        [InlineData(ReassemblerFeature.ThreadsMap, new[] { Constants.THREADS_MAP_REPORT_DIR_NAM })]
-        [InlineData(All, new[] { Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAM, Constants.DISPOSE_MONITORING_REPORT_DIR_NAM, Constants.THREADS_MAP_REPORT_DIR_NAM })]
+        [InlineData(ReassemblerFeature.DisposeMonitoring, new[] { Constants.DISPOSE_MONITORING_REPORT_DIR_NAME })]
+        [InlineData(ReassemblerFeature.DeadlockPrediction, new[] { Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAME })]
+        [InlineData(ReassemblerFeature.ThreadsMap, new[] { Constants.THREADS_MAP_REPORT_DIR_NAME })]
+        [InlineData(All, new[] { Constants.DEADLOCK_PREDICTION_REPORT_DIR_NAME, Constants.DISPOSE_MONITORING_REPORT_DIR_NAME, Constants.THREADS_MAP_REPORT_DIR_NAME })]
         public void InstrumentedProgramRunsAndLeavesItsReports(ReassemblerFeature features, string[] reportDirs)
         {
             string path = Instrument(features, "reports-" + (int)features);
@@ -246,7 +246,7 @@ static class Program
 
             Assert.True(exitCode == 0, output);
             Assert.StartsWith("started\nskipped\nUnstarted\n", output);
-            string report = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "Afterburner", Constants.THREADS_MAP_REPORT_DIR_NAM))[0]);
+            string report = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "Afterburner", Constants.THREADS_MAP_REPORT_DIR_NAME))[0]);
             Assert.Contains("StartSecond(): argument thread", report);
             Assert.Contains("Main(): \"a\\\"b\"", report);
         }

@@ -59,9 +59,9 @@ namespace Wellavan.Afterburner.Common
         /// <summary>
         /// Folder names used for each report kind.
         /// </summary>
-        public const string DEADLOCK_PREDICTION_REPORT_DIR_NAM = "Deadlock_Prediction";
-        public const string DISPOSE_MONITORING_REPORT_DIR_NAM = "Dispose_Monitoring";
-        public const string THREADS_MAP_REPORT_DIR_NAM = "Threads_Map";
+        public const string DEADLOCK_PREDICTION_REPORT_DIR_NAME = "Deadlock_Prediction";
+        public const string DISPOSE_MONITORING_REPORT_DIR_NAME = "Dispose_Monitoring";
+        public const string THREADS_MAP_REPORT_DIR_NAME = "Threads_Map";
 
         /// <summary>
         /// How often, in milliseconds, a running build checks for cancellation.

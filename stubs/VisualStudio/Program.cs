@@ -62,7 +62,7 @@ namespace Wellavan.Afterburner.Stubs.VisualStudio
             host.Build(true);
 
             string reportDirPath = Path.Combine(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), "Afterburner"),
-                Constants.THREADS_MAP_REPORT_DIR_NAM);
+                Constants.THREADS_MAP_REPORT_DIR_NAME);
             Console.WriteLine("== Exec ThreadsMapTool " + reportDirPath);
             host.Exec(COMMAND_PREFIX + "ThreadsMapTool", reportDirPath, delegate(Form form) { form.Close(); });
 
