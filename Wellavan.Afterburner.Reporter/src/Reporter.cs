@@ -99,7 +99,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// Checks for command line arguments that denote reports or options.
     /// </summary>
-    private static readonly Regex _argumentRregex =
+    private static readonly Regex _argumentRegex =
       new Regex(@"[/-](?<Name>\w+)(=(?<Value>.+))?", RegexOptions.Multiline | RegexOptions.ECMAScript |
       RegexOptions.Compiled);
 
@@ -313,7 +313,7 @@ namespace Wellavan.Afterburner.Reporter
       Process testApplicationProcess = null;
       for (int i = 0; i < args.Length; ++i)
       {
-        Match match = _argumentRregex.Match(args[i]);
+        Match match = _argumentRegex.Match(args[i]);
         if (!match.Success)
           throw new UsageException("Incorrectly formatted command line argument " + args[i]);
         switch (match.Groups["Name"].Value.ToUpperInvariant())
