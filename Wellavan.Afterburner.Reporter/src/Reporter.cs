@@ -156,7 +156,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// If set, wait for the test application process to exit before starting processing.
     /// </summary>
-    private int? _testAppPprocessId;
+    private int? _testAppProcessId;
 
     /// <summary>
     /// If set, open the generated reports in a running instance of Visual Studio.
@@ -337,7 +337,7 @@ namespace Wellavan.Afterburner.Reporter
         case "WAIT":
           try
           {
-            _testAppPprocessId = Convert.ToInt32(match.Groups["Value"].Value);
+            _testAppProcessId = Convert.ToInt32(match.Groups["Value"].Value);
           }
           catch (Exception) // Correct CLR 2.0 usage. DO NOT CHANGE
           {
@@ -345,7 +345,7 @@ namespace Wellavan.Afterburner.Reporter
           }
           try
           {
-            testApplicationProcess = Process.GetProcessById(_testAppPprocessId.Value);
+            testApplicationProcess = Process.GetProcessById(_testAppProcessId.Value);
           }
           catch (ArgumentException) // Correct CLR 2.0 usage. DO NOT CHANGE
           {
