@@ -425,12 +425,12 @@ namespace Wellavan.Afterburner.Reporter
     /// </summary>
     /// <param name="dirPath">Root directory for report files.</param>
     /// <param name="deserializeFeatureReportData">A feature specific method.</param>
-    /// <param name="processFeatureReportdata">A feature specific method.</param>
+    /// <param name="processFeatureReportData">A feature specific method.</param>
     /// <param name="skipIfNone">
     /// If directory does not exist yet or contains no report, to not throw.
     /// </param>
     private void GenerateFeatureReport(string dirPath, Func<bool> deserializeFeatureReportData,
-      Func<string> processFeatureReportdata, bool skipIfNone)
+      Func<string> processFeatureReportData, bool skipIfNone)
     {
       try
       {
@@ -442,7 +442,7 @@ namespace Wellavan.Afterburner.Reporter
         string report;
         if (deserializeFeatureReportData())
         {
-          report = processFeatureReportdata();
+          report = processFeatureReportData();
         }
         else
         {
