@@ -521,13 +521,10 @@ namespace Wellavan.Afterburner.Reporter
           // Report the progress to the user, cooperatively check if need to cancel
           if (!_silentMode)
           {
-            int localAppDomainIndex = appDomainIndex;
-            int localThreadIndex = threadIndex;
-            int localOverallThreadIndex = overallThreadIndex;
             if (null != _progressThread)
             {
-              _progressThread.Update(_appDomainNames[localAppDomainIndex], localThreadIndex, 
-                _threadSyncPrimitiveUsageTraces[localAppDomainIndex].Length, localOverallThreadIndex,
+              _progressThread.Update(_appDomainNames[appDomainIndex], threadIndex, 
+                _threadSyncPrimitiveUsageTraces[appDomainIndex].Length, overallThreadIndex,
                 _overallThreadCount);
             }
           }
@@ -594,13 +591,10 @@ namespace Wellavan.Afterburner.Reporter
           // Report the progress to the user, cooperatively check if need to cancel
           if (!_silentMode)
           {
-            int localAppDomainIndex = appDomainIndex;
-            int localThreadIndex = threadIndex;
-            int localOverallThreadIndex = overallThreadIndex;
             if (null != _progressThread)
             {
-              _progressThread.Update(_appDomainNames[localAppDomainIndex], localThreadIndex,
-                _threadStates[localAppDomainIndex].Length, localOverallThreadIndex,
+              _progressThread.Update(_appDomainNames[appDomainIndex], threadIndex,
+                _threadStates[appDomainIndex].Length, overallThreadIndex,
                 _overallThreadCount);
             }
           }
