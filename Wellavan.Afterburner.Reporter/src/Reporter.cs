@@ -191,7 +191,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// Path to the EnvDTE.dll assembly of the running instance of Visual Studio.
     /// </summary>
-    private string envDteAssemblyPath;
+    private string _envDteAssemblyPath;
 
 
     /// <summary>
@@ -748,16 +748,16 @@ namespace Wellavan.Afterburner.Reporter
             if (result != 0 || value == null)
               throw new Exception("Cannot retrieve Visual Studio object");
 
-            envDteAssemblyPath = GetEnvDteAssemblyPath(expectedProcessId);
+            _envDteAssemblyPath = GetEnvDteAssemblyPath(expectedProcessId);
             try
             {
-              if (null != envDteAssemblyPath)
+              if (null != _envDteAssemblyPath)
                 AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
               actionExecuted = action(value);
             }
             finally
             {
-              if (null != envDteAssemblyPath)
+              if (null != _envDteAssemblyPath)
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             }
             return actionExecuted;
@@ -837,11 +837,11 @@ namespace Wellavan.Afterburner.Reporter
       {
         try
         {
-          return System.Reflection.Assembly.LoadFrom(envDteAssemblyPath);
+          return System.Reflection.Assembly.LoadFrom(_envDteAssemblyPath);
         }
         catch (Exception ex) // We know what we are doing. DO NOT CHANGE
         {
-          CompileTimeLogger.LogException("Failure loading " + envDteAssemblyPath, ex);
+          CompileTimeLogger.LogException("Failure loading " + _envDteAssemblyPath, ex);
         }
       }
       return null;
