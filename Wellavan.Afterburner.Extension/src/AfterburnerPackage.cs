@@ -59,7 +59,7 @@ namespace Wellavan.Afterburner.Extension
 
                 IVsMonitorSelection monitorSelection = (IVsMonitorSelection)await this.GetServiceAsync(typeof(SVsShellMonitorSelection));
 
-                IVsUIShell uiShell = (Microsoft.VisualStudio.Shell.Interop.IVsUIShell)await this.GetServiceAsync(typeof(SVsUIShell));
+                IVsUIShell uiShell = (IVsUIShell)await this.GetServiceAsync(typeof(SVsUIShell));
 
                 IVsOutputWindow outputWindow = (IVsOutputWindow)await this.GetServiceAsync(typeof(SVsOutputWindow));
                 UserOutput userOutput = new UserOutput(uiShell, outputWindow);
@@ -135,7 +135,7 @@ namespace Wellavan.Afterburner.Extension
             {
                 try
                 {
-                    Guid paneGuid = Microsoft.VisualStudio.VSConstants.OutputWindowPaneGuid.BuildOutputPane_guid;
+                    Guid paneGuid = VSConstants.OutputWindowPaneGuid.BuildOutputPane_guid;
 
                     this.outputWindow.GetPane(ref paneGuid, out IVsOutputWindowPane paneInterface);
                     // Activating the pane brings it to the front in the output window, so the
