@@ -99,7 +99,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// Checks for command line arguments that denote reports or options.
     /// </summary>
-    private static readonly Regex _argumentRregex =
+    private static readonly Regex _argumentRegex =
       new Regex(@"[/-](?<Name>\w+)(=(?<Value>.+))?", RegexOptions.Multiline | RegexOptions.ECMAScript |
       RegexOptions.Compiled);
 
@@ -156,7 +156,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// If set, wait for the test application process to exit before starting processing.
     /// </summary>
-    private int? _testAppPprocessId;
+    private int? _testAppProcessId;
 
     /// <summary>
     /// If set, open the generated reports in a running instance of Visual Studio.
@@ -191,7 +191,7 @@ namespace Wellavan.Afterburner.Reporter
     /// <summary>
     /// Path to the EnvDTE.dll assembly of the running instance of Visual Studio.
     /// </summary>
-    private string envDteAssemblyPath;
+    private string _envDteAssemblyPath;
 
 
     /// <summary>
@@ -313,7 +313,7 @@ namespace Wellavan.Afterburner.Reporter
       Process testApplicationProcess = null;
       for (int i = 0; i < args.Length; ++i)
       {
-        Match match = _argumentRregex.Match(args[i]);
+        Match match = _argumentRegex.Match(args[i]);
         if (!match.Success)
           throw new UsageException("Incorrectly formatted command line argument " + args[i]);
         switch (match.Groups["Name"].Value.ToUpperInvariant())
@@ -337,7 +337,7 @@ namespace Wellavan.Afterburner.Reporter
         case "WAIT":
           try
           {
-            _testAppPprocessId = Convert.ToInt32(match.Groups["Value"].Value);
+            _testAppProcessId = Convert.ToInt32(match.Groups["Value"].Value);
           }
           catch (Exception) // Correct CLR 2.0 usage. DO NOT CHANGE
           {
@@ -345,7 +345,7 @@ namespace Wellavan.Afterburner.Reporter
           }
           try
           {
-            testApplicationProcess = Process.GetProcessById(_testAppPprocessId.Value);
+            testApplicationProcess = Process.GetProcessById(_testAppProcessId.Value);
           }
           catch (ArgumentException) // Correct CLR 2.0 usage. DO NOT CHANGE
           {
@@ -425,12 +425,12 @@ namespace Wellavan.Afterburner.Reporter
     /// </summary>
     /// <param name="dirPath">Root directory for report files.</param>
     /// <param name="deserializeFeatureReportData">A feature specific method.</param>
-    /// <param name="processFeatureReportdata">A feature specific method.</param>
+    /// <param name="processFeatureReportData">A feature specific method.</param>
     /// <param name="skipIfNone">
     /// If directory does not exist yet or contains no report, to not throw.
     /// </param>
     private void GenerateFeatureReport(string dirPath, Func<bool> deserializeFeatureReportData,
-      Func<string> processFeatureReportdata, bool skipIfNone)
+      Func<string> processFeatureReportData, bool skipIfNone)
     {
       try
       {
@@ -442,7 +442,7 @@ namespace Wellavan.Afterburner.Reporter
         string report;
         if (deserializeFeatureReportData())
         {
-          report = processFeatureReportdata();
+          report = processFeatureReportData();
         }
         else
         {
@@ -521,13 +521,10 @@ namespace Wellavan.Afterburner.Reporter
           // Report the progress to the user, cooperatively check if need to cancel
           if (!_silentMode)
           {
-            int localAppDomainIndex = appDomainIndex;
-            int localThreadIndex = threadIndex;
-            int localOverallThreadIndex = overallThreadIndex;
             if (null != _progressThread)
             {
-              _progressThread.Update(_appDomainNames[localAppDomainIndex], localThreadIndex, 
-                _threadSyncPrimitiveUsageTraces[localAppDomainIndex].Length, localOverallThreadIndex,
+              _progressThread.Update(_appDomainNames[appDomainIndex], threadIndex, 
+                _threadSyncPrimitiveUsageTraces[appDomainIndex].Length, overallThreadIndex,
                 _overallThreadCount);
             }
           }
@@ -594,13 +591,10 @@ namespace Wellavan.Afterburner.Reporter
           // Report the progress to the user, cooperatively check if need to cancel
           if (!_silentMode)
           {
-            int localAppDomainIndex = appDomainIndex;
-            int localThreadIndex = threadIndex;
-            int localOverallThreadIndex = overallThreadIndex;
             if (null != _progressThread)
             {
-              _progressThread.Update(_appDomainNames[localAppDomainIndex], localThreadIndex,
-                _threadStates[localAppDomainIndex].Length, localOverallThreadIndex,
+              _progressThread.Update(_appDomainNames[appDomainIndex], threadIndex,
+                _threadStates[appDomainIndex].Length, overallThreadIndex,
                 _overallThreadCount);
             }
           }
@@ -754,16 +748,16 @@ namespace Wellavan.Afterburner.Reporter
             if (result != 0 || value == null)
               throw new Exception("Cannot retrieve Visual Studio object");
 
-            envDteAssemblyPath = GetEnvDteAssemblyPath(expectedProcessId);
+            _envDteAssemblyPath = GetEnvDteAssemblyPath(expectedProcessId);
             try
             {
-              if (null != envDteAssemblyPath)
+              if (null != _envDteAssemblyPath)
                 AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
               actionExecuted = action(value);
             }
             finally
             {
-              if (null != envDteAssemblyPath)
+              if (null != _envDteAssemblyPath)
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             }
             return actionExecuted;
@@ -843,11 +837,11 @@ namespace Wellavan.Afterburner.Reporter
       {
         try
         {
-          return System.Reflection.Assembly.LoadFrom(envDteAssemblyPath);
+          return System.Reflection.Assembly.LoadFrom(_envDteAssemblyPath);
         }
         catch (Exception ex) // We know what we are doing. DO NOT CHANGE
         {
-          CompileTimeLogger.LogException("Failure loading " + envDteAssemblyPath, ex);
+          CompileTimeLogger.LogException("Failure loading " + _envDteAssemblyPath, ex);
         }
       }
       return null;
