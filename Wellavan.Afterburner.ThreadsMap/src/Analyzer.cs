@@ -155,7 +155,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 					var sharedObject = (ThreadSharedObjectState)value;
                     foreach (ThreadOperations operation in sharedObject)
 					{
-						if ((Operation.Construct & operation.Operations) != (Operation)0)
+						if ((Operation.Construct & operation.Operations) != Operation.None)
 						{
                             var c = ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName;
 							thread.SetConstructingClass(c);
@@ -180,7 +180,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 				{
 					foreach (ThreadOperations operation in sharedObject)
 					{
-						if (operation.ClassStateKey == classState.Key && operation.Operations != (Operation)0)
+						if (operation.ClassStateKey == classState.Key && operation.Operations != Operation.None)
 						{
 							isHidden = false;
 							break;
