@@ -157,8 +157,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 					{
 						if ((Operation.Construct & operation.Operations) != Operation.None)
 						{
-                            var c = ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName;
-							thread.SetConstructingClass(c);
+							thread.SetConstructingClass(ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName);
 							break;
 						}
 					}
