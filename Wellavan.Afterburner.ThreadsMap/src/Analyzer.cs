@@ -126,10 +126,10 @@ namespace Wellavan.Afterburner.ThreadsMap
 		private ICollection<AppDomainState> Globalize(IDictionary<string, ICollection<ThreadState>> model)
 		{
 			ICollection<AppDomainState> appDomainStates = new LinkedList<AppDomainState>();
-			foreach (var result in model)
+			foreach (var appDomainReports in model)
 			{
-				appDomainStates.Add(new AppDomainState(result.Key));
-				foreach (ThreadState threadState in result.Value)
+				appDomainStates.Add(new AppDomainState(appDomainReports.Key));
+				foreach (ThreadState threadState in appDomainReports.Value)
 				{
 					if (backgroundWorker.CancellationPending)
 					{
