@@ -65,10 +65,10 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 if (otherFocusable != this)
                 {
-                    var otherFocusableWasFocused = otherFocusable.Highlighted;
+                    var otherFocusableWasHighlighted = otherFocusable.Highlighted;
 
                     otherFocusable.Highlighted = !Focused;
-                    if (otherFocusable.Highlighted != otherFocusableWasFocused)
+                    if (otherFocusable.Highlighted != otherFocusableWasHighlighted)
                     {
                         foreach (var boardVisual in otherFocusable.boardVisuals)
                             highlightChanged.Add(boardVisual);
