@@ -532,8 +532,8 @@ namespace Wellavan.Afterburner.ThreadsMap
         {
             StringBuilder result = new StringBuilder();
 
-            IList<int> boldCharIndexes = new List<int>();
-            IList<int> italicCharIndexes = new List<int>();
+            IList<int> boldStartIndices = new List<int>();
+            IList<int> boldLengths = new List<int>();
             IList<FontDecoration> fontDecorations = new List<FontDecoration>();
 
             if (commonOnly == null || !commonOnly.Value)
@@ -541,16 +541,16 @@ namespace Wellavan.Afterburner.ThreadsMap
                 if (sharedObjectState != null)
                 {
                     Utils.AppendDescriptionItemValue(result, "Name",
-                        sharedObjectState.NamedObjectName, boldCharIndexes, italicCharIndexes, fontDecorations);
+                        sharedObjectState.NamedObjectName, boldStartIndices, boldLengths, fontDecorations);
 
                     Utils.AppendDescriptionItemValue(result, "ToString()",
-                        sharedObjectState.InstanceString, boldCharIndexes, italicCharIndexes, fontDecorations);
+                        sharedObjectState.InstanceString, boldStartIndices, boldLengths, fontDecorations);
 
                     // HashCode is a fallback used only when neither a name nor a ToString() value
                     // was appended.
                     if (result.Length == 0)
                     {
-                        Utils.AppendDescriptionItemValue(result, "HashCode", string.Format(CultureInfo.InvariantCulture, "0x{0:X}", sharedObjectState.SharedObject.GetHashCode()), boldCharIndexes, italicCharIndexes, fontDecorations);
+                        Utils.AppendDescriptionItemValue(result, "HashCode", string.Format(CultureInfo.InvariantCulture, "0x{0:X}", sharedObjectState.SharedObject.GetHashCode()), boldStartIndices, boldLengths, fontDecorations);
                     }
                 }
             }
@@ -561,11 +561,11 @@ namespace Wellavan.Afterburner.ThreadsMap
                 // pointed to the per-thread icons instead.
                 if (contexts == null)
                 {
-                    Utils.AppendDescriptionItemValue(result, "Context", "See thread operations below", boldCharIndexes, italicCharIndexes, fontDecorations);
+                    Utils.AppendDescriptionItemValue(result, "Context", "See thread operations below", boldStartIndices, boldLengths, fontDecorations);
                 }
                 else
                 {
-                    Utils.AppendDescriptionItemValue(result, "Context", contexts, boldCharIndexes, italicCharIndexes, fontDecorations, true);
+                    Utils.AppendDescriptionItemValue(result, "Context", contexts, boldStartIndices, boldLengths, fontDecorations, true);
                 }
 
                 // The type is left out for the built-in synchronization types, because the icon
@@ -580,12 +580,12 @@ namespace Wellavan.Afterburner.ThreadsMap
                     && sharedObjectState.TypeString != typeof(ReaderWriterLockSlim).FullName)
                 {
                     Utils.AppendDescriptionItemValue(result, "Type",
-                        sharedObjectState.TypeString, boldCharIndexes, italicCharIndexes, fontDecorations);
+                        sharedObjectState.TypeString, boldStartIndices, boldLengths, fontDecorations);
                 }
             }
 
             FormattedText formattedText = Utils.GetFormattedText(result.ToString());
-            Utils.ApplyFontDecorations(formattedText, boldCharIndexes, italicCharIndexes, fontDecorations);
+            Utils.ApplyFontDecorations(formattedText, boldStartIndices, boldLengths, fontDecorations);
 
             return formattedText;
         }
