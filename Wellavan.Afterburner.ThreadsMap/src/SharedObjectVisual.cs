@@ -704,10 +704,10 @@ namespace Wellavan.Afterburner.ThreadsMap
         /// The lane offset is relative to this row, and 8 is half the 16-pixel icon, so the icon is
         /// centred on the thread's lane. It throws if the thread has no lane in the class.
         /// </summary>
-        private Point GetThreadOperationsIconPosition(ThreadVisual key)
+        private Point GetThreadOperationsIconPosition(ThreadVisual threadVisual)
         {
             return new Point(
-                ClassVisual.ThreadLaneInfos[key].Offset - ClassVisual.SharedObjectOffset - 8,
+                ClassVisual.ThreadLaneInfos[threadVisual].Offset - ClassVisual.SharedObjectOffset - 8,
                 6 + descriptionYOffset);
         }
 
