@@ -103,9 +103,7 @@ namespace Wellavan.Afterburner.ThreadsMap {
 				Children.Add(sharedObjectVisual);
 				sharedObjectVisual.Transform = new TranslateTransform(PADDING_X, offsetY);
 				sharedObjectVisual.Transform.Freeze();
-				var childrenRequireLayout2 = new List<BoardVisual>();
-				childrenRequireLayout2.AddRange(sharedObjectVisual.BeforeLayout(graph));
-				childrenRequireLayout.AddRange(childrenRequireLayout2);
+				childrenRequireLayout.AddRange(sharedObjectVisual.BeforeLayout(graph));
 				// The lane is the object's vertical center within the node, used by the layout to
 				// route edges.
 				objectLanesData.Add(Tuple.Create(sharedObjectVisual.Key, offsetY + sharedObjectVisual.Height / 2));
