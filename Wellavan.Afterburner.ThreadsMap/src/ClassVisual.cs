@@ -123,7 +123,7 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			}
 
 			Node = new VizNode();
-			Node.Name = Key.ToString();
+			Node.Name = Key;
 			Node.Size = new Size(Width, Height);
 			Node.ObjectLanes = objectLanesData;
 			Node.ThreadLanes = new List<Tuple<string, double>>(from pair in ThreadLaneInfos orderby pair.Value.Offset select Tuple.Create(pair.Key.Key, pair.Value.Offset));

@@ -121,7 +121,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             List<BoardVisual> neighbors = base.BeforeLayout(graph);
 
             Node = new GraphVizNet.VizNode();
-            Node.Name = Key.ToString();
+            Node.Name = Key;
             Node.Size = new Size(Width, Height);
             // One lane for this thread at x 16, the circle centre, so connectors meet the thread
             // at its middle.
