@@ -39,7 +39,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             {
                 // Circle i is centred at (16 + (2 - i) * 4, 16 + i * 4), so the two back circles
                 // step left and down by 4.
-                dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point((double)16 + (COUNT - i) * OFFSET, (double)16 + i * OFFSET), (double)16, (double)16);
+                dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point(RADIUS_X + (COUNT - i) * OFFSET, RADIUS_Y + i * OFFSET), RADIUS_X, RADIUS_Y);
             }
 
             // The base glyph is drawn 8 lower, so its tooltip rectangle below is shifted by the

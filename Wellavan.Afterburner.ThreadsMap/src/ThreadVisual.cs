@@ -161,7 +161,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         protected virtual void DrawGlyph(DrawingContext dc)
         {
-            dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point(RADIUS_X, RADIUS_Y), 16, 16);
+            dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point(RADIUS_X, RADIUS_Y), RADIUS_X, RADIUS_Y);
             dc.DrawDrawing(threadTypeDrawing);
         }
 
