@@ -145,9 +145,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             foreach (var item in descriptionItemToFocusableList)
                 itemInfos.Add(new DescriptionMenu.ItemInfo(item.Item1, item.Item2 != null && descriptionItemToFocusableList.Count > 1 ? item.Item2.ToggleFocus : (Action)null));
 
-            var descriptionMenu = new DescriptionMenu(itemInfos);
-
-            return descriptionMenu;
+            return new DescriptionMenu(itemInfos);
         }
     }
 }
