@@ -46,7 +46,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         public override List<BoardVisual> BeforeLayout(GraphVizNet.VizGraph graph)
         {
-            List<BoardVisual> neighbors = base.BeforeLayout(graph);
+            List<BoardVisual> addedVisuals = base.BeforeLayout(graph);
 
             Edge = new GraphVizNet.VizEdge();
             Edge.Tail = NodeVisual1.Node;
@@ -58,7 +58,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             Edge.Direction = GraphVizNet.DirectionEnum.Both;
             graph.Edges.Add(Edge);
 
-            return neighbors;
+            return addedVisuals;
         }
 
         public static string GetVisualKey(SharedObjectVisual sharedObjectVisual1, NodeVisual nodeVisual1, SharedObjectVisual sharedObjectVisual2, NodeVisual nodeVisual2)

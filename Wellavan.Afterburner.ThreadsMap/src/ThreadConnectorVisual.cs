@@ -39,7 +39,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         public override List<BoardVisual> BeforeLayout(GraphVizNet.VizGraph graph)
         {
-            List<BoardVisual> neighbors = base.BeforeLayout(graph);
+            List<BoardVisual> addedVisuals = base.BeforeLayout(graph);
 
             Edge = new GraphVizNet.VizEdge();
             Edge.Tail = NodeVisual1.Node;
@@ -51,7 +51,7 @@ namespace Wellavan.Afterburner.ThreadsMap
             Edge.Direction = GraphVizNet.DirectionEnum.Both;
             graph.Edges.Add(Edge);
 
-            return neighbors;
+            return addedVisuals;
         }
 
         public static string GetVisualKey(Focusable focusable, NodeVisual nodeVisual1, NodeVisual nodeVisual2)

@@ -118,7 +118,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         public override List<BoardVisual> BeforeLayout(GraphVizNet.VizGraph graph)
         {
-            List<BoardVisual> neighbors = base.BeforeLayout(graph);
+            List<BoardVisual> addedVisuals = base.BeforeLayout(graph);
 
             Node = new GraphVizNet.VizNode();
             Node.Name = Key;
@@ -139,7 +139,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                 tooltipAction = AddTargetTooltip(TooltipRect, tooltip);
             }
 
-            return neighbors;
+            return addedVisuals;
         }
 
         public override void AfterLayout()
