@@ -80,16 +80,16 @@ namespace Wellavan.Afterburner.ThreadsMap
                 height = firstLineFormattedText.Height * HEIGHT_IN_LINES;
 
                 var verticalMaskStops = new GradientStopCollection();
-                var gs0 = new GradientStop(Colors.Black, 0);
-                gs0.Freeze();
-                verticalMaskStops.Add(gs0);
+                var verticalMaskStop = new GradientStop(Colors.Black, 0);
+                verticalMaskStop.Freeze();
+                verticalMaskStops.Add(verticalMaskStop);
                 // Opaque for 9/16 of the height, then fading to transparent at the bottom.
-                gs0 = new GradientStop(Colors.Black, 9.0 / 16);
-                gs0.Freeze();
-                verticalMaskStops.Add(gs0);
-                gs0 = new GradientStop(Colors.Transparent, 1);
-                gs0.Freeze();
-                verticalMaskStops.Add(gs0);
+                verticalMaskStop = new GradientStop(Colors.Black, 9.0 / 16);
+                verticalMaskStop.Freeze();
+                verticalMaskStops.Add(verticalMaskStop);
+                verticalMaskStop = new GradientStop(Colors.Transparent, 1);
+                verticalMaskStop.Freeze();
+                verticalMaskStops.Add(verticalMaskStop);
 
                 verticalMaskStops.Freeze();
                 verticalMaskBrush = new LinearGradientBrush(verticalMaskStops, 90);
