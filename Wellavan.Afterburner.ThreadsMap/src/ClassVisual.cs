@@ -22,7 +22,7 @@ namespace Wellavan.Afterburner.ThreadsMap {
 		private static readonly Pen pen;
 
 		private readonly FormattedText formattedName;
-		private readonly double formatterNameYOffset;
+		private readonly double formattedNameYOffset;
 
 		private readonly ThreadLanesVisual threadLanesVisual;
 
@@ -32,10 +32,10 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			formattedName = Utils.GetFormattedText(ClassState.NamespaceAndNestedName);
 			// Y at which the shared objects start: padding, the name's height rounded up, then
 			// padding again.
-			formatterNameYOffset = PADDING_Y + Math.Ceiling(formattedName.Height) + PADDING_Y;
+			formattedNameYOffset = PADDING_Y + Math.Ceiling(formattedName.Height) + PADDING_Y;
 
 			ThreadLaneInfos = new Dictionary<ThreadVisual, ThreadLaneInfo>();
-			threadLanesVisual = new ThreadLanesVisual(this, formatterNameYOffset, PADDING_X);
+			threadLanesVisual = new ThreadLanesVisual(this, formattedNameYOffset, PADDING_X);
 		}
 
 		public void AddThreadVisual(ThreadVisual threadVisual) {
@@ -96,9 +96,9 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			}
 			// Gaps are counted between objects only, so n objects add n - 1 spacings. The object
 			// heights are added in the loop below.
-			preferredHeight = formatterNameYOffset + (sharedObjectVisuals.Count == 0 ? 0 : sharedObjectVisuals.Count - 1) * SHARED_OBJECT_SPACING_Y + PADDING_Y;
+			preferredHeight = formattedNameYOffset + (sharedObjectVisuals.Count == 0 ? 0 : sharedObjectVisuals.Count - 1) * SHARED_OBJECT_SPACING_Y + PADDING_Y;
 
-			double offsetY = formatterNameYOffset;
+			double offsetY = formattedNameYOffset;
 			foreach (var sharedObjectVisual in sharedObjectVisuals) {
 				Children.Add(sharedObjectVisual);
 				sharedObjectVisual.Transform = new TranslateTransform(PADDING_X, offsetY);
