@@ -94,24 +94,24 @@ namespace Wellavan.Afterburner.ThreadsMap
         /// <summary>
         /// Adds a closed, filled triangle whose base is centred on from and whose tip is at to.
         /// </summary>
-        private void DrawArrow(StreamGeometryContext c, Point from, Point to, double width)
+        private void DrawArrow(StreamGeometryContext context, Point from, Point to, double width)
         {
             var v = from - to;
             v.Normalize();
 
-            c.BeginFigure(from, true, true);
+            context.BeginFigure(from, true, true);
 
             var m = new Matrix();
             // A quarter turn makes v perpendicular to the line. Another 180 degrees below gives
             // the opposite side of the base.
             m.Rotate(90);
 
-            c.LineTo(from + m.Transform(v * width), true, true);
-            c.LineTo(to, true, true);
+            context.LineTo(from + m.Transform(v * width), true, true);
+            context.LineTo(to, true, true);
 
             m.Rotate(180);
 
-            c.LineTo(from + m.Transform(v * width), true, true);
+            context.LineTo(from + m.Transform(v * width), true, true);
         }
 
         void BoardVisual_OnTransformChanged()
