@@ -126,10 +126,10 @@ namespace Wellavan.Afterburner.ThreadsMap
 		private ICollection<AppDomainState> Globalize(IDictionary<string, ICollection<ThreadState>> model)
 		{
 			ICollection<AppDomainState> appDomainStates = new LinkedList<AppDomainState>();
-			foreach (var result in model)
+			foreach (var appDomainReports in model)
 			{
-				appDomainStates.Add(new AppDomainState(result.Key));
-				foreach (ThreadState threadState in result.Value)
+				appDomainStates.Add(new AppDomainState(appDomainReports.Key));
+				foreach (ThreadState threadState in appDomainReports.Value)
 				{
 					if (backgroundWorker.CancellationPending)
 					{
@@ -155,10 +155,9 @@ namespace Wellavan.Afterburner.ThreadsMap
 					var sharedObject = (ThreadSharedObjectState)value;
                     foreach (ThreadOperations operation in sharedObject)
 					{
-						if ((Operation.Construct & operation.Operations) != (Operation)0)
+						if ((Operation.Construct & operation.Operations) != Operation.None)
 						{
-                            var c = ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName;
-							thread.SetConstructingClass(c);
+							thread.SetConstructingClass(ClassState.GlobalClasses[operation.ClassStateKey].NamespaceAndNestedName);
 							break;
 						}
 					}
@@ -180,7 +179,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 				{
 					foreach (ThreadOperations operation in sharedObject)
 					{
-						if (operation.ClassStateKey == classState.Key && operation.Operations != (Operation)0)
+						if (operation.ClassStateKey == classState.Key && operation.Operations != Operation.None)
 						{
 							isHidden = false;
 							break;

@@ -22,7 +22,7 @@ namespace Wellavan.Afterburner.ThreadsMap {
 		private static readonly Pen pen;
 
 		private readonly FormattedText formattedName;
-		private readonly double formatterNameYOffset;
+		private readonly double formattedNameYOffset;
 
 		private readonly ThreadLanesVisual threadLanesVisual;
 
@@ -32,10 +32,10 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			formattedName = Utils.GetFormattedText(ClassState.NamespaceAndNestedName);
 			// Y at which the shared objects start: padding, the name's height rounded up, then
 			// padding again.
-			formatterNameYOffset = PADDING_Y + Math.Ceiling(formattedName.Height) + PADDING_Y;
+			formattedNameYOffset = PADDING_Y + Math.Ceiling(formattedName.Height) + PADDING_Y;
 
 			ThreadLaneInfos = new Dictionary<ThreadVisual, ThreadLaneInfo>();
-			threadLanesVisual = new ThreadLanesVisual(this, formatterNameYOffset, PADDING_X);
+			threadLanesVisual = new ThreadLanesVisual(this, formattedNameYOffset, PADDING_X);
 		}
 
 		public void AddThreadVisual(ThreadVisual threadVisual) {
@@ -96,16 +96,14 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			}
 			// Gaps are counted between objects only, so n objects add n - 1 spacings. The object
 			// heights are added in the loop below.
-			preferredHeight = formatterNameYOffset + (sharedObjectVisuals.Count == 0 ? 0 : sharedObjectVisuals.Count - 1) * SHARED_OBJECT_SPACING_Y + PADDING_Y;
+			preferredHeight = formattedNameYOffset + (sharedObjectVisuals.Count == 0 ? 0 : sharedObjectVisuals.Count - 1) * SHARED_OBJECT_SPACING_Y + PADDING_Y;
 
-			double offsetY = formatterNameYOffset;
+			double offsetY = formattedNameYOffset;
 			foreach (var sharedObjectVisual in sharedObjectVisuals) {
 				Children.Add(sharedObjectVisual);
 				sharedObjectVisual.Transform = new TranslateTransform(PADDING_X, offsetY);
 				sharedObjectVisual.Transform.Freeze();
-				var childrenRequireLayout2 = new List<BoardVisual>();
-				childrenRequireLayout2.AddRange(sharedObjectVisual.BeforeLayout(graph));
-				childrenRequireLayout.AddRange(childrenRequireLayout2);
+				childrenRequireLayout.AddRange(sharedObjectVisual.BeforeLayout(graph));
 				// The lane is the object's vertical center within the node, used by the layout to
 				// route edges.
 				objectLanesData.Add(Tuple.Create(sharedObjectVisual.Key, offsetY + sharedObjectVisual.Height / 2));
@@ -125,7 +123,7 @@ namespace Wellavan.Afterburner.ThreadsMap {
 			}
 
 			Node = new VizNode();
-			Node.Name = Key.ToString();
+			Node.Name = Key;
 			Node.Size = new Size(Width, Height);
 			Node.ObjectLanes = objectLanesData;
 			Node.ThreadLanes = new List<Tuple<string, double>>(from pair in ThreadLaneInfos orderby pair.Value.Offset select Tuple.Create(pair.Key.Key, pair.Value.Offset));

@@ -118,10 +118,10 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         public override List<BoardVisual> BeforeLayout(GraphVizNet.VizGraph graph)
         {
-            List<BoardVisual> neighbors = base.BeforeLayout(graph);
+            List<BoardVisual> addedVisuals = base.BeforeLayout(graph);
 
             Node = new GraphVizNet.VizNode();
-            Node.Name = Key.ToString();
+            Node.Name = Key;
             Node.Size = new Size(Width, Height);
             // One lane for this thread at x 16, the circle centre, so connectors meet the thread
             // at its middle.
@@ -139,7 +139,7 @@ namespace Wellavan.Afterburner.ThreadsMap
                 tooltipAction = AddTargetTooltip(TooltipRect, tooltip);
             }
 
-            return neighbors;
+            return addedVisuals;
         }
 
         public override void AfterLayout()
@@ -161,7 +161,7 @@ namespace Wellavan.Afterburner.ThreadsMap
 
         protected virtual void DrawGlyph(DrawingContext dc)
         {
-            dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point(RADIUS_X, RADIUS_Y), 16, 16);
+            dc.DrawEllipse(IsPrimedInternal ? primedBrush : brush, pen, new Point(RADIUS_X, RADIUS_Y), RADIUS_X, RADIUS_Y);
             dc.DrawDrawing(threadTypeDrawing);
         }
 
