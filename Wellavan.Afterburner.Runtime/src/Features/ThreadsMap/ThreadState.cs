@@ -394,16 +394,16 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             }
 
             IList<object> flattenedThis = this.FlattenedThreadState;
-            IList<object> flattenedOhter = otherThreadState.FlattenedThreadState;
+            IList<object> flattenedOther = otherThreadState.FlattenedThreadState;
 
-            if (flattenedThis.Count != flattenedOhter.Count)
+            if (flattenedThis.Count != flattenedOther.Count)
             {
                 return false;
             }
 
             for (int i = 0; i < flattenedThis.Count; i++)
             {
-                if (!flattenedThis[i].Equals(flattenedOhter[i]))
+                if (!flattenedThis[i].Equals(flattenedOther[i]))
                 {
                     return false;
                 }
