@@ -494,7 +494,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
 
                             // Shared objects this thread never operated on are left out, so they
                             // do not affect equivalence.
-                            if ((threadOperations != null) && (threadOperations.Operations != 0))
+                            if ((threadOperations != null) && (threadOperations.Operations != Operation.None))
                             {
                                 flattenedThreadState.Add(globalSharedObjectState.Key);
                                 flattenedThreadState.Add(threadOperations.Operations);
