@@ -258,15 +258,15 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
         }
 
         bool IsEquivalent(
-            String classStateKey, ICollection<ThreadOperations> threadOperations1, IDictionary<String, ThreadOperations> threadOperations2)
+            String classStateKey, ICollection<ThreadOperations> sourceThreadOperations, IDictionary<String, ThreadOperations> targetThreadOperations)
         {
-            foreach (ThreadOperations threadOperations1x in threadOperations1)
-                if (classStateKey == threadOperations1x.ClassStateKey)
+            foreach (ThreadOperations sourceEntry in sourceThreadOperations)
+                if (classStateKey == sourceEntry.ClassStateKey)
                 {
-                    String threadOperations1xKey = GetThreadOperationsKey(threadOperations1x.ThreadStateKey, threadOperations1x.ClassStateKey);
-                    ThreadOperations threadOperations2x;
-                    if (!threadOperations2.TryGetValue(threadOperations1xKey, out threadOperations2x)
-                            || threadOperations1x.Operations != threadOperations2x.Operations)
+                    String sourceEntryKey = GetThreadOperationsKey(sourceEntry.ThreadStateKey, sourceEntry.ClassStateKey);
+                    ThreadOperations targetEntry;
+                    if (!targetThreadOperations.TryGetValue(sourceEntryKey, out targetEntry)
+                            || sourceEntry.Operations != targetEntry.Operations)
                         return false;
                 }
             return true;
