@@ -180,9 +180,9 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             SortedDictionary<object, SharedObjectState> mergedTouchedSharedObjectStates = new SortedDictionary<object, SharedObjectState>();
             foreach (SharedObjectState sharedObject in touchedSharedObjectStates.Values)
             {
-                object tsoKey = sharedObject.OnSerializing();
+                object surrogateKey = sharedObject.OnSerializing();
                 SharedObjectState mergedTouchedSharedObjectState;
-                if (mergedTouchedSharedObjectStates.TryGetValue(tsoKey, out mergedTouchedSharedObjectState))
+                if (mergedTouchedSharedObjectStates.TryGetValue(surrogateKey, out mergedTouchedSharedObjectState))
                 {
                     // Copies the operations of the duplicate, with each of its contexts, into the
                     // entry that is kept. With no contexts, a null context keeps only the
@@ -194,7 +194,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
                         mergedTouchedSharedObjectState.AddOperation(sharedObject.Operations, null);
                 }
                 else
-                    mergedTouchedSharedObjectStates.Add(tsoKey, sharedObject);
+                    mergedTouchedSharedObjectStates.Add(surrogateKey, sharedObject);
             }
             touchedSharedObjectStates = mergedTouchedSharedObjectStates;
             return Key;
