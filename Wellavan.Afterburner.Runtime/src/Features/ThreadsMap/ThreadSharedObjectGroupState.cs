@@ -50,8 +50,8 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             base.CopyTo(sharedObjectState);
             // The as-cast gives null for a target of any other type, and the assignment then
             // throws. Only Clone, which creates this type, calls it.
-            ThreadSharedObjectGroupState threadsharedObjectGroupState = sharedObjectState as ThreadSharedObjectGroupState;
-            threadsharedObjectGroupState.targetThreadKeys = targetThreadKeys;
+            ThreadSharedObjectGroupState threadSharedObjectGroupState = sharedObjectState as ThreadSharedObjectGroupState;
+            threadSharedObjectGroupState.targetThreadKeys = targetThreadKeys;
         }
     }
 }
