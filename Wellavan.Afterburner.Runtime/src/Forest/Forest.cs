@@ -177,8 +177,8 @@ namespace Wellavan.Afterburner.Runtime.Forest
                     TData data = nodesToUndo.Peek().Data;
                     if (data.IsMultiData)
                     {
-                        List<Node<TKey, TData>> tempList = new List<Node<TKey, TData>>(nodesToUndo.Pop().GetSiblings());
-                        node = AddMultiChild(node, tempList);
+                        List<Node<TKey, TData>> multiMembers = new List<Node<TKey, TData>>(nodesToUndo.Pop().GetSiblings());
+                        node = AddMultiChild(node, multiMembers);
                     }
                     else
                     {
@@ -646,9 +646,9 @@ namespace Wellavan.Afterburner.Runtime.Forest
         {
             TData[] siblingsData = new TData[childrenNodes.Count];
             int i = 0;
-            foreach (Node<TKey, TData> orphanNode in childrenNodes)
+            foreach (Node<TKey, TData> childNode in childrenNodes)
             {
-                siblingsData[i] = orphanNode.Data;
+                siblingsData[i] = childNode.Data;
                 ++i;
             }
 
@@ -718,16 +718,16 @@ namespace Wellavan.Afterburner.Runtime.Forest
             {
                 // If there are more than 2 siblings, we need to create a new multi node of
                 // a collection of all nodes except the removed ones:
-                List<Node<TKey, TData>> tempList = new List<Node<TKey, TData>>(siblings.Count - 1);
+                List<Node<TKey, TData>> remainingSiblings = new List<Node<TKey, TData>>(siblings.Count - 1);
 
                 foreach (Node<TKey, TData> node in siblings)
                 {
                     if (node != removePathNodeInfo.Node)
                     {
-                        tempList.Add(node);
+                        remainingSiblings.Add(node);
                     }
                 }
-                AddMultiChild(_buildPathNodes.Count > 0 ? _buildPathNodes.Peek() : null, tempList);
+                AddMultiChild(_buildPathNodes.Count > 0 ? _buildPathNodes.Peek() : null, remainingSiblings);
             }
         }
 
