@@ -71,8 +71,7 @@ namespace Wellavan.Afterburner.Runtime.Forest
                     pathNodeInfo.Increment();
 
                     // Update the existing data with new information that was added:
-                    TData data = pathNodeInfo.Node.Data;
-                    data.Merge(datas[i]);
+                    pathNodeInfo.Node.Data.Merge(datas[i]);
 
                     // Multidata items are not added to the dictionary, because we can have
                     // more than one multi-item with the same data on the same level (see Thread
@@ -174,8 +173,7 @@ namespace Wellavan.Afterburner.Runtime.Forest
                 // repointed to the new nodes.
                 while (nodesToUndo.Count > 0)
                 {
-                    TData data = nodesToUndo.Peek().Data;
-                    if (data.IsMultiData)
+                    if (nodesToUndo.Peek().Data.IsMultiData)
                     {
                         List<Node<TKey, TData>> multiMembers = new List<Node<TKey, TData>>(nodesToUndo.Pop().GetSiblings());
                         node = AddMultiChild(node, multiMembers);
