@@ -71,8 +71,7 @@ namespace Wellavan.Afterburner.Runtime.Forest
                     pathNodeInfo.Increment();
 
                     // Update the existing data with new information that was added:
-                    TData data = pathNodeInfo.Node.Data;
-                    data.Merge(datas[i]);
+                    pathNodeInfo.Node.Data.Merge(datas[i]);
 
                     // Multidata items are not added to the dictionary, because we can have
                     // more than one multi-item with the same data on the same level (see Thread
@@ -174,11 +173,10 @@ namespace Wellavan.Afterburner.Runtime.Forest
                 // repointed to the new nodes.
                 while (nodesToUndo.Count > 0)
                 {
-                    TData data = nodesToUndo.Peek().Data;
-                    if (data.IsMultiData)
+                    if (nodesToUndo.Peek().Data.IsMultiData)
                     {
-                        List<Node<TKey, TData>> tempList = new List<Node<TKey, TData>>(nodesToUndo.Pop().GetSiblings());
-                        node = AddMultiChild(node, tempList);
+                        List<Node<TKey, TData>> multiMembers = new List<Node<TKey, TData>>(nodesToUndo.Pop().GetSiblings());
+                        node = AddMultiChild(node, multiMembers);
                     }
                     else
                     {
@@ -646,9 +644,9 @@ namespace Wellavan.Afterburner.Runtime.Forest
         {
             TData[] siblingsData = new TData[childrenNodes.Count];
             int i = 0;
-            foreach (Node<TKey, TData> orphanNode in childrenNodes)
+            foreach (Node<TKey, TData> childNode in childrenNodes)
             {
-                siblingsData[i] = orphanNode.Data;
+                siblingsData[i] = childNode.Data;
                 ++i;
             }
 
@@ -718,16 +716,16 @@ namespace Wellavan.Afterburner.Runtime.Forest
             {
                 // If there are more than 2 siblings, we need to create a new multi node of
                 // a collection of all nodes except the removed ones:
-                List<Node<TKey, TData>> tempList = new List<Node<TKey, TData>>(siblings.Count - 1);
+                List<Node<TKey, TData>> remainingSiblings = new List<Node<TKey, TData>>(siblings.Count - 1);
 
                 foreach (Node<TKey, TData> node in siblings)
                 {
                     if (node != removePathNodeInfo.Node)
                     {
-                        tempList.Add(node);
+                        remainingSiblings.Add(node);
                     }
                 }
-                AddMultiChild(_buildPathNodes.Count > 0 ? _buildPathNodes.Peek() : null, tempList);
+                AddMultiChild(_buildPathNodes.Count > 0 ? _buildPathNodes.Peek() : null, remainingSiblings);
             }
         }
 

@@ -394,16 +394,16 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
             }
 
             IList<object> flattenedThis = this.FlattenedThreadState;
-            IList<object> flattenedOhter = otherThreadState.FlattenedThreadState;
+            IList<object> flattenedOther = otherThreadState.FlattenedThreadState;
 
-            if (flattenedThis.Count != flattenedOhter.Count)
+            if (flattenedThis.Count != flattenedOther.Count)
             {
                 return false;
             }
 
             for (int i = 0; i < flattenedThis.Count; i++)
             {
-                if (!flattenedThis[i].Equals(flattenedOhter[i]))
+                if (!flattenedThis[i].Equals(flattenedOther[i]))
                 {
                     return false;
                 }
@@ -494,7 +494,7 @@ namespace Wellavan.Afterburner.Runtime.Features.ThreadsMap
 
                             // Shared objects this thread never operated on are left out, so they
                             // do not affect equivalence.
-                            if ((threadOperations != null) && (threadOperations.Operations != 0))
+                            if ((threadOperations != null) && (threadOperations.Operations != Operation.None))
                             {
                                 flattenedThreadState.Add(globalSharedObjectState.Key);
                                 flattenedThreadState.Add(threadOperations.Operations);
