@@ -214,42 +214,42 @@ namespace Wellavan.Afterburner.Addin
                              bool? enabled = integration.AfterburnerFeaturesCommandEnabled;
                              if (enabled == null)
                              {
-                                status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported |
+                                status = vsCommandStatus.vsCommandStatusSupported |
                                          vsCommandStatus.vsCommandStatusInvisible;
                              }
                              else if (enabled.Value)
                              {
-                                 status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled |
+                                 status = vsCommandStatus.vsCommandStatusEnabled |
                                          vsCommandStatus.vsCommandStatusSupported;
                              }
                              else
                              {
-                                 status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported;
+                                 status = vsCommandStatus.vsCommandStatusSupported;
                              }
                              break;
                         case THREADS_MAP_TOOL_COMMAND_FULL_NAME:
                             if (integration.ThreadsMapCommandEnabled)
                             {
-                                status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled |
+                                status = vsCommandStatus.vsCommandStatusEnabled |
                                           vsCommandStatus.vsCommandStatusSupported;
                             }
                             else
                             {
-                                status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported;
+                                status = vsCommandStatus.vsCommandStatusSupported;
                             }
                             break;
                         case ONLINE_HELP_COMMAND_FULL_NAME:
-                            status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled |
+                            status = vsCommandStatus.vsCommandStatusEnabled |
                                       vsCommandStatus.vsCommandStatusSupported;
                             break;
                         case ABOUT_AFTERBURNER_COMMAND_FULL_NAME:
-                            status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled |
+                            status = vsCommandStatus.vsCommandStatusEnabled |
                                       vsCommandStatus.vsCommandStatusSupported;
                             break;
                         // Commands not owned by this add-in are reported unsupported so the host
                         // asks other handlers.
                         default:
-                            status = (vsCommandStatus)vsCommandStatus.vsCommandStatusUnsupported;
+                            status = vsCommandStatus.vsCommandStatusUnsupported;
                             break;
                     }
                 }
@@ -345,7 +345,7 @@ namespace Wellavan.Afterburner.Addin
             integration = new Integration.Integration(
                 applicationObject, 
                 GetService<IVsMonitorSelection>(),
-                (IUserOutput)this);
+                this);
 
             // The handler is subscribed before the buttons are attached; until they exist the
             // handler skips the null buttons.
