@@ -492,22 +492,22 @@ namespace Wellavan.Afterburner.Addin
         /// </summary>
         private void OnAfterburnerFeaturesCommandEnabledChanged(bool? state)
         {
-            bool visisble;
+            bool visible;
             bool enabled;
 
             if (state == null)
             {
-                visisble = false;
+                visible = false;
                 enabled = false;
             }
             else if (state.Value == true)
             {
-                visisble = true;
+                visible = true;
                 enabled = true;
             }
             else
             {
-                visisble = true;
+                visible = true;
                 enabled = false;
             }
 
@@ -515,13 +515,13 @@ namespace Wellavan.Afterburner.Addin
             // own.
             if (afterburnerFeaturesOnProjectMenuCommandButton != null)
             {
-                afterburnerFeaturesOnProjectMenuCommandButton.Visible = visisble;
+                afterburnerFeaturesOnProjectMenuCommandButton.Visible = visible;
                 afterburnerFeaturesOnProjectMenuCommandButton.Enabled = enabled;
             }
 
             if (afterburnerFeaturesOnAfterburnerMenuCommandButton != null)
             {
-                afterburnerFeaturesOnAfterburnerMenuCommandButton.Visible = visisble;
+                afterburnerFeaturesOnAfterburnerMenuCommandButton.Visible = visible;
                 afterburnerFeaturesOnAfterburnerMenuCommandButton.Enabled = enabled;
             }
         }
