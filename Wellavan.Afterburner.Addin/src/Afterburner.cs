@@ -476,7 +476,7 @@ namespace Wellavan.Afterburner.Addin
             return threadsMapToolControl;
         }
 
-        private void ShowThreadsMapTool(object varIn)
+        private void ShowThreadsMapTool(object threadsMapTool)
         {
             // Nothing is shown if GetThreadsMapTool has not yet created the window.
             if (threadsMapToolWindow != null)
