@@ -85,10 +85,10 @@ namespace Wellavan.Afterburner.Extension
         }
 
         /// <summary>
-        /// The varIn argument is not used. The window is shown only when it is not already on
+        /// The threadsMapTool argument is not used. The window is shown only when it is not already on
         /// screen, so an already visible frame is left where it is.
         /// </summary>
-        private void ShowThreadsMapTool(object varIn)
+        private void ShowThreadsMapTool(object threadsMapTool)
         {
             IVsWindowFrame windowFrame = this.GetThreadsMapTool().Frame as IVsWindowFrame;
             if (windowFrame == null)
