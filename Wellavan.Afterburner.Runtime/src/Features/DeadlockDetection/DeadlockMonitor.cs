@@ -175,16 +175,16 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         {
             try
             {
-                var traversedThreadStates = _graphTraverser.GetDeadlockedThreadStates(threadState);
-                if (traversedThreadStates != null)
+                var deadlockedThreadStates = _graphTraverser.GetDeadlockedThreadStates(threadState);
+                if (deadlockedThreadStates != null)
                 {
-                    foreach (var ti in traversedThreadStates)
+                    foreach (var deadlockedThreadState in deadlockedThreadStates)
                     {
                         // Stacks are captured only for threads in the cycle that have none yet, so
                         // the report can show where each one is waiting.
-                        if (ti.WaitingStackTrace == null)
+                        if (deadlockedThreadState.WaitingStackTrace == null)
                         {
-                            ti.CaptureWaitingStackTrace();
+                            deadlockedThreadState.CaptureWaitingStackTrace();
                         }
                     }
 
