@@ -63,9 +63,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         {
             public readonly Thread Thread;
             public readonly DateTimeOffset Time;
-            public readonly ProcessBeforeWaitDelegate Func;
+            public readonly QueuedFuncDelegate Func;
 
-            public QueueItem(Thread thread, DateTimeOffset time, ProcessBeforeWaitDelegate func)
+            public QueueItem(Thread thread, DateTimeOffset time, QueuedFuncDelegate func)
             {
                 Thread = thread;
                 Time = time;
@@ -73,7 +73,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
             }
         }
 
-        public void EnqueueFunc(Thread thread, ProcessBeforeWaitDelegate func)
+        public void EnqueueFunc(Thread thread, QueuedFuncDelegate func)
         {
             // Items are stamped with a time one interval ahead. Because they are enqueued in
             // order, the queue stays sorted by due time, and this lets ThreadMethod stop at the
@@ -508,7 +508,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
 
         public enum DeadlockCheckInstruction { None, Done, Once, Periodic}
 
-        public delegate DeadlockCheckInstruction ProcessBeforeWaitDelegate(out ThreadState threadState);
+        public delegate DeadlockCheckInstruction QueuedFuncDelegate(out ThreadState threadState);
     }
 
     class DummyType
