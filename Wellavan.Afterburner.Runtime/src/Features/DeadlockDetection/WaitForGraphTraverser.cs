@@ -190,7 +190,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
 			sb.Append(string.Format(CultureInfo.InvariantCulture,
 				"{0} entered a cycle by waiting\r\n{1}for {2} ",
 				PrettyPrinter.ToPrettyString(thread.ThreadObject), Utils.StripAfterburnerFrames(thread.WaitingStackTrace), syncPrimitiveState.WaitPhrase()));
-			var firstSyncPrimitiveState = syncPrimitiveState;
+			var previousSyncPrimitiveState = syncPrimitiveState;
 			while (enumerator.MoveNext())
 			{
 				thread = (ThreadState) enumerator.Current;
@@ -201,9 +201,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
 				syncPrimitiveState = (SyncPrimitiveState.ISyncPrimitiveState) enumerator.Current;
 				sb.Append(string.Format(CultureInfo.InvariantCulture,
 					"{0}\r\n{1}by {2} which, in turn, waits\r\n{3}for {4} ",
-					firstSyncPrimitiveState.OwnershipPhrase(thread), Utils.StripAfterburnerFrames(firstSyncPrimitiveState.GetAcquisitionStackTrace(thread)),
+					previousSyncPrimitiveState.OwnershipPhrase(thread), Utils.StripAfterburnerFrames(previousSyncPrimitiveState.GetAcquisitionStackTrace(thread)),
 					PrettyPrinter.ToPrettyString(thread.ThreadObject), Utils.StripAfterburnerFrames(thread.WaitingStackTrace), syncPrimitiveState.WaitPhrase()));
-				firstSyncPrimitiveState = syncPrimitiveState;
+				previousSyncPrimitiveState = syncPrimitiveState;
 				// Cleared so that after the loop a non-null thread means an unpaired last thread
 				// that closes the cycle.
 				thread = null;
