@@ -137,7 +137,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				return false;
 
 			// dead threads that have touched this object
-			HashSet<ThreadState> madeWhileConditionTrueAndWaitingIsFalse = new HashSet<ThreadState>();
+			HashSet<ThreadState> deadClientThreadStates = new HashSet<ThreadState>();
 
 			// check each "thread" that has ever touched this waitable object
 			// A live thread that is not waiting on us may still signal us, so we are not a dead end.
@@ -156,7 +156,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				// If we got here, it means that "threadState.Thread" has touched us but is down;
 				// it is collected and the loop goes on, since a live client that is not waiting
 				// may still come later.
-				madeWhileConditionTrueAndWaitingIsFalse.Add(threadState);
+				deadClientThreadStates.Add(threadState);
 			}
 
 			// Reaching here with a report means every live client was waiting, so it is a dead
@@ -167,12 +167,12 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				report.Append(WaitForGraphTraverser.CreateDeadEndReport(
 					this,
 					_waitingThreadStates,
-					madeWhileConditionTrueAndWaitingIsFalse));
+					deadClientThreadStates));
 
 				return true;
 			}
 
-			return madeWhileConditionTrueAndWaitingIsFalse.Count > 0;
+			return deadClientThreadStates.Count > 0;
 		}
 
 		/// <summary>
