@@ -32,8 +32,8 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 		{
 			// Not an error to call SetLockingThread() on the same ThreadState more than once
 
-			ClientThreadInfo lockingThread;
-			if (!_clientThreadInfos.TryGetValue(lockingThreadState, out lockingThread))
+			ClientThreadInfo clientThreadInfo;
+			if (!_clientThreadInfos.TryGetValue(lockingThreadState, out clientThreadInfo))
 				_clientThreadInfos[lockingThreadState] = new ClientThreadInfo(lockingThreadState, null);
 		}
 

@@ -48,25 +48,25 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 			if (acquireCount < 1)
 				throw new ArgumentException("Wrong value for \"acquireCount\": " + acquireCount);
 
-			ClientThreadInfo DerivedClientThreadInfo;
+			ClientThreadInfo clientThreadInfo;
 
 			//
 			// all readers are kept in a dictionary
 			//
-			if (!_ownerReaderThreadInfos.TryGetValue(acquiringThreadState, out DerivedClientThreadInfo))
-				_ownerReaderThreadInfos[acquiringThreadState] = DerivedClientThreadInfo = new ClientThreadInfo(acquiringThreadState, acquisitionStackTrace);
+			if (!_ownerReaderThreadInfos.TryGetValue(acquiringThreadState, out clientThreadInfo))
+				_ownerReaderThreadInfos[acquiringThreadState] = clientThreadInfo = new ClientThreadInfo(acquiringThreadState, acquisitionStackTrace);
 			else
 			{
 				//
 				// update the "ReentrancyCount" and "AcquisitionStackTrace" info for this thread
 				//
-				DerivedClientThreadInfo.ReentrancyCount++;
-				DerivedClientThreadInfo.AcquisitionStackTrace = acquisitionStackTrace;
+				clientThreadInfo.ReentrancyCount++;
+				clientThreadInfo.AcquisitionStackTrace = acquisitionStackTrace;
 			}
 
 			// Extra counts add nesting, for example a first acquire with count 3 gives reentrancy
 			// 2.
-			DerivedClientThreadInfo.ReentrancyCount += (acquireCount - 1);
+			clientThreadInfo.ReentrancyCount += (acquireCount - 1);
 		}
 
 		public void SetReleasingThread(ThreadState releasingThreadState, ref int releaseCount, string releaseStackTrace)

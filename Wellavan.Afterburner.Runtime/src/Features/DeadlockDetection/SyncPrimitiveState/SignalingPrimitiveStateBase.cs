@@ -206,11 +206,11 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 		{
 			// keep track of the thread which acquired this
 			// No arg validation. It is okay to call "waitOne()" many times.
-			ClientThreadInfo ExistingAcquiringThreadState;
-			if (!_clientThreadInfos.TryGetValue(acquiringThreadState, out ExistingAcquiringThreadState))
+			ClientThreadInfo clientThreadInfo;
+			if (!_clientThreadInfos.TryGetValue(acquiringThreadState, out clientThreadInfo))
 				_clientThreadInfos[acquiringThreadState] = new ClientThreadInfo(acquiringThreadState, acquisitionStackTrace);
 			else
-				ExistingAcquiringThreadState.AcquisitionStackTrace = acquisitionStackTrace;
+				clientThreadInfo.AcquisitionStackTrace = acquisitionStackTrace;
 
 			// the thread is no longer waiting
 			_waitingThreadStates.Remove(acquiringThreadState);
