@@ -124,7 +124,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection.SyncPrimitiveS
 				proxyParameterTypes = new Type[] {typeof(ReaderWriterLockSlimT)};
 				targetParameterTypes = new Type[] {};
 			} // else
-			var proxyMethod = new DynamicMethod("" + targetMethodName + "Stub", proxyReturnType, proxyParameterTypes);
+			var proxyMethod = new DynamicMethod(targetMethodName + "Stub", proxyReturnType, proxyParameterTypes);
 			proxyMethod.DefineParameter(1, ParameterAttributes.In, "lock");
 			if (isEnter)
 			{
