@@ -437,9 +437,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         /// </summary>
         private static void ThrowIfDeadlocked(ThreadState startingThread, DeadlockDetectorOptions deadlockDetectorOptions)
         {
-            HashSet<ThreadState> deadlockedThreadStates = null;
+            HashSet<ThreadState> visitedThreadStates = null;
             if (deadlockDetectorOptions.DeadlockDetectionOptimized)
-                deadlockedThreadStates = new HashSet<ThreadState>();
+                visitedThreadStates = new HashSet<ThreadState>();
             
             ThreadState threadState = startingThread.WaitingForCS.OwnerThread;
             // Threads already marked deadlocked end the walk, so a cycle that was reported once is
@@ -471,11 +471,11 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                 }
                 // In optimized mode a visited set ends the walk on a cycle that does not include
                 // startingThread; otherwise such a cycle would loop forever.
-                if (deadlockDetectorOptions.DeadlockDetectionOptimized && deadlockedThreadStates != null && threadState != null)
+                if (deadlockDetectorOptions.DeadlockDetectionOptimized && visitedThreadStates != null && threadState != null)
                 {
-                    if (deadlockedThreadStates.Contains(threadState))
+                    if (visitedThreadStates.Contains(threadState))
                         break;
-                    deadlockedThreadStates.Add(threadState);
+                    visitedThreadStates.Add(threadState);
                 }
             }
         }
