@@ -93,13 +93,13 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         /// one already matched means the two threads took the pair in opposite orders, e.g. this
         /// thread A -&gt; B and the other B -&gt; A. Returns true if any such pair was reported.
         /// </summary>
-        public bool Compare(ThreadCSUsageTrace[] threadCSUsateTraces, int startIndex, StringBuilder message)
+        public bool Compare(ThreadCSUsageTrace[] threadCSUsageTraces, int startIndex, StringBuilder message)
         {
             bool deadlockCandidateDetected = false;
             for (KeyedPath<object, CSUsageTrace> csUsageSequence1 = _allCSSequences.GetFirstKeyedPath(); csUsageSequence1 != null; csUsageSequence1 = _allCSSequences.GetNextKeyedPath())
-                for (int threadCSUsageTraceIndex = startIndex; threadCSUsageTraceIndex < threadCSUsateTraces.Length; threadCSUsageTraceIndex++)
+                for (int threadCSUsageTraceIndex = startIndex; threadCSUsageTraceIndex < threadCSUsageTraces.Length; threadCSUsageTraceIndex++)
                 {
-                    ThreadCSUsageTrace otherThreadCSUsageTrace = threadCSUsateTraces[threadCSUsageTraceIndex];
+                    ThreadCSUsageTrace otherThreadCSUsageTrace = threadCSUsageTraces[threadCSUsageTraceIndex];
                     for (Path<object, CSUsageTrace> csUsageSequence2 = otherThreadCSUsageTrace._allCSSequences.GetFirstPath(); csUsageSequence2 != null; csUsageSequence2 = otherThreadCSUsageTrace._allCSSequences.GetNextPath())
                     {
                         int lastMatchingCSUsageTrace1Index = -1;
