@@ -29,7 +29,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         {
             try
             {
-                TryEnter(csObject, -1, deadlockDetectorOptions);
+                TryEnter(csObject, Timeout.Infinite, deadlockDetectorOptions);
             }
             catch (UserException ex)
             {
@@ -144,7 +144,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                             do
                             {
                                 int monitorTryEnterTimeoutMilliseconds = leftTimeoutMilliseconds > DEFAULT_MONITOR_TRYENTER_TIMEOUT_MILLISECONDS ||
-                                                                         leftTimeoutMilliseconds == -1
+                                                                         leftTimeoutMilliseconds == Timeout.Infinite
                                     ? DEFAULT_MONITOR_TRYENTER_TIMEOUT_MILLISECONDS
                                     : leftTimeoutMilliseconds;
                                 entered = Monitor.TryEnter(csObject, monitorTryEnterTimeoutMilliseconds);
@@ -152,9 +152,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                                     break;
                                 lock (_lockObj)
                                     ThrowIfDeadlocked(threadState, deadlockDetectorOptions);
-                                if (leftTimeoutMilliseconds != -1)
+                                if (leftTimeoutMilliseconds != Timeout.Infinite)
                                     leftTimeoutMilliseconds -= monitorTryEnterTimeoutMilliseconds;
-                            } while (leftTimeoutMilliseconds > 0 || leftTimeoutMilliseconds == -1);
+                            } while (leftTimeoutMilliseconds > 0 || leftTimeoutMilliseconds == Timeout.Infinite);
                         }
                     }
                     finally
