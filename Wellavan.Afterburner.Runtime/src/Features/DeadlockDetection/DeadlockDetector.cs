@@ -29,7 +29,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         {
             try
             {
-                TryEnter(csObject, -1, deadlockDetectorOptions);
+                TryEnter(csObject, Timeout.Infinite, deadlockDetectorOptions);
             }
             catch (UserException ex)
             {
@@ -144,7 +144,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                             do
                             {
                                 int monitorTryEnterTimeoutMilliseconds = leftTimeoutMilliseconds > DEFAULT_MONITOR_TRYENTER_TIMEOUT_MILLISECONDS ||
-                                                                         leftTimeoutMilliseconds == -1
+                                                                         leftTimeoutMilliseconds == Timeout.Infinite
                                     ? DEFAULT_MONITOR_TRYENTER_TIMEOUT_MILLISECONDS
                                     : leftTimeoutMilliseconds;
                                 entered = Monitor.TryEnter(csObject, monitorTryEnterTimeoutMilliseconds);
@@ -152,9 +152,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                                     break;
                                 lock (_lockObj)
                                     ThrowIfDeadlocked(threadState, deadlockDetectorOptions);
-                                if (leftTimeoutMilliseconds != -1)
+                                if (leftTimeoutMilliseconds != Timeout.Infinite)
                                     leftTimeoutMilliseconds -= monitorTryEnterTimeoutMilliseconds;
-                            } while (leftTimeoutMilliseconds > 0 || leftTimeoutMilliseconds == -1);
+                            } while (leftTimeoutMilliseconds > 0 || leftTimeoutMilliseconds == Timeout.Infinite);
                         }
                     }
                     finally
@@ -437,9 +437,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         /// </summary>
         private static void ThrowIfDeadlocked(ThreadState startingThread, DeadlockDetectorOptions deadlockDetectorOptions)
         {
-            HashSet<ThreadState> deadlockedThreadStates = null;
+            HashSet<ThreadState> visitedThreadStates = null;
             if (deadlockDetectorOptions.DeadlockDetectionOptimized)
-                deadlockedThreadStates = new HashSet<ThreadState>();
+                visitedThreadStates = new HashSet<ThreadState>();
             
             ThreadState threadState = startingThread.WaitingForCS.OwnerThread;
             // Threads already marked deadlocked end the walk, so a cycle that was reported once is
@@ -471,11 +471,11 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
                 }
                 // In optimized mode a visited set ends the walk on a cycle that does not include
                 // startingThread; otherwise such a cycle would loop forever.
-                if (deadlockDetectorOptions.DeadlockDetectionOptimized && deadlockedThreadStates != null && threadState != null)
+                if (deadlockDetectorOptions.DeadlockDetectionOptimized && visitedThreadStates != null && threadState != null)
                 {
-                    if (deadlockedThreadStates.Contains(threadState))
+                    if (visitedThreadStates.Contains(threadState))
                         break;
-                    deadlockedThreadStates.Add(threadState);
+                    visitedThreadStates.Add(threadState);
                 }
             }
         }
