@@ -600,19 +600,19 @@ namespace Wellavan.Afterburner.Runtime
                     DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true, true, new object[] { obj },
                     millisecondsTimeout,
-                    delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitivteStates, ThreadState threadState, string stackTrace)
+                    delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState, string stackTrace)
                     {
                         // The monitor object's state is released before Monitor.Wait, because Wait
                         // gives the lock up while it sleeps. Its wait state is then added so that
                         // the thread is recorded as waiting for a pulse.
-                        SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitivteStates[0];
+                        SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitiveStates[0];
                         SyncPrimitiveState.MonitorObjectWaitState monitorObjectWaitState = monitorObjectState.WaitState;
                         int ignoredSavedReentrancyCount = -1;
                         // The reentrancy count is captured through a separate local and then
                         // copied into the outer variable. That outer variable is the one the
                         // after-wait delegate reads when the lock is reacquired.
                         monitorObjectState.SetReleasingThread(threadState, ref ignoredSavedReentrancyCount, null);
-                        syncPrimitivteStates.Add(monitorObjectWaitState);
+                        syncPrimitiveStates.Add(monitorObjectWaitState);
 
                         savedReentrancyCount = ignoredSavedReentrancyCount;
                     },
@@ -2318,7 +2318,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 LockCookie cookieForPreprocessDelegate = lockCookie;
                 LockCookie cookieForAcquisitionDelegate = lockCookie;
-                int savedReentrancCount = -1;
+                int savedReentrancyCount = -1;
 
                 AcquireSyncPrimitives<ReaderWriterLock, DummyType>(
                     afterburnerOptions,
@@ -2339,7 +2339,7 @@ namespace Wellavan.Afterburner.Runtime
                             throw new Exception("LockCookie was not found");
                         }
 
-                        savedReentrancCount = lockCookieState.ReentrancyCount;
+                        savedReentrancyCount = lockCookieState.ReentrancyCount;
                     },
                     delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
                     {
@@ -2355,7 +2355,7 @@ namespace Wellavan.Afterburner.Runtime
                     {
                         // The restored lock is recorded with the saved nesting depth, not with a
                         // depth of 1.
-                        syncPrimitiveStates[0].SetAcquiringThread(threadState, savedReentrancCount, stackTrace);
+                        syncPrimitiveStates[0].SetAcquiringThread(threadState, savedReentrancyCount, stackTrace);
                         return false;
                     });
 
@@ -2840,7 +2840,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             string stackTrace = null;
             AcquisitionReturnType result = default(AcquisitionReturnType);
-            bool successfulyAcquired = false;
+            bool successfullyAcquired = false;
             int acquiredSyncPrimitiveIndex = -1;
             Thread thread = Thread.CurrentThread;
             List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates = null;
@@ -2889,7 +2889,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 try
                 {
-                    result = acquisitionDelegate(syncPrimitiveObjects, millisecondsTimeout, out successfulyAcquired, out acquiredSyncPrimitiveIndex);
+                    result = acquisitionDelegate(syncPrimitiveObjects, millisecondsTimeout, out successfullyAcquired, out acquiredSyncPrimitiveIndex);
                 }
                 catch (UserException ex)
                 {
@@ -2915,10 +2915,10 @@ namespace Wellavan.Afterburner.Runtime
                             ts = null;
                             if (processAfterWait)
                             {
-                                // successfulyAcquired is false on a timeout, which lets the
+                                // successfullyAcquired is false on a timeout, which lets the
                                 // monitor drop the wait without recording ownership.
                                 DeadlockMonitor.Instance.ProcessAfterWait(
-                                    isWaitingForAll, successfulyAcquired, acquiredSyncPrimitiveIndex, afterWaitDelegate, stackTrace, syncPrimitiveStates, threadState);
+                                    isWaitingForAll, successfullyAcquired, acquiredSyncPrimitiveIndex, afterWaitDelegate, stackTrace, syncPrimitiveStates, threadState);
                                 ts = threadState;
                                 return DeadlockMonitor.DeadlockCheckInstruction.Done;
                             }
@@ -2930,7 +2930,7 @@ namespace Wellavan.Afterburner.Runtime
             // Prediction is updated only after the wait has returned. A thrown or timed-out wait
             // skips this, so no acquisition is recorded for it.
             if (afterburnerOptions.DeadlockPredictionEnabled &&
-                syncPrimitiveHasThreadAffinity && successfulyAcquired)
+                syncPrimitiveHasThreadAffinity && successfullyAcquired)
             {
                 DeadlockPredictionTracer.AcquireSyncPrimitives(
                     isWaitingForAll, syncPrimitiveObjects, acquiredSyncPrimitiveIndex, stackTrace);
