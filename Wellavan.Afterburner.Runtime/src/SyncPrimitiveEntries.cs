@@ -2870,13 +2870,13 @@ namespace Wellavan.Afterburner.Runtime
                             ts = null;
                             try
                             {
-                                List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitivteStates;
-                                ThreadState ThreadState;
+                                List<SyncPrimitiveState.ISyncPrimitiveState> waitedSyncPrimitiveStates;
+                                ThreadState waitingThreadState;
                                 DeadlockMonitor.Instance.ProcessBeforeWait(
-                                    isWaitingForAll, syncPrimitiveObjects, thread, beforeWaitDelegate, stackTrace, out syncPrimitivteStates, out ThreadState);
-                                syncPrimitiveStates = syncPrimitivteStates;
-                                threadState = ThreadState;
-                                ts = ThreadState;
+                                    isWaitingForAll, syncPrimitiveObjects, thread, beforeWaitDelegate, stackTrace, out waitedSyncPrimitiveStates, out waitingThreadState);
+                                syncPrimitiveStates = waitedSyncPrimitiveStates;
+                                threadState = waitingThreadState;
+                                ts = waitingThreadState;
                                 processAfterWait = true;
                                 return deadlockCheckInstruction;
                             }
