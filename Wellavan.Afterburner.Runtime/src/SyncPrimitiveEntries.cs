@@ -607,14 +607,14 @@ namespace Wellavan.Afterburner.Runtime
                         // the thread is recorded as waiting for a pulse.
                         SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitiveStates[0];
                         SyncPrimitiveState.MonitorObjectWaitState monitorObjectWaitState = monitorObjectState.WaitState;
-                        int ignoredSavedReentrancyCount = -1;
+                        int releasedReentrancyCount = -1;
                         // The reentrancy count is captured through a separate local and then
                         // copied into the outer variable. That outer variable is the one the
                         // after-wait delegate reads when the lock is reacquired.
-                        monitorObjectState.SetReleasingThread(threadState, ref ignoredSavedReentrancyCount, null);
+                        monitorObjectState.SetReleasingThread(threadState, ref releasedReentrancyCount, null);
                         syncPrimitiveStates.Add(monitorObjectWaitState);
 
-                        savedReentrancyCount = ignoredSavedReentrancyCount;
+                        savedReentrancyCount = releasedReentrancyCount;
                     },
                     delegate(object[] syncObjs, int ms, out bool acquired, out int index)
                     {
