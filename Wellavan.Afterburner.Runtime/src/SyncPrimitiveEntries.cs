@@ -984,7 +984,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 return AcquireSyncPrimitives(
                     afterburnerOptions,
-                    IsMutecesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
+                    IsMutexesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true,
                     true,
                     waitHandles,
@@ -1110,7 +1110,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 return AcquireSyncPrimitives(
                     afterburnerOptions,
-                    IsMutecesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
+                    IsMutexesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true,
                     false,
                     waitHandles,
@@ -3056,7 +3056,7 @@ namespace Wellavan.Afterburner.Runtime
         /// Returns true for an empty array, because the loop never finds a non-Mutex. For example,
         /// one AutoResetEvent among two mutexes makes it false.
         /// </summary>
-        private static bool IsMutecesOnly(WaitHandle[] waitHandles)
+        private static bool IsMutexesOnly(WaitHandle[] waitHandles)
         {
             bool isMutexesOnly = true;
             foreach (WaitHandle waitHandle in waitHandles)
