@@ -1236,11 +1236,11 @@ namespace Wellavan.Afterburner.Runtime
                             ref syncPrimitiveState,
                             ref ts);
                     },
-                    delegate(WaitHandle[] waitHandle, int ms, out bool acquired, out int index)
+                    delegate(WaitHandle[] handles, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
-                        return acquired = WaitHandle.SignalAndWait(toSignal, waitHandle[0], ms, exitContext);
+                        return acquired = WaitHandle.SignalAndWait(toSignal, handles[0], ms, exitContext);
                     },
                     null);
             }
@@ -1904,11 +1904,11 @@ namespace Wellavan.Afterburner.Runtime
                         SyncPrimitiveState.WriteLockState writeLockState = readLockState.WriteState;
                         syncPrimitiveStates[0] = writeLockState;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
-                        rwLock[0].AcquireWriterLock(ms);
+                        rwLocks[0].AcquireWriterLock(ms);
                         acquired = true;
                         return null;
                     },
@@ -2044,7 +2044,7 @@ namespace Wellavan.Afterburner.Runtime
                         // the read state.
                         syncPrimitiveStates[0] = writeLockState;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
@@ -2072,7 +2072,7 @@ namespace Wellavan.Afterburner.Runtime
                             }
                             try
                             {
-                                result = rwLock[0].UpgradeToWriterLock(msInterval);
+                                result = rwLocks[0].UpgradeToWriterLock(msInterval);
                                 // Reaching this break means UpgradeToWriterLock returned normally,
                                 // so the writer lock is held and no further slices are tried.
                                 break; // if there was no ApplicationException thrown then we have acquired a lock, so break out of the while loop
@@ -2341,12 +2341,12 @@ namespace Wellavan.Afterburner.Runtime
 
                         savedReentrancyCount = lockCookieState.ReentrancyCount;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
                         LockCookie lc = cookieForAcquisitionDelegate;
-                        rwLock[0].RestoreLock(ref lc);
+                        rwLocks[0].RestoreLock(ref lc);
                         acquired = true;
                         cookieForAcquisitionDelegate = lc;
                         return null;
