@@ -1308,12 +1308,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				// AfterburnerEntryContext is assigned and then modified through a copy, so the
-				// name is attached without altering the caller's argument when the type is a
-				// struct.
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, afterburnerEntryContext);
 			}
 
             return mutex;
@@ -1343,9 +1339,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, afterburnerEntryContext);
 			}
 
             return mutex;
@@ -1425,9 +1420,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, afterburnerEntryContext);
 			}
 
             return semaphore;
@@ -1451,9 +1445,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, afterburnerEntryContext);
 			}
 
             return semaphore;
@@ -1556,9 +1549,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, afterburnerEntryContext);
 			}
 
             return eventHandle;
@@ -1582,9 +1574,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, afterburnerEntryContext);
 			}
 
             return eventHandle;
