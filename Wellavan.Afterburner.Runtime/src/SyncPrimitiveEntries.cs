@@ -607,7 +607,7 @@ namespace Wellavan.Afterburner.Runtime
                         // the thread is recorded as waiting for a pulse.
                         SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitiveStates[0];
                         SyncPrimitiveState.MonitorObjectWaitState monitorObjectWaitState = monitorObjectState.WaitState;
-                        int releasedReentrancyCount = -1;
+                        int releasedReentrancyCount = RELEASE_ALL;
                         // The reentrancy count is captured through a separate local and then
                         // copied into the outer variable. That outer variable is the one the
                         // after-wait delegate reads when the lock is reacquired.
@@ -2029,7 +2029,7 @@ namespace Wellavan.Afterburner.Runtime
                         // because the platform upgrade gives up the reader lock while it waits. If
                         // it were still recorded as held, the monitor could see a cycle that does
                         // not exist.
-                        savedReentrancyCount = -1;
+                        savedReentrancyCount = RELEASE_ALL;
                         readLockState.SetReleasingThread(threadState, ref savedReentrancyCount, null);
                         // From here on, the monitor tracks the wait against the writer state, not
                         // the read state.
@@ -2169,7 +2169,7 @@ namespace Wellavan.Afterburner.Runtime
                     afterburnerOptions,
                     true,
                     readerWriterLock,
-                    -1,
+                    RELEASE_ALL,
                     delegate(SyncPrimitiveState.ISyncPrimitiveState syncPrimitiveState, ThreadState threadState)
                     {
                         if (syncPrimitiveState != null)
@@ -2253,7 +2253,7 @@ namespace Wellavan.Afterburner.Runtime
                     afterburnerOptions,
                     true,
                     readerWriterLock,
-                    -1,
+                    RELEASE_ALL,
                     delegate(SyncPrimitiveState.ISyncPrimitiveState syncPrimitiveState, ThreadState threadState)
                     {
                         // ReleaseLock gives up whatever the thread holds. The cookie type records
