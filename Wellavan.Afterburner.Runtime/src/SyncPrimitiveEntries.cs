@@ -344,7 +344,7 @@ namespace Wellavan.Afterburner.Runtime
             {
                 // An infinite timeout turns TryEnter into a blocking Enter. Its boolean result is
                 // not needed, because an infinite wait returns only after acquiring.
-                MonitorTryEnter(obj, -1, afterburnerEntryContext, afterburnerOptions);
+                MonitorTryEnter(obj, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -362,7 +362,7 @@ namespace Wellavan.Afterburner.Runtime
 
             try
             {
-                MonitorTryEnter(obj, -1, afterburnerEntryContext, afterburnerOptions);
+                MonitorTryEnter(obj, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
                 // lockTaken is set only after a successful return, so a thrown deadlock leaves it
                 // false and the caller's finally does not exit the lock.
                 lockTaken = true;
@@ -501,7 +501,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return MonitorWait(obj, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return MonitorWait(obj, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -770,7 +770,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleWaitOne(waitHandle, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitOne(waitHandle, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -887,7 +887,7 @@ namespace Wellavan.Afterburner.Runtime
             {
                 // These wait-all overloads pass exitContext as true by default, unlike the WaitOne
                 // overloads, which pass false.
-                return WaitHandleWaitAll(waitHandles, -1, true, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitAll(waitHandles, Timeout.Infinite, true, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -1015,7 +1015,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleWaitAny(waitHandles, -1, true, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitAny(waitHandles, Timeout.Infinite, true, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -1146,7 +1146,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleSignalAndWait(toSignal, toWaitOn, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleSignalAndWait(toSignal, toWaitOn, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2049,7 +2049,7 @@ namespace Wellavan.Afterburner.Runtime
                             // An infinite wait is split into repeated one-second attempts. The
                             // thread wakes regularly, so a deadlock found by the monitor can break
                             // the wait instead of blocking for ever.
-                            if (ms == -1)
+                            if (ms == Timeout.Infinite)
                             {
                                 msInterval = 1000;   // 1 second intervals while waiting - will throw exception if dealock occurs
                             }
@@ -2317,7 +2317,7 @@ namespace Wellavan.Afterburner.Runtime
                     true,
                     true,
                     new ReaderWriterLock[] { readerWriterLock },
-                    -1,
+                    Timeout.Infinite,
                     delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState, string stackTrace)
                     {
                         // The cookie must have been registered by ReleaseLock or
@@ -2376,7 +2376,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterReadLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterReadLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2482,7 +2482,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterUpgradeableReadLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterUpgradeableReadLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2606,7 +2606,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterWriteLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterWriteLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2735,7 +2735,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                ThreadJoin(thread, -1, afterburnerEntryContext, afterburnerOptions);
+                ThreadJoin(thread, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
