@@ -19,10 +19,10 @@ namespace Wellavan.Afterburner.Runtime.Features.DisposeMonitoring
         private readonly StackTrace _stackTraceAtCreation;
         private readonly string _message;
 
-        public DisposeNotCalledException(Object instanceDesc)
+        public DisposeNotCalledException(Object instance)
         {
             _stackTraceAtCreation = new StackTrace(SKIP_FRAMES, true);
-            _message = string.Format(CultureInfo.InvariantCulture, "\r\nEncountered undisposed {0} constructed by {1} at:\r\n{2}\r\n", PrettyPrinter.ToPrettyString(instanceDesc), PrettyPrinter.ToPrettyString(Thread.CurrentThread), _stackTraceAtCreation);
+            _message = string.Format(CultureInfo.InvariantCulture, "\r\nEncountered undisposed {0} constructed by {1} at:\r\n{2}\r\n", PrettyPrinter.ToPrettyString(instance), PrettyPrinter.ToPrettyString(Thread.CurrentThread), _stackTraceAtCreation);
         }
 
         public override string Message
