@@ -89,9 +89,9 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockPrediction
             {
                 for (int threadSyncPrimitiveUsageTracesIndex = startIndex; threadSyncPrimitiveUsageTracesIndex < threadSyncPrimitiveUsageTraces.Length; ++threadSyncPrimitiveUsageTracesIndex)
                 {
-                    ThreadSyncPrimitiveUsageTrace threadSyncPrimitiveUsageTrace = threadSyncPrimitiveUsageTraces[threadSyncPrimitiveUsageTracesIndex];
+                    ThreadSyncPrimitiveUsageTrace otherThreadSyncPrimitiveUsageTrace = threadSyncPrimitiveUsageTraces[threadSyncPrimitiveUsageTracesIndex];
 
-                    Path<object, SyncPrimitiveUsageTrace> otherSyncPrimitiveSequence = threadSyncPrimitiveUsageTrace._allSyncPrimitiveSequences.GetFirstPath();
+                    Path<object, SyncPrimitiveUsageTrace> otherSyncPrimitiveSequence = otherThreadSyncPrimitiveUsageTrace._allSyncPrimitiveSequences.GetFirstPath();
 
                     while (otherSyncPrimitiveSequence != null)
                     {
@@ -127,12 +127,12 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockPrediction
                                     // The scan keeps going after a hit, so one pair of paths can
                                     // append more than one report.
                                     deadlockPossible = true;
-                                    ReportConflictingSyncPrimitiveAcquisitionOrder(threadSyncPrimitiveUsageTrace, syncPrimitiveSequence, mySyncPrimitive1, syncPrimitiveSequence[myKeyedPathSyncPrimitiveIndex].Data, otherSyncPrimitiveSequence, otherSyncPrimitive1, otherSyncPrimitiveSequenceElement.Data, message);
+                                    ReportConflictingSyncPrimitiveAcquisitionOrder(otherThreadSyncPrimitiveUsageTrace, syncPrimitiveSequence, mySyncPrimitive1, syncPrimitiveSequence[myKeyedPathSyncPrimitiveIndex].Data, otherSyncPrimitiveSequence, otherSyncPrimitive1, otherSyncPrimitiveSequenceElement.Data, message);
                                 }
                             }
                         }
 
-                        otherSyncPrimitiveSequence = threadSyncPrimitiveUsageTrace._allSyncPrimitiveSequences.GetNextPath();
+                        otherSyncPrimitiveSequence = otherThreadSyncPrimitiveUsageTrace._allSyncPrimitiveSequences.GetNextPath();
                     }
                 }
 
