@@ -344,7 +344,7 @@ namespace Wellavan.Afterburner.Runtime
             {
                 // An infinite timeout turns TryEnter into a blocking Enter. Its boolean result is
                 // not needed, because an infinite wait returns only after acquiring.
-                MonitorTryEnter(obj, -1, afterburnerEntryContext, afterburnerOptions);
+                MonitorTryEnter(obj, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -362,7 +362,7 @@ namespace Wellavan.Afterburner.Runtime
 
             try
             {
-                MonitorTryEnter(obj, -1, afterburnerEntryContext, afterburnerOptions);
+                MonitorTryEnter(obj, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
                 // lockTaken is set only after a successful return, so a thrown deadlock leaves it
                 // false and the caller's finally does not exit the lock.
                 lockTaken = true;
@@ -501,7 +501,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return MonitorWait(obj, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return MonitorWait(obj, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -600,21 +600,21 @@ namespace Wellavan.Afterburner.Runtime
                     DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true, true, new object[] { obj },
                     millisecondsTimeout,
-                    delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitivteStates, ThreadState threadState, string stackTrace)
+                    delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState, string stackTrace)
                     {
                         // The monitor object's state is released before Monitor.Wait, because Wait
                         // gives the lock up while it sleeps. Its wait state is then added so that
                         // the thread is recorded as waiting for a pulse.
-                        SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitivteStates[0];
+                        SyncPrimitiveState.MonitorObjectState monitorObjectState = (SyncPrimitiveState.MonitorObjectState)syncPrimitiveStates[0];
                         SyncPrimitiveState.MonitorObjectWaitState monitorObjectWaitState = monitorObjectState.WaitState;
-                        int ignoredSavedReentrancyCount = -1;
+                        int releasedReentrancyCount = RELEASE_ALL;
                         // The reentrancy count is captured through a separate local and then
                         // copied into the outer variable. That outer variable is the one the
                         // after-wait delegate reads when the lock is reacquired.
-                        monitorObjectState.SetReleasingThread(threadState, ref ignoredSavedReentrancyCount, null);
-                        syncPrimitivteStates.Add(monitorObjectWaitState);
+                        monitorObjectState.SetReleasingThread(threadState, ref releasedReentrancyCount, null);
+                        syncPrimitiveStates.Add(monitorObjectWaitState);
 
-                        savedReentrancyCount = ignoredSavedReentrancyCount;
+                        savedReentrancyCount = releasedReentrancyCount;
                     },
                     delegate(object[] syncObjs, int ms, out bool acquired, out int index)
                     {
@@ -770,7 +770,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleWaitOne(waitHandle, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitOne(waitHandle, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -887,7 +887,7 @@ namespace Wellavan.Afterburner.Runtime
             {
                 // These wait-all overloads pass exitContext as true by default, unlike the WaitOne
                 // overloads, which pass false.
-                return WaitHandleWaitAll(waitHandles, -1, true, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitAll(waitHandles, Timeout.Infinite, true, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -984,7 +984,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 return AcquireSyncPrimitives(
                     afterburnerOptions,
-                    IsMutecesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
+                    IsMutexesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true,
                     true,
                     waitHandles,
@@ -1015,7 +1015,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleWaitAny(waitHandles, -1, true, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleWaitAny(waitHandles, Timeout.Infinite, true, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -1110,7 +1110,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 return AcquireSyncPrimitives(
                     afterburnerOptions,
-                    IsMutecesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
+                    IsMutexesOnly(waitHandles) ? DeadlockMonitor.DeadlockCheckInstruction.Once : DeadlockMonitor.DeadlockCheckInstruction.Periodic,
                     true,
                     false,
                     waitHandles,
@@ -1146,7 +1146,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                return WaitHandleSignalAndWait(toSignal, toWaitOn, -1, false, afterburnerEntryContext, afterburnerOptions);
+                return WaitHandleSignalAndWait(toSignal, toWaitOn, Timeout.Infinite, false, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -1236,11 +1236,11 @@ namespace Wellavan.Afterburner.Runtime
                             ref syncPrimitiveState,
                             ref ts);
                     },
-                    delegate(WaitHandle[] waitHandle, int ms, out bool acquired, out int index)
+                    delegate(WaitHandle[] handles, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
-                        return acquired = WaitHandle.SignalAndWait(toSignal, waitHandle[0], ms, exitContext);
+                        return acquired = WaitHandle.SignalAndWait(toSignal, handles[0], ms, exitContext);
                     },
                     null);
             }
@@ -1308,12 +1308,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				// AfterburnerEntryContext is assigned and then modified through a copy, so the
-				// name is attached without altering the caller's argument when the type is a
-				// struct.
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, afterburnerEntryContext);
 			}
 
             return mutex;
@@ -1343,9 +1339,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(mutex, Operation.None, afterburnerEntryContext);
 			}
 
             return mutex;
@@ -1425,9 +1420,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, afterburnerEntryContext);
 			}
 
             return semaphore;
@@ -1451,9 +1445,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(semaphore, Operation.None, afterburnerEntryContext);
 			}
 
             return semaphore;
@@ -1556,9 +1549,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, afterburnerEntryContext);
 			}
 
             return eventHandle;
@@ -1582,9 +1574,8 @@ namespace Wellavan.Afterburner.Runtime
 
 			if (afterburnerOptions.ThreadsMapEnabled)
 			{
-				AfterburnerEntryContext newAfterburnerEntryContext = afterburnerEntryContext;
-				newAfterburnerEntryContext.NamedObjectName = name;
-				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, newAfterburnerEntryContext);
+				afterburnerEntryContext.NamedObjectName = name;
+				ThreadsMapTracer.TouchSharedObject(eventHandle, Operation.None, afterburnerEntryContext);
 			}
 
             return eventHandle;
@@ -1904,11 +1895,11 @@ namespace Wellavan.Afterburner.Runtime
                         SyncPrimitiveState.WriteLockState writeLockState = readLockState.WriteState;
                         syncPrimitiveStates[0] = writeLockState;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
-                        rwLock[0].AcquireWriterLock(ms);
+                        rwLocks[0].AcquireWriterLock(ms);
                         acquired = true;
                         return null;
                     },
@@ -2038,13 +2029,13 @@ namespace Wellavan.Afterburner.Runtime
                         // because the platform upgrade gives up the reader lock while it waits. If
                         // it were still recorded as held, the monitor could see a cycle that does
                         // not exist.
-                        savedReentrancyCount = -1;
+                        savedReentrancyCount = RELEASE_ALL;
                         readLockState.SetReleasingThread(threadState, ref savedReentrancyCount, null);
                         // From here on, the monitor tracks the wait against the writer state, not
                         // the read state.
                         syncPrimitiveStates[0] = writeLockState;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
@@ -2058,7 +2049,7 @@ namespace Wellavan.Afterburner.Runtime
                             // An infinite wait is split into repeated one-second attempts. The
                             // thread wakes regularly, so a deadlock found by the monitor can break
                             // the wait instead of blocking for ever.
-                            if (ms == -1)
+                            if (ms == Timeout.Infinite)
                             {
                                 msInterval = 1000;   // 1 second intervals while waiting - will throw exception if dealock occurs
                             }
@@ -2072,7 +2063,7 @@ namespace Wellavan.Afterburner.Runtime
                             }
                             try
                             {
-                                result = rwLock[0].UpgradeToWriterLock(msInterval);
+                                result = rwLocks[0].UpgradeToWriterLock(msInterval);
                                 // Reaching this break means UpgradeToWriterLock returned normally,
                                 // so the writer lock is held and no further slices are tried.
                                 break; // if there was no ApplicationException thrown then we have acquired a lock, so break out of the while loop
@@ -2178,7 +2169,7 @@ namespace Wellavan.Afterburner.Runtime
                     afterburnerOptions,
                     true,
                     readerWriterLock,
-                    -1,
+                    RELEASE_ALL,
                     delegate(SyncPrimitiveState.ISyncPrimitiveState syncPrimitiveState, ThreadState threadState)
                     {
                         if (syncPrimitiveState != null)
@@ -2262,7 +2253,7 @@ namespace Wellavan.Afterburner.Runtime
                     afterburnerOptions,
                     true,
                     readerWriterLock,
-                    -1,
+                    RELEASE_ALL,
                     delegate(SyncPrimitiveState.ISyncPrimitiveState syncPrimitiveState, ThreadState threadState)
                     {
                         // ReleaseLock gives up whatever the thread holds. The cookie type records
@@ -2318,7 +2309,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 LockCookie cookieForPreprocessDelegate = lockCookie;
                 LockCookie cookieForAcquisitionDelegate = lockCookie;
-                int savedReentrancCount = -1;
+                int savedReentrancyCount = -1;
 
                 AcquireSyncPrimitives<ReaderWriterLock, DummyType>(
                     afterburnerOptions,
@@ -2326,7 +2317,7 @@ namespace Wellavan.Afterburner.Runtime
                     true,
                     true,
                     new ReaderWriterLock[] { readerWriterLock },
-                    -1,
+                    Timeout.Infinite,
                     delegate(List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState, string stackTrace)
                     {
                         // The cookie must have been registered by ReleaseLock or
@@ -2339,14 +2330,14 @@ namespace Wellavan.Afterburner.Runtime
                             throw new Exception("LockCookie was not found");
                         }
 
-                        savedReentrancCount = lockCookieState.ReentrancyCount;
+                        savedReentrancyCount = lockCookieState.ReentrancyCount;
                     },
-                    delegate(ReaderWriterLock[] rwLock, int ms, out bool acquired, out int index)
+                    delegate(ReaderWriterLock[] rwLocks, int ms, out bool acquired, out int index)
                     {
                         acquired = false;
                         index = -1;
                         LockCookie lc = cookieForAcquisitionDelegate;
-                        rwLock[0].RestoreLock(ref lc);
+                        rwLocks[0].RestoreLock(ref lc);
                         acquired = true;
                         cookieForAcquisitionDelegate = lc;
                         return null;
@@ -2355,7 +2346,7 @@ namespace Wellavan.Afterburner.Runtime
                     {
                         // The restored lock is recorded with the saved nesting depth, not with a
                         // depth of 1.
-                        syncPrimitiveStates[0].SetAcquiringThread(threadState, savedReentrancCount, stackTrace);
+                        syncPrimitiveStates[0].SetAcquiringThread(threadState, savedReentrancyCount, stackTrace);
                         return false;
                     });
 
@@ -2385,7 +2376,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterReadLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterReadLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2491,7 +2482,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterUpgradeableReadLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterUpgradeableReadLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2615,7 +2606,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                TryEnterWriteLock<ReaderWriterLockSlimT>(readerWriterLock, -1, afterburnerEntryContext, afterburnerOptions);
+                TryEnterWriteLock<ReaderWriterLockSlimT>(readerWriterLock, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2744,7 +2735,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             try
             {
-                ThreadJoin(thread, -1, afterburnerEntryContext, afterburnerOptions);
+                ThreadJoin(thread, Timeout.Infinite, afterburnerEntryContext, afterburnerOptions);
             }
             catch (UserException ex)
             {
@@ -2840,7 +2831,7 @@ namespace Wellavan.Afterburner.Runtime
         {
             string stackTrace = null;
             AcquisitionReturnType result = default(AcquisitionReturnType);
-            bool successfulyAcquired = false;
+            bool successfullyAcquired = false;
             int acquiredSyncPrimitiveIndex = -1;
             Thread thread = Thread.CurrentThread;
             List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates = null;
@@ -2870,13 +2861,13 @@ namespace Wellavan.Afterburner.Runtime
                             ts = null;
                             try
                             {
-                                List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitivteStates;
-                                ThreadState ThreadState;
+                                List<SyncPrimitiveState.ISyncPrimitiveState> waitedSyncPrimitiveStates;
+                                ThreadState waitingThreadState;
                                 DeadlockMonitor.Instance.ProcessBeforeWait(
-                                    isWaitingForAll, syncPrimitiveObjects, thread, beforeWaitDelegate, stackTrace, out syncPrimitivteStates, out ThreadState);
-                                syncPrimitiveStates = syncPrimitivteStates;
-                                threadState = ThreadState;
-                                ts = ThreadState;
+                                    isWaitingForAll, syncPrimitiveObjects, thread, beforeWaitDelegate, stackTrace, out waitedSyncPrimitiveStates, out waitingThreadState);
+                                syncPrimitiveStates = waitedSyncPrimitiveStates;
+                                threadState = waitingThreadState;
+                                ts = waitingThreadState;
                                 processAfterWait = true;
                                 return deadlockCheckInstruction;
                             }
@@ -2889,7 +2880,7 @@ namespace Wellavan.Afterburner.Runtime
 
                 try
                 {
-                    result = acquisitionDelegate(syncPrimitiveObjects, millisecondsTimeout, out successfulyAcquired, out acquiredSyncPrimitiveIndex);
+                    result = acquisitionDelegate(syncPrimitiveObjects, millisecondsTimeout, out successfullyAcquired, out acquiredSyncPrimitiveIndex);
                 }
                 catch (UserException ex)
                 {
@@ -2915,10 +2906,10 @@ namespace Wellavan.Afterburner.Runtime
                             ts = null;
                             if (processAfterWait)
                             {
-                                // successfulyAcquired is false on a timeout, which lets the
+                                // successfullyAcquired is false on a timeout, which lets the
                                 // monitor drop the wait without recording ownership.
                                 DeadlockMonitor.Instance.ProcessAfterWait(
-                                    isWaitingForAll, successfulyAcquired, acquiredSyncPrimitiveIndex, afterWaitDelegate, stackTrace, syncPrimitiveStates, threadState);
+                                    isWaitingForAll, successfullyAcquired, acquiredSyncPrimitiveIndex, afterWaitDelegate, stackTrace, syncPrimitiveStates, threadState);
                                 ts = threadState;
                                 return DeadlockMonitor.DeadlockCheckInstruction.Done;
                             }
@@ -2930,7 +2921,7 @@ namespace Wellavan.Afterburner.Runtime
             // Prediction is updated only after the wait has returned. A thrown or timed-out wait
             // skips this, so no acquisition is recorded for it.
             if (afterburnerOptions.DeadlockPredictionEnabled &&
-                syncPrimitiveHasThreadAffinity && successfulyAcquired)
+                syncPrimitiveHasThreadAffinity && successfullyAcquired)
             {
                 DeadlockPredictionTracer.AcquireSyncPrimitives(
                     isWaitingForAll, syncPrimitiveObjects, acquiredSyncPrimitiveIndex, stackTrace);
@@ -3056,7 +3047,7 @@ namespace Wellavan.Afterburner.Runtime
         /// Returns true for an empty array, because the loop never finds a non-Mutex. For example,
         /// one AutoResetEvent among two mutexes makes it false.
         /// </summary>
-        private static bool IsMutecesOnly(WaitHandle[] waitHandles)
+        private static bool IsMutexesOnly(WaitHandle[] waitHandles)
         {
             bool isMutexesOnly = true;
             foreach (WaitHandle waitHandle in waitHandles)
