@@ -333,7 +333,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
         /// For wait-any calls, only the primitive at acquiredSyncPrimitiveIndex is marked as
         /// acquired. The rest are marked as timed out for this thread.
         /// </summary>
-        public void ProcessAfterWait(bool isWaitingForAll, bool successfulyAcquired, int acquiredSyncPrimitiveIndex, AfterWaitDelegate afterWaitDelegate, string stackTrace, List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState)
+        public void ProcessAfterWait(bool isWaitingForAll, bool successfullyAcquired, int acquiredSyncPrimitiveIndex, AfterWaitDelegate afterWaitDelegate, string stackTrace, List<SyncPrimitiveState.ISyncPrimitiveState> syncPrimitiveStates, ThreadState threadState)
         {
             if (syncPrimitiveStates == null || threadState == null)
             {
@@ -349,7 +349,7 @@ namespace Wellavan.Afterburner.Runtime.Features.DeadlockDetection
             // never shows it as both waiting for and holding the same primitive.
             threadState.ClearWaitingForSyncPrimitives();
 
-            if (successfulyAcquired)
+            if (successfullyAcquired)
             {
                 bool successful = true;
 
