@@ -469,15 +469,15 @@ namespace Wellavan.Afterburner.Reassembler
             string keyFile = null;
             string keyName = null;
 
-            Match keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch;
+            Match keyFileOrKeyNameOrDelaySignOrClassStartMatch;
 
             while (true)
             {
                 // The loop scans attributes from InputILPos and copies each matched attribute
                 // through unchanged.
-                keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch = _keyFileOrKeyNameOrDelaySignOrClassStartCombo.Match(InputIL, InputILPos);
+                keyFileOrKeyNameOrDelaySignOrClassStartMatch = _keyFileOrKeyNameOrDelaySignOrClassStartCombo.Match(InputIL, InputILPos);
 
-                if (!keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Success)
+                if (!keyFileOrKeyNameOrDelaySignOrClassStartMatch.Success)
                 {
                     throw new ReassemblerException(
                         "No class start was found while looking for assembly attributes",
@@ -486,10 +486,10 @@ namespace Wellavan.Afterburner.Reassembler
                             : InputIL.Substring(InputILPos), 0);
                 }
 
-                if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["KeyFileGroup"].Success)
+                if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["KeyFileGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
-                    keyFile = getText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
+                    keyFile = getText(keyFileOrKeyNameOrDelaySignOrClassStartMatch);
                     string keyFileString = keyFile;
                     try
                     {
@@ -510,18 +510,18 @@ namespace Wellavan.Afterburner.Reassembler
                         CompileTimeLogger.LogException(errorMsg, exc);
                     }
                 }
-                else if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["KeyNameGroup"].Success)
+                else if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["KeyNameGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
-                    keyName = getText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
+                    keyName = getText(keyFileOrKeyNameOrDelaySignOrClassStartMatch);
                 }
-                else if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["DelaySignGroup"].Success)
+                else if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["DelaySignGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
 
                     // With delay signing on, the method returns early, so keys found in the
                     // attributes are not applied to the settings.
-                    if (getBool(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch))
+                    if (getBool(keyFileOrKeyNameOrDelaySignOrClassStartMatch))
                     {
                         return;
                     }
@@ -535,7 +535,7 @@ namespace Wellavan.Afterburner.Reassembler
 
             // Copies up to the class start, but not the start itself, so the class pass matches it
             // again.
-            AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index);
+            AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index);
 
             if (!String.IsNullOrEmpty(keyFile))
             {
