@@ -74,7 +74,7 @@ namespace Wellavan.Afterburner.Reassembler
         /// file alignment, and no key file or container.
         /// </summary>
         public Reassembler(string assemblyPath, IUserOutput userOutput)
-            : this(null, assemblyPath, -1, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, userOutput)
+            : this(null, assemblyPath, FrameworkUtilFacade.DEFAULT_TARGET_FRAMEWORK, true, false, FrameworkUtilFacade.DEFAULT_BASE_ADDRESS, FrameworkUtilFacade.DEFAULT_FILE_ALLIGNMENT, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, userOutput)
         {
         }
 
@@ -261,9 +261,9 @@ namespace Wellavan.Afterburner.Reassembler
 
             if (deadlockDetection || deadlockPrediction || threadsMap)
             {
-                // 262144 is 0x40000, compared against the framework value passed in the
-                // constructor; with the short constructor's -1 this is false.
-                _requestedFeatures.Add(new DeadlockDetectionFeature(deadlockDetection, deadlockPrediction, threadsMap, DeadlockDetectionStacks, _targetFramework >= 262144L));
+                // DOTNET40 is compared against the framework value passed in the constructor;
+                // with the short constructor's -1 this is false.
+                _requestedFeatures.Add(new DeadlockDetectionFeature(deadlockDetection, deadlockPrediction, threadsMap, DeadlockDetectionStacks, _targetFramework >= FrameworkUtilFacade.DOTNET40));
             }
 
             // Thread map requires both the deadlock feature and its own feature to be added.
