@@ -54,12 +54,12 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             ClassNameWithNamespaceForOutermost = className;
         	GenericTypeArgsRefs = !String.IsNullOrEmpty(genericTypeArgs) ? GetGenericTypeArgsRefs(genericTypeArgs) : String.Empty;
 			
-            Match bbsm = baseTypeOrBlockStartRegex.Match(Reassembler.InputIL, ElementStartPos);
-            if (!bbsm.Success)
+            Match baseTypeOrBlockStartMatch = baseTypeOrBlockStartRegex.Match(Reassembler.InputIL, ElementStartPos);
+            if (!baseTypeOrBlockStartMatch.Success)
             {
                 throw new ReassemblerException("Beginning of class block is not found", this, ElementStartPos);
             }
-            BaseType = bbsm.Groups["BaseType"].Value;
+            BaseType = baseTypeOrBlockStartMatch.Groups["BaseType"].Value;
         }
 
 		public List<string> Fields
