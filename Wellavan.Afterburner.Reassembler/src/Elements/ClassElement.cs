@@ -113,7 +113,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         /// </summary>
         private static string GetGenericTypeArgsRefs(string genericTypeArgs)
         {
-            int state = (int) GenericTypeArgsState.TypeArgName;
+            GenericTypeArgsState state = GenericTypeArgsState.TypeArgName;
 
             int level = 0;
 			var genericTypeArgsRefs = new StringBuilder (">");
@@ -129,18 +129,18 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 			{
 				switch (state)
 				{
-					case (int) GenericTypeArgsState.TypeArgName:
+					case GenericTypeArgsState.TypeArgName:
 						if (Char.IsLetterOrDigit (genericTypeArgs [i]))
 						{
 							genericTypeArgsRefs.Append(genericTypeArgs [i]);
 						}
 						else
 						{
-							state = (int) GenericTypeArgsState.Skip;
+							state = GenericTypeArgsState.Skip;
 							continue;
 						}
 						break;
-					case (int) GenericTypeArgsState.Parentheses:
+					case GenericTypeArgsState.Parentheses:
 						if (genericTypeArgs [i] == ')')
 						{
 							++level;
@@ -150,19 +150,19 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 							--level;
 							if (level == 0)
 							{
-								state = (int) GenericTypeArgsState.Skip;
+								state = GenericTypeArgsState.Skip;
 							}
 						}
 						break;
-					case (int) GenericTypeArgsState.Skip:
+					case GenericTypeArgsState.Skip:
 						if (genericTypeArgs [i] == ',')
 						{
 							genericTypeArgsRefs.Append("!,");
-							state = (int)GenericTypeArgsState.TypeArgName;
+							state = GenericTypeArgsState.TypeArgName;
 						}
 						else if (genericTypeArgs [i] == ')')
 						{
-							state = (int) GenericTypeArgsState.Parentheses;
+							state = GenericTypeArgsState.Parentheses;
 							++level;
 						}
 						break;
