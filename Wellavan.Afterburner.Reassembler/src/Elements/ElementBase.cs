@@ -24,7 +24,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         /// </summary>
         public virtual void Apply(OperationsList operations)
         {
-            int prevElementStartPos = ElementStartPos;
+            int currentPosition = ElementStartPos;
             try
             {
                 if (operations.Count == 0)
@@ -38,7 +38,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                 {
                     // Tracks the current operation's target, so that a failure can be reported at
                     // that position.
-                    prevElementStartPos = op.TargetPos;
+                    currentPosition = op.TargetPos;
 
                     if (op.IsOverlapping(prev))
                     {
@@ -56,7 +56,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             }
             catch (Exception ex)
             {
-                throw new ReassemblerException(ex, this, prevElementStartPos);
+                throw new ReassemblerException(ex, this, currentPosition);
             }
         }
 
