@@ -716,7 +716,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         private int AcceptCode(int inputEndPos, int addressOffset, int offsettedAddressToUseForBranchesToFirstInstruction)
         {
             int lastOffsettedAddress = UNSPECIFIED;
-            bool method_end_was_reached = false;
+            bool inputEndPosReached = false;
             int targetAddressForUnusedBranches = UNSPECIFIED;
             int firstTargetAddress = UNSPECIFIED; //this is used to determine at which address the range starts
             while (true)
@@ -751,7 +751,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                         // instruction's offset address can be learned. That address is not
                         // rewritten, because the operation comes first.
                         Reassembler.AcceptText(inputEndPos);
-                        method_end_was_reached = true;
+                        inputEndPosReached = true;
                         inputEndPos = UNSPECIFIED; //no longer search for input end position
                         continue;
                     }
@@ -781,7 +781,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     lastOffsettedAddress = newAddress;
                     // The first address after the end position is only read and its offset address
                     // returned. Its text is handled by the next call.
-                    if (method_end_was_reached) //the input end position was accepted and this is the first address after it
+                    if (inputEndPosReached) //the input end position was accepted and this is the first address after it
                     {
                         break;
                     }
