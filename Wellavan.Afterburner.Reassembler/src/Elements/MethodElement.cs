@@ -717,8 +717,8 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         {
             int lastOffsettedAddress = UNSPECIFIED;
             bool inputEndPosReached = false;
-            int targetAddressForUnusedBranches = UNSPECIFIED;
-            int firstTargetAddress = UNSPECIFIED; //this is used to determine at which address the range starts
+            int previousUnoffsettedAddress = UNSPECIFIED;
+            int firstUnoffsettedAddressInTheRange = UNSPECIFIED; //this is used to determine at which address the range starts
             while (true)
             {
                 FastMatch match;
@@ -767,7 +767,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                 // nor extends the range.
                 if (match.Groups["ILBranchGroup"].Success) //this doesn't count for lastOffsettedAddress
                 {
-                    _branchInstructionsManager.ProcessBranchInstructionTargetAddress(match, address, targetAddressForUnusedBranches, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
+                    _branchInstructionsManager.ProcessBranchInstructionTargetAddress(match, address, previousUnoffsettedAddress, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
                 }
                 else
                 {
@@ -776,7 +776,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     int currentUnoffsettedAddress = address;
                     // The last instruction address seen becomes the range's end, and branches to
                     // it use the range offset.
-                    targetAddressForUnusedBranches = currentUnoffsettedAddress;
+                    previousUnoffsettedAddress = currentUnoffsettedAddress;
                     int newAddress = currentUnoffsettedAddress + addressOffset;
                     lastOffsettedAddress = newAddress;
                     // The first address after the end position is only read and its offset address
@@ -787,32 +787,32 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     }
                     
                     string formattedAddress = newAddress.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
-                    int newUnoffsettedAddress = newAddress;
-                    string newFormattedAddress = formattedAddress;
+                    int addressToUseForBranchesToThisInstruction = newAddress;
+                    string addressToUseForBranchesToThisInstructionString = formattedAddress;
 
                     // Only the first instruction of this pass may be redirected to the operation's
                     // address. Later instructions keep their plain offset address.
-                    if (firstTargetAddress == UNSPECIFIED) //use this to detect the start of the range
+                    if (firstUnoffsettedAddressInTheRange == UNSPECIFIED) //use this to detect the start of the range
                     {
-                        firstTargetAddress = targetAddressForUnusedBranches;
+                        firstUnoffsettedAddressInTheRange = previousUnoffsettedAddress;
                         if (offsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED)
                         {
-                            newUnoffsettedAddress = offsettedAddressToUseForBranchesToFirstInstruction;
-                            newFormattedAddress = offsettedAddressToUseForBranchesToFirstInstruction.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
+                            addressToUseForBranchesToThisInstruction = offsettedAddressToUseForBranchesToFirstInstruction;
+                            addressToUseForBranchesToThisInstructionString = offsettedAddressToUseForBranchesToFirstInstruction.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
                         }
                     }
                     // Forward branches recorded earlier that target this instruction are patched
                     // now that its final address is known.
-                    _branchInstructionsManager.UpdateReferencesIfUnoffsettedAddressUsedAsTarget(currentUnoffsettedAddress, addressString, newUnoffsettedAddress, newFormattedAddress);
+                    _branchInstructionsManager.UpdateReferencesIfUnoffsettedAddressUsedAsTarget(currentUnoffsettedAddress, addressString, addressToUseForBranchesToThisInstruction, addressToUseForBranchesToThisInstructionString);
                     Reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, formattedAddress);
                 }
             }
 
-            if (firstTargetAddress != UNSPECIFIED)
+            if (firstUnoffsettedAddressInTheRange != UNSPECIFIED)
             {
                 // The range covers the addresses copied in this pass with a single offset. Later
                 // backward branches resolve their targets through it.
-                _branchInstructionsManager.AddTargetAddressesRange(firstTargetAddress, targetAddressForUnusedBranches, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
+                _branchInstructionsManager.AddTargetAddressesRange(firstUnoffsettedAddressInTheRange, previousUnoffsettedAddress, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
             }
             
             return lastOffsettedAddress;
