@@ -922,12 +922,12 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     // A backward or self branch resolves its target through the address ranges
                     // recorded so far. Any address not covered by them is treated as belonging to
                     // the range still being processed.
-                    int newUnoffsettedAddressNumeric = GetOffsettedTargetAddress(branchTargetUnoffsettedAddressNumeric, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction); 
+                    int targetAddress = GetOffsettedTargetAddress(branchTargetUnoffsettedAddressNumeric, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction); 
                     // A backward target is already known, so the distance can be checked at once.
                     // For example, a branch at offset address 0x200 targeting 0x150 is 0xB0 (176)
                     // back, which is more than 100, so the ".s" is dropped and the branch becomes
                     // long.
-                    if (branchInstructionUnoffsettedAddressNumeric + addressOffset - newUnoffsettedAddressNumeric > MAX_BACKWARD_OFFSET)
+                    if (branchInstructionUnoffsettedAddressNumeric + addressOffset - targetAddress > MAX_BACKWARD_OFFSET)
                     {
                         if (branchInstructionMatch.Groups["Short"].Success)
                         {
@@ -935,7 +935,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                         }
                     }
            
-                    _reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, newUnoffsettedAddressNumeric.ToString("x" + ADDRESS_STRING_LENGTH.ToString()));
+                    _reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, targetAddress.ToString("x" + ADDRESS_STRING_LENGTH.ToString()));
                 }    
             }
 
@@ -1015,7 +1015,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             /// <returns>The offsetted address.</returns>
             public int GetOffsettedTargetAddress(int unoffsettedTargetAddress, int addressOffset, int offsettedAddressToUseForBranchesToFirstInstruction)
             {   
-                int newUnoffsettedTargetAddressNumeric = UNSPECIFIED;
+                int targetAddress = UNSPECIFIED;
                 // Ranges are appended in ascending address order, so the first range whose end
                 // lies above the address is the one that contains it.
                 foreach (var addressRange in _addressRanges)
@@ -1025,16 +1025,16 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     // inserted before it, rather than to its own offset address.
                     if (unoffsettedTargetAddress == addressRange.FirstRangeAddress && addressRange.OffsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED)
                     {
-                        newUnoffsettedTargetAddressNumeric = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
+                        targetAddress = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
                         break;
                     }
                     if (unoffsettedTargetAddress < addressRange.FirstAddressAfterRange)
                     {
-                        newUnoffsettedTargetAddressNumeric = unoffsettedTargetAddress + addressRange.RangeOffset;
+                        targetAddress = unoffsettedTargetAddress + addressRange.RangeOffset;
                         break;
                     }
                 }
-                if (newUnoffsettedTargetAddressNumeric == UNSPECIFIED) //the above loop didn't succeed - the address was not met yet - so it must be the last one
+                if (targetAddress == UNSPECIFIED) //the above loop didn't succeed - the address was not met yet - so it must be the last one
                 {           
                     // An address not yet covered by any range belongs to the range now in
                     // progress. That range starts where the previous one ended, or at 0 when there
@@ -1043,15 +1043,15 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     _addressRanges.Add(addressRange);
                     if (unoffsettedTargetAddress == addressRange.FirstRangeAddress && addressRange.OffsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED) //another range may already start with this address, but we do this after all addresses ranges were defined, so it isn't possible in this case
                     {
-                        newUnoffsettedTargetAddressNumeric = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
+                        targetAddress = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
                     }
                     else  //other address range starts somewhere further, this is the only possible case here, because ranges are defined after branches that refer to them have been treated
                     {
-                        newUnoffsettedTargetAddressNumeric = unoffsettedTargetAddress + addressRange.RangeOffset;
+                        targetAddress = unoffsettedTargetAddress + addressRange.RangeOffset;
                     }
                 }
               
-                return newUnoffsettedTargetAddressNumeric;
+                return targetAddress;
             }
         }
         #endregion
