@@ -484,8 +484,8 @@ namespace Wellavan.Afterburner.Reassembler.Features
                             if (argStr == "this")
                             {
                                 var declaringTypeRef = methodElement.ClassElement.NamespaceAndNestedClassName;
-                                var t = Afterburner.Common.Utils.GetAncesstorIfCompilerGeneratedNestedClass(declaringTypeRef);
-                                if (declaringTypeRef != t)
+                                var ancestorTypeRef = Afterburner.Common.Utils.GetAncesstorIfCompilerGeneratedNestedClass(declaringTypeRef);
+                                if (declaringTypeRef != ancestorTypeRef)
                                 {
                                     grouping += declaringTypeRef + ".";
                                 }
