@@ -272,17 +272,17 @@ namespace Wellavan.Afterburner.Reassembler.Features
             int count = 0;
             int genericDepth = 0;
 
-            foreach (char t in arguments)
+            foreach (char c in arguments)
             {
-                if (t == '<')
+                if (c == '<')
                 {
                     genericDepth++;
                 }
-                else if (t == '>')
+                else if (c == '>')
                 {
                     genericDepth--;
                 }
-                else if (t == ',' && genericDepth == 0)
+                else if (c == ',' && genericDepth == 0)
                 {
                     count++;
                 }
