@@ -619,10 +619,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
         public static string escapeIlString(string text)
         {
             //Ad hoc...
-            var _str = new StringBuilder(text);
             // Backslashes are escaped first, so those already in the text do not combine with the
             // escaped carriage returns, line feeds and double quotes.
-            return _str.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
+            return new StringBuilder(text).Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
         }
     }
 }
