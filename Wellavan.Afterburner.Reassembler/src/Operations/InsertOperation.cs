@@ -43,7 +43,7 @@ namespace Wellavan.Afterburner.Reassembler.Operations
             // size goes through InsertCode, and its result shifts later addresses.
             if (this.LastInstructionSize == 0)
             {
-                this.ApplyTo((Elements.ElementBase) methodElement);
+                this.ApplyTo(methodElement);
             }
             else
             {

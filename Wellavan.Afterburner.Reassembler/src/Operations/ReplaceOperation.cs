@@ -45,7 +45,7 @@ namespace Wellavan.Afterburner.Reassembler.Operations
             // addresses of later operations.
             if (this.LastInstructionSize == 0)
             {
-                this.ApplyTo((Elements.ElementBase) methodElement);
+                this.ApplyTo(methodElement);
             }
             else
             {
