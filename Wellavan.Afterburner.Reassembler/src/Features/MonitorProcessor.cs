@@ -63,8 +63,8 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 		private          bool                         _ignoreTryFinallyBlocks;
 
 
-		public MonitorProcessor(MethodElement methodElemenet, bool ignoreTryFinallyBlocks, string afterburnerOptionsNamespace, bool threadsMap) {
-			_methodElement = methodElemenet;
+		public MonitorProcessor(MethodElement methodElement, bool ignoreTryFinallyBlocks, string afterburnerOptionsNamespace, bool threadsMap) {
+			_methodElement = methodElement;
 			_ignoreTryFinallyBlocks = ignoreTryFinallyBlocks;
 			_afterburnerOptionsNamespace = afterburnerOptionsNamespace;
 			_threadsMap = threadsMap;
