@@ -574,10 +574,10 @@ namespace Wellavan.Afterburner.Reassembler.Features
                         }
                         else
                         {
-                            String prm = match.Groups["Operands"].Value.Trim();
-                            if (!string.IsNullOrEmpty(prm))
+                            String operand = match.Groups["Operands"].Value.Trim();
+                            if (!string.IsNullOrEmpty(operand))
                             {
-                                grouping = prm;
+                                grouping = operand;
                             }
                             else if (match.Groups["Modifier"].Value.EndsWith("m1"))
                             {
