@@ -374,8 +374,8 @@ namespace Wellavan.Afterburner.Reassembler
         {
             // Runs after the class pass, so it searches only from the current position onward;
             // when it matches, a .res file beside the IL file is passed to assembly.
-            Match assemblyDefinitionMatch = _resourceFileNameRegex.Match(InputIL, InputILPos);
-            _resourceFilePath = assemblyDefinitionMatch.Success
+            Match resourceFileNameMatch = _resourceFileNameRegex.Match(InputIL, InputILPos);
+            _resourceFilePath = resourceFileNameMatch.Success
                 ? Path.ChangeExtension(_inputILFilePath, "res")
                 : null;
         }
