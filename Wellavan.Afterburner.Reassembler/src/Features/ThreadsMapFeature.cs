@@ -75,10 +75,10 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 			                                                           METHOD_END_HINT
 		                                                           };
 
-		private readonly FastComboRegex _monitorCombo;
+		private readonly FastComboRegex _threadCallCombo;
 
 		public ThreadsMapFeature() {
-			_monitorCombo = new FastComboRegex(_comboRegexes, _comboHints, 2500, 2500);
+			_threadCallCombo = new FastComboRegex(_comboRegexes, _comboHints, 2500, 2500);
 		}
 
 		public override bool Process(MethodElement methodElement, OperationsList operations) {
@@ -97,7 +97,7 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 				// text, and the first match that is none of the thread calls is taken as the
 				// method end.
 				while (true) {
-					combinedMatch = _monitorCombo.Match(methodElement.Reassembler.InputIL, pos);
+					combinedMatch = _threadCallCombo.Match(methodElement.Reassembler.InputIL, pos);
 					if (!combinedMatch.Success) {
 						// Running out of matches means no return or method-end marker was found
 						// after pos.
