@@ -25,9 +25,9 @@ namespace Wellavan.Afterburner.Lib.Elements
         {
             StringBuilder fullClassNameBuilder = new StringBuilder(200);
 
-            foreach (ClassElementReassemblerContext cerc in ancestorClasses)
+            foreach (ClassElementReassemblerContext ctx in ancestorClasses)
             {
-                fullClassNameBuilder.Append(cerc.ClassElement.ClassName).Append("/");
+                fullClassNameBuilder.Append(ctx.ClassElement.ClassName).Append("/");
             }
 
             // Nested classes are written as Outer/Inner, following the order of the ancestors.
