@@ -59,7 +59,7 @@ namespace Wellavan.Afterburner.Lib.Features
             List<OperationBase> newOperations = new List<OperationBase>(10);
             // Each entry matches one enter or try-enter, so the exit that pops it knows which
             // helper locals that section used.
-            Stack<CriticalSectionNestingInfo> mecsNestingStack = new Stack<CriticalSectionNestingInfo>(10);
+            Stack<CriticalSectionNestingInfo> criticalSectionNestingStack = new Stack<CriticalSectionNestingInfo>(10);
             int stateLocalVarNestingLevelNumber = 0;
             // The maximum depth decides how many helper locals get declared. For example, two
             // nested sections followed by a third one at depth 1 give a max of 2, so two locals
@@ -93,7 +93,7 @@ namespace Wellavan.Afterburner.Lib.Features
                                 bool usedTempLockLocalVarNestingLevel;
 
                                 startPos = InsertOperationsForMonitorEnterFolowedByTryFinallyBlock(combinedMatch, stateLocalVarNestingLevelNumber, tempLockLocalVarNestingLevelNumber, newOperations, out usedTempLockLocalVarNestingLevel);
-                                mecsNestingStack.Push(new CriticalSectionNestingInfo(true, usedTempLockLocalVarNestingLevel));
+                                criticalSectionNestingStack.Push(new CriticalSectionNestingInfo(true, usedTempLockLocalVarNestingLevel));
                                 stateLocalVarNestingLevelNumber++;
 
                                 if (stateLocalVarNestingLevelNumber > stateLocalVarNestingLevelNumberMax)
@@ -142,7 +142,7 @@ namespace Wellavan.Afterburner.Lib.Features
                             startPos = combinedMatch.Index + combinedMatch.Length;
                             // A try-enter never uses helper locals. The entry is pushed anyway so
                             // a later exit pops the right section.
-                            mecsNestingStack.Push(new CriticalSectionNestingInfo(false, false));
+                            criticalSectionNestingStack.Push(new CriticalSectionNestingInfo(false, false));
                         }
                         else if (combinedMatch.Groups["MonitorExitCallGroup"].Success)
                         {
@@ -150,12 +150,12 @@ namespace Wellavan.Afterburner.Lib.Features
                             // section. Any other exit gets the plain swap.
                             if (combinedMatch.Groups["FollowedByEndfinally"].Success && !report && _deadlockDetection && !_deadlockDetectionOptimized)
                             {
-                                if (mecsNestingStack.Count == 0)
+                                if (criticalSectionNestingStack.Count == 0)
                                 {
                                     throw new MonitorMisuseException("Possible error in nesting of Monitor Enter/Exit calls (1).", methodElement);
                                 }
 
-                                CriticalSectionNestingInfo nestingInfo = mecsNestingStack.Pop();
+                                CriticalSectionNestingInfo nestingInfo = criticalSectionNestingStack.Pop();
 
                                 if (nestingInfo.UsedStateLocalVarNestingLevel)
                                 {
@@ -206,7 +206,7 @@ namespace Wellavan.Afterburner.Lib.Features
                         // start in report mode. Since report is now true, no further misuse
                         // exception can be raised.
                         newOperations.Clear();
-                        mecsNestingStack.Clear();
+                        criticalSectionNestingStack.Clear();
                         stateLocalVarNestingLevelNumber = 0;
                         stateLocalVarNestingLevelNumberMax = 0;
                         tempLockLocalVarNestingLevelNumber = 0;
