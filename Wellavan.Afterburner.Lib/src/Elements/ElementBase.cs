@@ -32,7 +32,7 @@ namespace Wellavan.Afterburner.Lib.Elements
         /// </summary>
         public virtual void Apply(List<OperationBase> operations)
         {
-            int currentOutputPos = ElementStartPos;
+            int currentPosition = ElementStartPos;
 
             try
             {
@@ -67,7 +67,7 @@ namespace Wellavan.Afterburner.Lib.Elements
                 {
                     // Kept outside the loop so the catch block can report the position of the
                     // operation that failed.
-                    currentOutputPos = currentOperation.TargetPos;
+                    currentPosition = currentOperation.TargetPos;
 
                     if (currentOperation.IsOverlapping(previousOperation))
                     {
@@ -89,7 +89,7 @@ namespace Wellavan.Afterburner.Lib.Elements
             }
             catch (Exception ex)
             {
-                throw new ReassemblerException(ex, this, currentOutputPos);
+                throw new ReassemblerException(ex, this, currentPosition);
             }
         }
 
