@@ -135,7 +135,7 @@ namespace Wellavan.Afterburner.Lib.Elements
                 return;
             }
 
-            int currentOutputPos = ElementStartPos;
+            int methodStartPos = ElementStartPos;
 
             try
             {
@@ -212,7 +212,7 @@ namespace Wellavan.Afterburner.Lib.Elements
             }
             catch (Exception ex)
             {
-                throw new ReassemblerException(ex, this, currentOutputPos);
+                throw new ReassemblerException(ex, this, methodStartPos);
             }
         }
 
