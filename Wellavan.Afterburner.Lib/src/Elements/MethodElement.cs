@@ -700,7 +700,7 @@ namespace Wellavan.Afterburner.Lib.Elements
         {
             int singleAddressToAccept = UNSPECIFIED;
 
-            bool stopAtMethodEnd = false;
+            bool inputEndPosReached = false;
             int previousUnoffsettedAddress = UNSPECIFIED;
             int firstUnoffsettedAddressInTheRange = UNSPECIFIED;
 
@@ -747,7 +747,7 @@ namespace Wellavan.Afterburner.Lib.Elements
                         // operation that follows.
                         Reassembler.AcceptText(inputEndPos);
 
-                        stopAtMethodEnd = true;
+                        inputEndPosReached = true;
                         inputEndPos = UNSPECIFIED;
 
                         continue;
@@ -790,7 +790,7 @@ namespace Wellavan.Afterburner.Lib.Elements
 
                     int offsettedAddress = unoffsettedAddress + addressOffset;
 
-                    if (stopAtMethodEnd)
+                    if (inputEndPosReached)
                     {
                         singleAddressToAccept = offsettedAddress;
                         break;
