@@ -435,23 +435,23 @@ namespace Wellavan.Afterburner.Lib.Elements
                 {
                     // A direct call to the base type's constructor marks where the base object is
                     // ready, so the snippet is inserted right after that call.
-                    string externalSuperTypeNameInCommonForms = Properties.Settings.Default.BaseCtorCallRegex.Replace(
+                    string baseCtorCallRegex = Properties.Settings.Default.BaseCtorCallRegex.Replace(
                         "_BASE_TYPE_PLACEHOLDER_", Regex.Escape(baseType));
 
-                    string getCallsBackToSuperTypePattern = ClassElement.PatchClassReference(
+                    string ctorCallRegex = ClassElement.PatchClassReference(
                         Properties.Settings.Default.CtorCallRegex, baseType);
 
-                    Regex getFirstCalledSuperTypeRegex = new Regex("(?<BaseCtorCallGroup>" + externalSuperTypeNameInCommonForms + ")" +
-                                                                      "|(?<CtorCallGroup>" + getCallsBackToSuperTypePattern + ")" +
+                    Regex ctorRegex = new Regex("(?<BaseCtorCallGroup>" + baseCtorCallRegex + ")" +
+                                                                      "|(?<CtorCallGroup>" + ctorCallRegex + ")" +
                                                                       "|(?<MethodEndGroup>" + Properties.Settings.Default.MethodEndRegex + ")",
                                                                       RegexOptions.Multiline | RegexOptions.ECMAScript);
 
-                    Match getFirstCalledSuperTypeMatch = getFirstCalledSuperTypeRegex.Match(Reassembler.InputIL, match.Index);
-                    if (getFirstCalledSuperTypeMatch.Groups["BaseCtorCallGroup"].Success)
+                    Match ctorMatch = ctorRegex.Match(Reassembler.InputIL, match.Index);
+                    if (ctorMatch.Groups["BaseCtorCallGroup"].Success)
                     {
-                        operationPos = getFirstCalledSuperTypeMatch.Index + getFirstCalledSuperTypeMatch.Length;
+                        operationPos = ctorMatch.Index + ctorMatch.Length;
                     }
-                    else if (getFirstCalledSuperTypeMatch.Groups["CtorCallGroup"].Success)
+                    else if (ctorMatch.Groups["CtorCallGroup"].Success)
                     {
                         // A constructor that first chains to another constructor of this class
                         // gets no insertion; the chained constructor already receives it. Callers
