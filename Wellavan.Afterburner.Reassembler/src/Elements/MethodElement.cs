@@ -673,11 +673,11 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 
             StringBuilder generatedLocalsText = new StringBuilder(LocalVariables.Count * 200);
             int varIndex = 0;
-            foreach (string var in LocalVariables)
+            foreach (string variable in LocalVariables)
             {
                 // Variables are renumbered from 0 in list order. This keeps the indices consistent
                 // when entries are added to or removed from LocalVariables.
-                generatedLocalsText.Append("[" + varIndex.ToString() + "] " + var);
+                generatedLocalsText.Append("[" + varIndex.ToString() + "] " + variable);
                 varIndex++;
                 if (varIndex < LocalVariables.Count)
                 {
