@@ -171,8 +171,8 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 
 			// The state local is named by the current depth before the caller increments it. The
 			// outermost lock therefore uses suffix 0.
-			string dataStructRef = LOCK_NESTING_LEVEL_STATE_PREFIX + _stateLocalVarNestingLevelNumber;
-			string newIL = Settings.Default.SyncPrimitiveEntriesBeforeLockEnterIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", dataStructRef);
+			string nestingLevelStateLocalVarName = LOCK_NESTING_LEVEL_STATE_PREFIX + _stateLocalVarNestingLevelNumber;
+			string newIL = Settings.Default.SyncPrimitiveEntriesBeforeLockEnterIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", nestingLevelStateLocalVarName);
 			newIL = newIL.Replace("_NAMESPACE_PLACEHOLDER_", _afterburnerOptionsNamespace);
 			// When a dup form matched, that sequence is removed and the captured lock-object
 			// reference stands in for the temp. No temp local is needed, and the before-IL goes
@@ -200,7 +200,7 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 			// The after-enter IL follows the matched code. Searching resumes there, so the
 			// inserted text is not rescanned.
 			insertionIndex = combinedMatch.Index + combinedMatch.Length;
-			newIL = Settings.Default.SyncPrimitiveEntriesAfterLockEnterIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", dataStructRef);
+			newIL = Settings.Default.SyncPrimitiveEntriesAfterLockEnterIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", nestingLevelStateLocalVarName);
 			newIL = newIL.Replace("_NAMESPACE_PLACEHOLDER_", _afterburnerOptionsNamespace);
 			_newOperations.Add(new InsertOperation(insertionIndex, newIL, Settings.Default.SyncPrimitiveEntriesAfterLockEnterILLastInstructionSize));
 
@@ -208,13 +208,13 @@ namespace Wellavan.Afterburner.Reassembler.Features {
 		}
 
 		private int InsertOperationsForMonitorExitInTryFinallyBlock(FastMatch combinedMatch) {
-			string dataStructRef = LOCK_NESTING_LEVEL_STATE_PREFIX + _stateLocalVarNestingLevelNumber;
-			string newIL = Settings.Default.SyncPrimitiveEntriesBeforeLockExitIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", dataStructRef);
+			string nestingLevelStateLocalVarName = LOCK_NESTING_LEVEL_STATE_PREFIX + _stateLocalVarNestingLevelNumber;
+			string newIL = Settings.Default.SyncPrimitiveEntriesBeforeLockExitIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", nestingLevelStateLocalVarName);
 			newIL = newIL.Replace("_NAMESPACE_PLACEHOLDER_", _afterburnerOptionsNamespace);
 			_newOperations.Add(new InsertOperation(combinedMatch.Index, newIL, Settings.Default.SyncPrimitiveEntriesBeforeLockExitILLastInstructionSize));
 
 			int insertionIndex = combinedMatch.Index + combinedMatch.Length;
-			newIL = Settings.Default.SyncPrimitiveEntriesAfterLockExitIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", dataStructRef);
+			newIL = Settings.Default.SyncPrimitiveEntriesAfterLockExitIL.Replace("_LOCK_NESTING_LEVEL_STATE_PLACEHOLDER_", nestingLevelStateLocalVarName);
 			newIL = newIL.Replace("_NAMESPACE_PLACEHOLDER_", _afterburnerOptionsNamespace);
 			_newOperations.Add(new InsertOperation(insertionIndex, newIL, Settings.Default.SyncPrimitiveEntriesAfterLockExitILLastInstructionSize));
 
