@@ -343,17 +343,17 @@ namespace Wellavan.Afterburner.Lib {
 		/// of matches while a class is still open is an error.
 		/// </summary>
 		void ProcessEachClass () {
-			List<ClassElementReassemblerContext> context = new List<ClassElementReassemblerContext>();
+			List<ClassElementReassemblerContext> nestedClassesContexts = new List<ClassElementReassemblerContext>();
 
 			while (true) {
 				if (Cancel) {
 					throw new ThreadInterruptedException();
 				}
 
-				Regex elementRegex = _elementsRegexManager.GetNextElementRegex(context);
+				Regex elementRegex = _elementsRegexManager.GetNextElementRegex(nestedClassesContexts);
 				Match match = elementRegex.Match(InputIL, InputILPos);
 				if (!match.Success) {
-					if (context.Count == 0) {
+					if (nestedClassesContexts.Count == 0) {
 						break;
 					} else {
 						throw new ReassemblerException("Class end was not found", _inputILFilePath);
@@ -361,9 +361,9 @@ namespace Wellavan.Afterburner.Lib {
 				}
 
 				if (match.Groups["ClassStartGroup"].Success) {
-					ClassElement element = new ClassElement(this, match.Index, context, match.Groups["ClassName"].Value, match.Groups["GenericTypeArgs"].Value);
+					ClassElement element = new ClassElement(this, match.Index, nestedClassesContexts, match.Groups["ClassName"].Value, match.Groups["GenericTypeArgs"].Value);
 					ClassElementReassemblerContext classContext = new ClassElementReassemblerContext(element);
-					context.Add(classContext);
+					nestedClassesContexts.Add(classContext);
 
 					List<Operations.OperationBase> operations = new List<Operations.OperationBase>();
 					try {
@@ -381,10 +381,10 @@ namespace Wellavan.Afterburner.Lib {
 						throw new ReassemblerException(ex, element, element.ElementStartPos);
 					}
 				} else if (match.Groups["FieldStartGroup"].Success) {
-					FieldsElement element = new FieldsElement(this, match.Index, context[context.Count - 1].ClassElement);
+					FieldsElement element = new FieldsElement(this, match.Index, nestedClassesContexts[nestedClassesContexts.Count - 1].ClassElement);
 					List<Operations.OperationBase> operations = new List<Operations.OperationBase>();
 					try {
-						context[context.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
+						nestedClassesContexts[nestedClassesContexts.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
 						element.Apply(operations);
 					} catch (ReassemblerException) {
 						throw;
@@ -394,12 +394,12 @@ namespace Wellavan.Afterburner.Lib {
 
 					// Marks that the field block was handled, so it is not matched again for the
 					// same class.
-					context[context.Count - 1].SetSkipFields();
+					nestedClassesContexts[nestedClassesContexts.Count - 1].SetSkipFields();
 				} else if (match.Groups["MethodStartGroup"].Success) {
-					MethodElement element = new MethodElement(this, match.Index, context[context.Count - 1].ClassElement, match.Groups["MethodName"].Value, match.Groups["MethodArguments"].Value);
+					MethodElement element = new MethodElement(this, match.Index, nestedClassesContexts[nestedClassesContexts.Count - 1].ClassElement, match.Groups["MethodName"].Value, match.Groups["MethodArguments"].Value);
 					List<Operations.OperationBase> operations = new List<Operations.OperationBase>();
 					try {
-						context[context.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
+						nestedClassesContexts[nestedClassesContexts.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
 						element.Apply(operations);
 					} catch (ReassemblerException) {
 						throw;
@@ -409,10 +409,10 @@ namespace Wellavan.Afterburner.Lib {
 				} else {
 					// The remaining group is the class end. New members are inserted there, and
 					// then the class is popped from the stack.
-					NewMembersElement element = new NewMembersElement(this, match.Index, context[context.Count - 1].ClassElement);
+					NewMembersElement element = new NewMembersElement(this, match.Index, nestedClassesContexts[nestedClassesContexts.Count - 1].ClassElement);
 					List<Operations.OperationBase> operations = new List<Operations.OperationBase>();
 					try {
-						context[context.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
+						nestedClassesContexts[nestedClassesContexts.Count - 1].InterestedFeatures.ForEach(f => f.Process(element, operations));
 						element.Apply(operations);
 					} catch (ReassemblerException) {
 						throw;
@@ -420,7 +420,7 @@ namespace Wellavan.Afterburner.Lib {
 						throw new ReassemblerException(ex, element, element.ElementStartPos);
 					}
 
-					context.RemoveAt(context.Count - 1);
+					nestedClassesContexts.RemoveAt(nestedClassesContexts.Count - 1);
 				}
 
 				// Skips the matched text when no operation consumed it, so the next search starts
