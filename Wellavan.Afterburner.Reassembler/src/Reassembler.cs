@@ -74,7 +74,7 @@ namespace Wellavan.Afterburner.Reassembler
         /// file alignment, and no key file or container.
         /// </summary>
         public Reassembler(string assemblyPath, IUserOutput userOutput)
-            : this(null, assemblyPath, -1, true, false, -1, -1, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, userOutput)
+            : this(null, assemblyPath, FrameworkUtilFacade.DEFAULT_TARGET_FRAMEWORK, true, false, FrameworkUtilFacade.DEFAULT_BASE_ADDRESS, FrameworkUtilFacade.DEFAULT_FILE_ALLIGNMENT, FrameworkUtilFacade.PlatformTarget.AnyCPU, FrameworkUtilFacade.DebugInfo.none, null, null, userOutput)
         {
         }
 
@@ -261,9 +261,9 @@ namespace Wellavan.Afterburner.Reassembler
 
             if (deadlockDetection || deadlockPrediction || threadsMap)
             {
-                // 262144 is 0x40000, compared against the framework value passed in the
-                // constructor; with the short constructor's -1 this is false.
-                _requestedFeatures.Add(new DeadlockDetectionFeature(deadlockDetection, deadlockPrediction, threadsMap, DeadlockDetectionStacks, _targetFramework >= 262144L));
+                // DOTNET40 is compared against the framework value passed in the constructor;
+                // with the short constructor's -1 this is false.
+                _requestedFeatures.Add(new DeadlockDetectionFeature(deadlockDetection, deadlockPrediction, threadsMap, DeadlockDetectionStacks, _targetFramework >= FrameworkUtilFacade.DOTNET40));
             }
 
             // Thread map requires both the deadlock feature and its own feature to be added.
@@ -374,8 +374,8 @@ namespace Wellavan.Afterburner.Reassembler
         {
             // Runs after the class pass, so it searches only from the current position onward;
             // when it matches, a .res file beside the IL file is passed to assembly.
-            Match assemblyDefinitionMatch = _resourceFileNameRegex.Match(InputIL, InputILPos);
-            _resourceFilePath = assemblyDefinitionMatch.Success
+            Match resourceFileNameMatch = _resourceFileNameRegex.Match(InputIL, InputILPos);
+            _resourceFilePath = resourceFileNameMatch.Success
                 ? Path.ChangeExtension(_inputILFilePath, "res")
                 : null;
         }
@@ -469,15 +469,15 @@ namespace Wellavan.Afterburner.Reassembler
             string keyFile = null;
             string keyName = null;
 
-            Match keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch;
+            Match keyFileOrKeyNameOrDelaySignOrClassStartMatch;
 
             while (true)
             {
                 // The loop scans attributes from InputILPos and copies each matched attribute
                 // through unchanged.
-                keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch = _keyFileOrKeyNameOrDelaySignOrClassStartCombo.Match(InputIL, InputILPos);
+                keyFileOrKeyNameOrDelaySignOrClassStartMatch = _keyFileOrKeyNameOrDelaySignOrClassStartCombo.Match(InputIL, InputILPos);
 
-                if (!keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Success)
+                if (!keyFileOrKeyNameOrDelaySignOrClassStartMatch.Success)
                 {
                     throw new ReassemblerException(
                         "No class start was found while looking for assembly attributes",
@@ -486,10 +486,10 @@ namespace Wellavan.Afterburner.Reassembler
                             : InputIL.Substring(InputILPos), 0);
                 }
 
-                if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["KeyFileGroup"].Success)
+                if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["KeyFileGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
-                    keyFile = getText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
+                    keyFile = getText(keyFileOrKeyNameOrDelaySignOrClassStartMatch);
                     string keyFileString = keyFile;
                     try
                     {
@@ -510,18 +510,18 @@ namespace Wellavan.Afterburner.Reassembler
                         CompileTimeLogger.LogException(errorMsg, exc);
                     }
                 }
-                else if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["KeyNameGroup"].Success)
+                else if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["KeyNameGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
-                    keyName = getText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
+                    keyName = getText(keyFileOrKeyNameOrDelaySignOrClassStartMatch);
                 }
-                else if (keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Groups["DelaySignGroup"].Success)
+                else if (keyFileOrKeyNameOrDelaySignOrClassStartMatch.Groups["DelaySignGroup"].Success)
                 {
-                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Length);
+                    AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index + keyFileOrKeyNameOrDelaySignOrClassStartMatch.Length);
 
                     // With delay signing on, the method returns early, so keys found in the
                     // attributes are not applied to the settings.
-                    if (getBool(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch))
+                    if (getBool(keyFileOrKeyNameOrDelaySignOrClassStartMatch))
                     {
                         return;
                     }
@@ -535,7 +535,7 @@ namespace Wellavan.Afterburner.Reassembler
 
             // Copies up to the class start, but not the start itself, so the class pass matches it
             // again.
-            AcceptText(keyFileOrKeyNameOrDelaySignOrClassOrMethodStartMatch.Index);
+            AcceptText(keyFileOrKeyNameOrDelaySignOrClassStartMatch.Index);
 
             if (!String.IsNullOrEmpty(keyFile))
             {

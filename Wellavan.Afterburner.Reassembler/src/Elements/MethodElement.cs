@@ -673,11 +673,11 @@ namespace Wellavan.Afterburner.Reassembler.Elements
 
             StringBuilder generatedLocalsText = new StringBuilder(LocalVariables.Count * 200);
             int varIndex = 0;
-            foreach (string var in LocalVariables)
+            foreach (string variable in LocalVariables)
             {
                 // Variables are renumbered from 0 in list order. This keeps the indices consistent
                 // when entries are added to or removed from LocalVariables.
-                generatedLocalsText.Append("[" + varIndex.ToString() + "] " + var);
+                generatedLocalsText.Append("[" + varIndex.ToString() + "] " + variable);
                 varIndex++;
                 if (varIndex < LocalVariables.Count)
                 {
@@ -716,9 +716,9 @@ namespace Wellavan.Afterburner.Reassembler.Elements
         private int AcceptCode(int inputEndPos, int addressOffset, int offsettedAddressToUseForBranchesToFirstInstruction)
         {
             int lastOffsettedAddress = UNSPECIFIED;
-            bool method_end_was_reached = false;
-            int targetAddressForUnusedBranches = UNSPECIFIED;
-            int firstTargetAddress = UNSPECIFIED; //this is used to determine at which address the range starts
+            bool inputEndPosReached = false;
+            int previousUnoffsettedAddress = UNSPECIFIED;
+            int firstUnoffsettedAddressInTheRange = UNSPECIFIED; //this is used to determine at which address the range starts
             while (true)
             {
                 FastMatch match;
@@ -751,7 +751,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                         // instruction's offset address can be learned. That address is not
                         // rewritten, because the operation comes first.
                         Reassembler.AcceptText(inputEndPos);
-                        method_end_was_reached = true;
+                        inputEndPosReached = true;
                         inputEndPos = UNSPECIFIED; //no longer search for input end position
                         continue;
                     }
@@ -767,7 +767,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                 // nor extends the range.
                 if (match.Groups["ILBranchGroup"].Success) //this doesn't count for lastOffsettedAddress
                 {
-                    _branchInstructionsManager.ProcessBranchInstructionTargetAddress(match, address, targetAddressForUnusedBranches, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
+                    _branchInstructionsManager.ProcessBranchInstructionTargetAddress(match, address, previousUnoffsettedAddress, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
                 }
                 else
                 {
@@ -776,43 +776,43 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     int currentUnoffsettedAddress = address;
                     // The last instruction address seen becomes the range's end, and branches to
                     // it use the range offset.
-                    targetAddressForUnusedBranches = currentUnoffsettedAddress;
+                    previousUnoffsettedAddress = currentUnoffsettedAddress;
                     int newAddress = currentUnoffsettedAddress + addressOffset;
                     lastOffsettedAddress = newAddress;
                     // The first address after the end position is only read and its offset address
                     // returned. Its text is handled by the next call.
-                    if (method_end_was_reached) //the input end position was accepted and this is the first address after it
+                    if (inputEndPosReached) //the input end position was accepted and this is the first address after it
                     {
                         break;
                     }
                     
                     string formattedAddress = newAddress.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
-                    int newUnoffsettedAddress = newAddress;
-                    string newFormattedAddress = formattedAddress;
+                    int addressToUseForBranchesToThisInstruction = newAddress;
+                    string addressToUseForBranchesToThisInstructionString = formattedAddress;
 
                     // Only the first instruction of this pass may be redirected to the operation's
                     // address. Later instructions keep their plain offset address.
-                    if (firstTargetAddress == UNSPECIFIED) //use this to detect the start of the range
+                    if (firstUnoffsettedAddressInTheRange == UNSPECIFIED) //use this to detect the start of the range
                     {
-                        firstTargetAddress = targetAddressForUnusedBranches;
+                        firstUnoffsettedAddressInTheRange = previousUnoffsettedAddress;
                         if (offsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED)
                         {
-                            newUnoffsettedAddress = offsettedAddressToUseForBranchesToFirstInstruction;
-                            newFormattedAddress = offsettedAddressToUseForBranchesToFirstInstruction.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
+                            addressToUseForBranchesToThisInstruction = offsettedAddressToUseForBranchesToFirstInstruction;
+                            addressToUseForBranchesToThisInstructionString = offsettedAddressToUseForBranchesToFirstInstruction.ToString("x" + ADDRESS_STRING_LENGTH.ToString());
                         }
                     }
                     // Forward branches recorded earlier that target this instruction are patched
                     // now that its final address is known.
-                    _branchInstructionsManager.UpdateReferencesIfUnoffsettedAddressUsedAsTarget(currentUnoffsettedAddress, addressString, newUnoffsettedAddress, newFormattedAddress);
+                    _branchInstructionsManager.UpdateReferencesIfUnoffsettedAddressUsedAsTarget(currentUnoffsettedAddress, addressString, addressToUseForBranchesToThisInstruction, addressToUseForBranchesToThisInstructionString);
                     Reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, formattedAddress);
                 }
             }
 
-            if (firstTargetAddress != UNSPECIFIED)
+            if (firstUnoffsettedAddressInTheRange != UNSPECIFIED)
             {
                 // The range covers the addresses copied in this pass with a single offset. Later
                 // backward branches resolve their targets through it.
-                _branchInstructionsManager.AddTargetAddressesRange(firstTargetAddress, targetAddressForUnusedBranches, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
+                _branchInstructionsManager.AddTargetAddressesRange(firstUnoffsettedAddressInTheRange, previousUnoffsettedAddress, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction);
             }
             
             return lastOffsettedAddress;
@@ -922,12 +922,12 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     // A backward or self branch resolves its target through the address ranges
                     // recorded so far. Any address not covered by them is treated as belonging to
                     // the range still being processed.
-                    int newUnoffsettedAddressNumeric = GetOffsettedTargetAddress(branchTargetUnoffsettedAddressNumeric, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction); 
+                    int targetAddress = GetOffsettedTargetAddress(branchTargetUnoffsettedAddressNumeric, addressOffset, offsettedAddressToUseForBranchesToFirstInstruction); 
                     // A backward target is already known, so the distance can be checked at once.
                     // For example, a branch at offset address 0x200 targeting 0x150 is 0xB0 (176)
                     // back, which is more than 100, so the ".s" is dropped and the branch becomes
                     // long.
-                    if (branchInstructionUnoffsettedAddressNumeric + addressOffset - newUnoffsettedAddressNumeric > MAX_BACKWARD_OFFSET)
+                    if (branchInstructionUnoffsettedAddressNumeric + addressOffset - targetAddress > MAX_BACKWARD_OFFSET)
                     {
                         if (branchInstructionMatch.Groups["Short"].Success)
                         {
@@ -935,7 +935,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                         }
                     }
            
-                    _reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, newUnoffsettedAddressNumeric.ToString("x" + ADDRESS_STRING_LENGTH.ToString()));
+                    _reassembler.ReplaceText(addressPos, ADDRESS_STRING_LENGTH, targetAddress.ToString("x" + ADDRESS_STRING_LENGTH.ToString()));
                 }    
             }
 
@@ -1015,7 +1015,7 @@ namespace Wellavan.Afterburner.Reassembler.Elements
             /// <returns>The offsetted address.</returns>
             public int GetOffsettedTargetAddress(int unoffsettedTargetAddress, int addressOffset, int offsettedAddressToUseForBranchesToFirstInstruction)
             {   
-                int newUnoffsettedTargetAddressNumeric = UNSPECIFIED;
+                int targetAddress = UNSPECIFIED;
                 // Ranges are appended in ascending address order, so the first range whose end
                 // lies above the address is the one that contains it.
                 foreach (var addressRange in _addressRanges)
@@ -1025,16 +1025,16 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     // inserted before it, rather than to its own offset address.
                     if (unoffsettedTargetAddress == addressRange.FirstRangeAddress && addressRange.OffsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED)
                     {
-                        newUnoffsettedTargetAddressNumeric = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
+                        targetAddress = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
                         break;
                     }
                     if (unoffsettedTargetAddress < addressRange.FirstAddressAfterRange)
                     {
-                        newUnoffsettedTargetAddressNumeric = unoffsettedTargetAddress + addressRange.RangeOffset;
+                        targetAddress = unoffsettedTargetAddress + addressRange.RangeOffset;
                         break;
                     }
                 }
-                if (newUnoffsettedTargetAddressNumeric == UNSPECIFIED) //the above loop didn't succeed - the address was not met yet - so it must be the last one
+                if (targetAddress == UNSPECIFIED) //the above loop didn't succeed - the address was not met yet - so it must be the last one
                 {           
                     // An address not yet covered by any range belongs to the range now in
                     // progress. That range starts where the previous one ended, or at 0 when there
@@ -1043,15 +1043,15 @@ namespace Wellavan.Afterburner.Reassembler.Elements
                     _addressRanges.Add(addressRange);
                     if (unoffsettedTargetAddress == addressRange.FirstRangeAddress && addressRange.OffsettedAddressToUseForBranchesToFirstInstruction != UNSPECIFIED) //another range may already start with this address, but we do this after all addresses ranges were defined, so it isn't possible in this case
                     {
-                        newUnoffsettedTargetAddressNumeric = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
+                        targetAddress = addressRange.OffsettedAddressToUseForBranchesToFirstInstruction;
                     }
                     else  //other address range starts somewhere further, this is the only possible case here, because ranges are defined after branches that refer to them have been treated
                     {
-                        newUnoffsettedTargetAddressNumeric = unoffsettedTargetAddress + addressRange.RangeOffset;
+                        targetAddress = unoffsettedTargetAddress + addressRange.RangeOffset;
                     }
                 }
               
-                return newUnoffsettedTargetAddressNumeric;
+                return targetAddress;
             }
         }
         #endregion

@@ -272,17 +272,17 @@ namespace Wellavan.Afterburner.Reassembler.Features
             int count = 0;
             int genericDepth = 0;
 
-            foreach (char t in arguments)
+            foreach (char c in arguments)
             {
-                if (t == '<')
+                if (c == '<')
                 {
                     genericDepth++;
                 }
-                else if (t == '>')
+                else if (c == '>')
                 {
                     genericDepth--;
                 }
-                else if (t == ',' && genericDepth == 0)
+                else if (c == ',' && genericDepth == 0)
                 {
                     count++;
                 }
@@ -484,8 +484,8 @@ namespace Wellavan.Afterburner.Reassembler.Features
                             if (argStr == "this")
                             {
                                 var declaringTypeRef = methodElement.ClassElement.NamespaceAndNestedClassName;
-                                var t = Afterburner.Common.Utils.GetAncesstorIfCompilerGeneratedNestedClass(declaringTypeRef);
-                                if (declaringTypeRef != t)
+                                var ancestorTypeRef = Afterburner.Common.Utils.GetAncesstorIfCompilerGeneratedNestedClass(declaringTypeRef);
+                                if (declaringTypeRef != ancestorTypeRef)
                                 {
                                     grouping += declaringTypeRef + ".";
                                 }
@@ -574,10 +574,10 @@ namespace Wellavan.Afterburner.Reassembler.Features
                         }
                         else
                         {
-                            String prm = match.Groups["Operands"].Value.Trim();
-                            if (!string.IsNullOrEmpty(prm))
+                            String operand = match.Groups["Operands"].Value.Trim();
+                            if (!string.IsNullOrEmpty(operand))
                             {
-                                grouping = prm;
+                                grouping = operand;
                             }
                             else if (match.Groups["Modifier"].Value.EndsWith("m1"))
                             {
@@ -619,10 +619,9 @@ namespace Wellavan.Afterburner.Reassembler.Features
         public static string escapeIlString(string text)
         {
             //Ad hoc...
-            var _str = new StringBuilder(text);
             // Backslashes are escaped first, so those already in the text do not combine with the
             // escaped carriage returns, line feeds and double quotes.
-            return _str.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
+            return new StringBuilder(text).Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\"", "\\\"").ToString();
         }
     }
 }
